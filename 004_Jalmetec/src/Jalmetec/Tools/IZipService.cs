@@ -1,0 +1,9 @@
+using CSharpFunctionalExtensions;
+
+namespace Jalmetec.Tools
+{
+    public interface IZipService
+    {
+        Result Unzip(string archivePath, string destinationPath);
+    }
+}

@@ -1,0 +1,32 @@
+using Newtonsoft.Json;
+using System;
+
+namespace PeltaVio
+{
+    public static class RequestHandler
+    {
+        #region Methods
+
+        public static bool send_request(string url, Request request)
+        {
+            try
+            {
+                DebugHandler.write_debug("Service Requested", DebugType.Info);
+                string json = JsonConvert.SerializeObject(request);
+                WebSync.http_post(url + "/device_api/request_help", json);
+                // An absent id makes readToken return an empty string, which Convert.ToInt32
+                // rejects, so the method then returns false.
+                int id = Convert.ToInt32(WebSync.readToken("id", ""));
+                request.id = id;
+                return true;
+            }
+            catch (Exception er)
+            {
+                DebugHandler.write_debug("Sending Request: " + er.Message, DebugType.ERROR);
+                return false;
+            }
+        }
+
+        #endregion Methods
+    }
+}

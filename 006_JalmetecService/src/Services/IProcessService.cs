@@ -1,0 +1,12 @@
+using CSharpFunctionalExtensions;
+
+namespace Jalmetec.Service.Services
+{
+    public interface IProcessService
+    {
+        /// <summary>
+        /// A failed check is kept apart from "not running".
+        /// </summary>
+        Result<bool> IsProcessRunning(string processName);
+    }
+}
