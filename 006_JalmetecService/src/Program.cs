@@ -4,6 +4,7 @@ using Fclp;
 using Jalmetec.Contracts.Models;
 using Jalmetec.Service.ClientCommunication;
 using Jalmetec.Service.Configuration;
+using Jalmetec.Service.Runner;
 using Jalmetec.Service.Services;
 using Jalmetec.Service.Updating;
 using Jalmetec.Tools;

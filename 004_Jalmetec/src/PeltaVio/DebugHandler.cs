@@ -14,7 +14,7 @@ namespace PeltaVio
     {
         public static void write_debug(String msg, DebugType type = DebugType.Info, Exception exc = null)
         {
-            Log.Write(type, exc, msg);
+            Log.Write((Serilog.Events.LogEventLevel)type, exc, msg);
         }
 
         /// <summary>
@@ -63,18 +63,18 @@ namespace PeltaVio
         /// The message box blocks until dismissed; then the whole current process tree is killed,
         /// so nothing after this call should be relied on.
         /// </summary>
-        public static void ShowErrorAndCloseProcess(bool console, string message, string prefix)
+        public static void ShowErrorAndCloseProcess(bool consoleMode, string errorMessage, string source)
         {
-            write_debug(message);
-            Log.Error($"{prefix}: {message}");
+            write_debug(errorMessage);
+            Log.Error($"{source}: {errorMessage}");
 
-            if (console)
+            if (consoleMode)
             {
-                Console.WriteLine(message);
+                Console.WriteLine(errorMessage);
             }
             else
             {
-                MessageBox.Show(message, "Error");
+                MessageBox.Show(errorMessage, "Error");
             }
 
             ProcessUtils.KillProcessTree(System.Diagnostics.Process.GetCurrentProcess());

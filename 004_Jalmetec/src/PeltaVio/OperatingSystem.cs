@@ -16,7 +16,8 @@ namespace PeltaVio
             Vista,
             Seven,
             Eight,
-            Ten
+            Ten,
+            Win11x64
         }
 
         #endregion Enum
@@ -33,7 +34,8 @@ namespace PeltaVio
                 var version = firstOrDefault["Version"];
                 Version result;
 
-                // E.g. "6.3.9600" gives 6.3 and maps to Eight, as does 6.2; any 10.x maps to Ten.
+                // E.g. "6.3.9600" gives 6.3 and maps to Eight, as does 6.2; 10.0 maps to Ten, or to
+                // Win11x64 from build 22000 on a 64-bit OS.
                 // Any other or unparsable version falls through to XP.
                 if (Version.TryParse(version?.ToString(), out result))
                 {
@@ -42,6 +44,11 @@ namespace PeltaVio
 
                     DebugHandler.write_debug("OS Version check: " + major + "." + minor, DebugType.Info);
 
+                    // Windows 11 still reports 10.0; it is told apart by its build, 22000 and up.
+                    if (major == 10 && result.Build >= 22000 && Environment.Is64BitOperatingSystem)
+                    {
+                        return Windows.Win11x64;
+                    }
                     if (major == 10)
                     {
                         return Windows.Ten;

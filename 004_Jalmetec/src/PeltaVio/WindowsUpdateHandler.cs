@@ -102,9 +102,9 @@ namespace PeltaVio
                     enable_windows_updates();
                 }
 
-                // Windows 10 takes active hours; older systems take an install day and hour
+                // Windows 10 and 11 take active hours; older systems take an install day and hour
                 // instead. A null Schedule throws and the method returns false.
-                if (OperatingSystem.check() == OperatingSystem.Windows.Ten)
+                if (OperatingSystem.check() is OperatingSystem.Windows.Ten or OperatingSystem.Windows.Win11x64)
                 {
                     set_active_hours(settings.Schedule.ActiveStart, settings.Schedule.ActiveEnd);
                 }
@@ -200,9 +200,9 @@ namespace PeltaVio
                 DebugHandler.write_debug("");
                 day = (int)apiAU.Settings.ScheduledInstallationDay;
                 hour = (int)apiAU.Settings.ScheduledInstallationTime;
-                // Active hours are read only on Windows 10 and only when the UX settings key
+                // Active hours are read only on Windows 10 and 11 and only when the UX settings key
                 // exists; missing values default to 8 and 20.
-                if (OperatingSystem.check() == OperatingSystem.Windows.Ten)
+                if (OperatingSystem.check() is OperatingSystem.Windows.Ten or OperatingSystem.Windows.Win11x64)
                 {
                     var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\WindowsUpdate\UX\Settings");
                     if (key != null)

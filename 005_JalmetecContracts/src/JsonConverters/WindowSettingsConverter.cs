@@ -1,5 +1,5 @@
 using System;
-using Jalmetec.Contracts.Models.ScheduleSettings;
+using static Jalmetec.Contracts.Models.ScheduleSettings;
 using Newtonsoft.Json;
 using Serilog;
 

@@ -8,9 +8,9 @@ namespace Jalmetec.Contracts.Models
         /// Wraps one server schedule with the run state tracked beside it; the schedule reference
         /// cannot be replaced after construction.
         /// </summary>
-        public EmsisoftScanScheduleSettings(EmsisoftScanSchedule scanSchedule)
+        public EmsisoftScanScheduleSettings(EmsisoftScanSchedule schedule)
         {
-            Schedule = scanSchedule;
+            Schedule = schedule;
         }
 
         public EmsisoftScanSchedule Schedule { get; }

@@ -12,7 +12,7 @@ namespace Jalmetec.Contracts.Models
 		/// <summary>
 		/// Gets the schedule for the patch management
 		/// </summary>
-		public WindowsPatchManagmentSchedule Schedule { get; set; }
+		public WindowsPatchManagementSchedule Schedule { get; set; }
         /// <summary>
         /// Gets the schedule for the patch management
         /// </summary>

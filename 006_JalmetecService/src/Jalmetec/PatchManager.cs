@@ -148,7 +148,7 @@ namespace Jalmetec
 
 				if (File.Exists(tmp_path + ".zip"))
 				{
-					Zipper.UnZip(tmp_path + ".zip", tmp_path);
+					new Tools.ZipService().Unzip(tmp_path + ".zip", tmp_path);
 				}
 			}
 			catch (Exception e)
@@ -214,7 +214,7 @@ namespace Jalmetec
 			}
 			catch (Exception e)
 			{
-				DebugHandler.write_debug("Error looking for chocolatey: " + e.Message, DebugType.Error);
+				DebugHandler.write_debug("Error looking for chocolatey: " + e.Message, DebugType.ERROR);
 				return false;
 			}
 		}
@@ -302,7 +302,7 @@ namespace Jalmetec
 			}
 			catch (Exception e)
 			{
-				DebugHandler.write_debug("Upgrading app: " + e.Message, DebugType.Error);
+				DebugHandler.write_debug("Upgrading app: " + e.Message, DebugType.ERROR);
 			}
 		}
 
@@ -361,7 +361,7 @@ namespace Jalmetec
 			}
 			catch (Exception e)
 			{
-				DebugHandler.write_debug("Uninstalling app: " + e.Message, DebugType.Error);
+				DebugHandler.write_debug("Uninstalling app: " + e.Message, DebugType.ERROR);
 			}
 		}
 
@@ -491,7 +491,7 @@ namespace Jalmetec
 			}
 			catch (Exception e)
 			{
-				DebugHandler.write_debug("Checking PM success: " + e.Message, DebugType.Error);
+				DebugHandler.write_debug("Checking PM success: " + e.Message, DebugType.ERROR);
 				return output;
 			}
 		}
@@ -631,7 +631,7 @@ namespace Jalmetec
 			}
 			catch (Exception e)
 			{
-				DebugHandler.write_debug("Installing app: " + e.Message, DebugType.Error);
+				DebugHandler.write_debug("Installing app: " + e.Message, DebugType.ERROR);
 			}
 		}
 
@@ -690,7 +690,7 @@ namespace Jalmetec
 			}
 			catch (Exception e)
 			{
-				DebugHandler.write_debug("Copying directory: " + e.Message, DebugType.Error);
+				DebugHandler.write_debug("Copying directory: " + e.Message, DebugType.ERROR);
 			}
 		}
 

@@ -1,8 +1,6 @@
 using System.Reflection;
 using Jalmetec.Tools.Services;
 using PeltaVio;
-using PeltaVio.DataStorage;
-using PeltaVio.Helper;
 using Flurl;
 using Serilog;
 using Microsoft.Win32.TaskScheduler;

@@ -1,14 +1,9 @@
 using System;
 using System.Diagnostics;
-using PeltaVio.Helper;
 using Serilog;
 using Phoenix;
 using PeltaVio;
-using PeltaVio.DataStorage;
 using Jalmetec.Contracts.Models;
-using Jalmetec.Contracts.Models.Resources;
-using Jalmetec.Contracts.Models.ServiceConfigModels;
-using Jalmetec.Contracts.Models.SyncSchedulerModels;
 using Jalmetec.Service.ClientCommunication;
 using Jalmetec.Service.Configuration;
 using Jalmetec.Service.Services.ApplicationManagement;
@@ -25,7 +20,6 @@ using Jalmetec.Tools;
 using Jalmetec.Tools.Services;
 using ZenveVia.Common.Tools;
 using ZenveVia.Common.Tools.PersistentWebCall;
-using ZenveVia.Common.Tools.ProcessHelper;
 using ZenveVia.Common.Tools.Services;
 
 namespace Jalmetec.Service.Services

@@ -5,9 +5,6 @@ using System.Threading.Tasks;
 using CSharpFunctionalExtensions;
 using Jalmetec.Contracts;
 using Jalmetec.Service.ClientCommunication;
-using Jalmetec.Service.Commands;
-using Jalmetec.Service.Extensions;
-using Jalmetec.Service.Installers;
 using Jalmetec.Service.Services.ApplicationManagement;
 using Jalmetec.Service.Services.Api;
 using Jalmetec.Service.Services.PingChecker;
@@ -104,7 +101,7 @@ namespace Jalmetec.Service.Services
 
         public void Run()
         {
-            syncronize.SendCurrentAlverelVersion();
+            syncronize.SendCurrentKubutoVersion();
             scriptService.Initialize();
 
             // Three schedules share one timer: large every 6 hours, medium every 2 hours, small

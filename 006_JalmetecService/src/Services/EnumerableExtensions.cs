@@ -10,5 +10,13 @@ namespace Jalmetec.Service.Services
         {
             return collection.Contains(item, comparer);
         }
+
+        /// <summary>
+        /// The items that are of type TOut, cast to it; the others are skipped.
+        /// </summary>
+        public static IEnumerable<TOut> CastFilter<TIn, TOut>(this IEnumerable<TIn> items)
+        {
+            return items.OfType<TOut>();
+        }
     }
 }

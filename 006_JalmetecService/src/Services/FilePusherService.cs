@@ -3,7 +3,7 @@ using System.IO;
 using CSharpFunctionalExtensions;
 using Newtonsoft.Json;
 using ZenveVia.Common.Tools;
-using ZenveVia.Common.Tools.ProcessUtils;
+using static ZenveVia.Common.Tools.ProcessUtils;
 
 namespace Jalmetec.Service.Services
 {

@@ -2,7 +2,6 @@ using System;
 using CSharpFunctionalExtensions;
 using Jalmetec.Contracts.Models;
 using Jalmetec.Service.Utils;
-using Jalmetec.Service.Services.ResourceMonitoring.WatcherChecks;
 using Jalmetec.Service.Services.Triggers;
 using ZenveVia.Common.Tools;
 

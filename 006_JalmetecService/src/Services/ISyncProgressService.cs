@@ -5,7 +5,7 @@ namespace Jalmetec.Service.Services
         /// <summary>
         /// title is passed along with the status text.
         /// </summary>
-        void SetStatus(string status, bool title);
+        void SetStatus(string status, bool title = false);
         void ClearStatus();
         void ShowInitForm();
     }

@@ -38,7 +38,7 @@ namespace Jalmetec.Service.Services
         public void CheckAndInstall(string installPath)
         {
             Log.Information("Checking JalmetecLive serivce.");
-            if (!storageService.Shop.KabutLiveEnabled)
+            if (storageService.Shop.LiveAgentEnabled != true)
             {
                 Log.Information("JalmetecLive is disabled for this user. Installation skipped.");
                 return;

@@ -1,7 +1,6 @@
 using Jalmetec.Service.Services.Api;
 using Microsoft.Win32;
 using ZenveVia.Common.Tools;
-using ZenveVia.Common.Tools.Extensions;
 using Serilog;
 using System;
 using System.Collections.Generic;

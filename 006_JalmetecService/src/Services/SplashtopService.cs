@@ -7,7 +7,7 @@ using Jalmetec.Tools;
 using Microsoft.Win32;
 using ZenveVia.Common.Tools;
 using ZenveVia.Common.Tools.Logging;
-using ZenveVia.Common.Tools.ProcessUtils;
+using static ZenveVia.Common.Tools.ProcessUtils;
 using System.Threading.Tasks;
 using CSharpFunctionalExtensions;
 using Serilog;

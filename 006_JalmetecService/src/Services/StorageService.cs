@@ -346,10 +346,6 @@ namespace Jalmetec.Service.Services
             }
         }
 
-        /// <summary>
-        /// The shop subdomain is saved but not read here, so a freshly loaded Shop has SubDomain
-        /// unset.
-        /// </summary>
         private static Shop LoadShop()
         {
             try
@@ -364,6 +360,7 @@ namespace Jalmetec.Service.Services
                     PhoneNumber = RegistryHandler.read_key("shop_phone", ""),
                     OperatingHours = RegistryHandler.read_key("shop_hours", ""),
                     Name = RegistryHandler.read_key("shop_name", ""),
+                    SubDomain = RegistryHandler.read_key("shop_subdomain", ""),
                     BrandingLogo = RegistryHandler.read_key("branding_logo", ""),
                     BrandingIcon = RegistryHandler.read_key("branding_icon", ""),
                     UninstallCode = RegistryHandler.read_key("uninstall_code", ""),

@@ -59,9 +59,6 @@ namespace Jalmetec.Service.Services
                     return;
                 }
 
-                RemoteAppHandler.save_data(StorageService.Current.RemoteApplications);
-                RemoteAppHandler.download_apps(StorageService.Current.RemoteApplications);
-
                 TriggerMonitor.update_trigger_settings();
 
                 // A null device from the server passes null here.
@@ -69,7 +66,7 @@ namespace Jalmetec.Service.Services
             }
             catch (Exception e)
             {
-                DebugHandler.write_debug("Device Sync Exception in Update: " + e, DebugType.CRITICAL);
+                DebugHandler.write_debug("Device Sync Exception in Update: " + e, DebugType.ERROR);
             }
             finally
             {

@@ -1,5 +1,4 @@
 using Jalmetec.Contracts.Models.SystemInfo;
-using Jalmetec.Service.Contracts;
 using Jalmetec.Tools;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;

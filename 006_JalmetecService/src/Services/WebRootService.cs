@@ -107,13 +107,13 @@ namespace Jalmetec.Service.Services
             }, false, nameof(InstallIfNeeded));
         }
 
-        public Result<(bool Installed, Jalmetec.Contracts.Models.SystemInfo.Antivirus Model)> DetectInstalled()
+        public Result<(bool installed, Jalmetec.Contracts.Models.SystemInfo.Antivirus antivirus)> DetectInstalled()
         {
             var isInstalled = _installedProgramsService.IsProgramInstalled(WebRootProgramDisplayName)
                 .GetValueOrDefault(false);
             
             if (!isInstalled)
-                return Result.Ok<(bool Installed, Jalmetec.Contracts.Models.SystemInfo.Antivirus Model)>((false, null));
+                return Result.Ok<(bool installed, Jalmetec.Contracts.Models.SystemInfo.Antivirus antivirus)>((false, null));
                 
             var (_, _, (instanceMID, deviceMID)) = GetInstanceAndDeviceMID();
             
@@ -123,7 +123,7 @@ namespace Jalmetec.Service.Services
                 InstanceId = instanceMID
             };
             
-            return Result.Ok<(bool Installed, Jalmetec.Contracts.Models.SystemInfo.Antivirus Model)>((true, model));
+            return Result.Ok<(bool installed, Jalmetec.Contracts.Models.SystemInfo.Antivirus antivirus)>((true, model));
         }
 
         private Result<(string instanceMID, string deviceMID)> GetInstanceAndDeviceMID()

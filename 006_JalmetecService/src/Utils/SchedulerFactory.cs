@@ -4,16 +4,6 @@ using System.Security;
 
 namespace Jalmetec.Service.Utils
 {
-    public interface ISchedulerFactory
-    {
-        Scheduler CreateDaily(
-            TimeSpan start, TimeSpan end,
-            Action<DateTime, DateTime> mainCallback,
-            Action<DateTime, DateTime> missedCallback = null,
-            int interval = 0,
-            int bootDelay = 0, ITime timeServices = null);
-    }
-
     public class SchedulerFactory : ISchedulerFactory
     {
         /// <summary>

@@ -84,7 +84,7 @@ namespace Jalmetec.Tools
         /// case, counts as production, and everything else counts as develop.
         /// </summary>
         public static Logger.Mode Environment =>
-            UpdateUrl.IndexOf("production.updates.example", StringComparison.OrdinalIgnoreCase) >= 0 ? Logger.Mode.Prooduction : Logger.Mode.Develop;
+            UpdateUrl.IndexOf("production.updates.example", StringComparison.OrdinalIgnoreCase) >= 0 ? Logger.Mode.Production : Logger.Mode.Develop;
 
         /// <summary>
         /// Reads config.json again on every call, with no caching. The fallback is returned and the

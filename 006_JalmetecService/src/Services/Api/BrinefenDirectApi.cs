@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using CSharpFunctionalExtensions;
+using Flurl;
 using Flurl.Http;
 using Jalmetec.Contracts.Models;
 using Jalmetec.Service.Configuration;

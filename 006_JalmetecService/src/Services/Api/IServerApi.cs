@@ -8,7 +8,7 @@ using Jalmetec.Service.Services.Api.WebModels;
 using Jalmetec.Service.Services.Api.WebModels.WindowsPatchModels;
 using Jalmetec.Service.Services.Triggers;
 using Newtonsoft.Json.Linq;
-using ZenveVia.Common.Tools.ProcessUtils;
+using static ZenveVia.Common.Tools.ProcessUtils;
 
 namespace Jalmetec.Service.Services.Api
 {

@@ -1,6 +1,5 @@
 using System;
 using Jalmetec.Contracts.Models;
-using Jalmetec.Service.Services.Interface;
 using Jalmetec.Service.Utils;
 using Jalmetec.Tools.ExtensionMethods;
 using Newtonsoft.Json;

@@ -64,7 +64,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 // is seen, that detection is removed. The cleared flag is set only if a
                 // notification had already gone out, so alerts that were never sent are not
                 // cleared.
-                if (ProcessMonitor.AlertIf == ProcessServiceState.Stopped)
+                if (ProcessMonitor.AlertIf == ProcessServiceState.NotRunning)
                 {
                     if (!pIds.Any())
                     {

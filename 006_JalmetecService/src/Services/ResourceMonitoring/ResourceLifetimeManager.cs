@@ -295,7 +295,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             return returnValue;
         }
 
-        private bool MaybeLog(LogEventLevel logLevel, string lookupKey, string messageTemplate, Exception ex = null, params object[] messageParams)
+        private bool MaybeLog(LogEventLevel logLevel, string lookupKey, string messageTemplate, Exception ex = null, params object[] parameters)
         {
             // Keys that IncrementTryCount has not seen are never logged, so every caller
             // increments before it logs under the same key.
@@ -312,8 +312,8 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             if (shouldLog)
             {
                 messageTemplate += "  (Try count: {tryCount})";
-                messageParams = messageParams.Concat(new object[] { tryCount }).ToArray();
-                Log.Write(logLevel, ex, messageTemplate, messageParams);
+                parameters = parameters.Concat(new object[] { tryCount }).ToArray();
+                Log.Write(logLevel, ex, messageTemplate, parameters);
             }
 
             return shouldLog;

@@ -272,7 +272,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 // TryAdd leaves an existing entry alone. FirstDetected therefore keeps the time of
                 // the first crossing, and the duration check in EvaluateResourceStates measures
                 // how long usage has stayed above the threshold.
-                if (state.DetectionStates.TryAdd(DetectionType.CpuUsage, new DetectionState()))
+                if (state.DetectionStates.TryAdd(DetectionType.CpuThreshold, new DetectionState()))
                     Log.Information(
                         "{methodName}: {monitorType} {resourceName} for monitor {monitorName} is over the CPU usage threshold of {percent}% ({actualPercentage}%).",
                         nameof(CheckCpuCounters), MonitorType, state.ResourceName, Monitor.Name,
@@ -284,7 +284,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 // Dropping back under the threshold removes the detection. The clear flag is
                 // raised only if an alert was actually sent for it, and ClearRmmAlerts consumes
                 // that flag later.
-                if (state.DetectionStates.TryRemove(DetectionType.CpuUsage, out var value) &&
+                if (state.DetectionStates.TryRemove(DetectionType.CpuThreshold, out var value) &&
                     value.HasSentNotification) _resourceAlertCleared = true;
             }
         }
@@ -324,7 +324,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 nameof(CheckCpuCounters), MonitorType, state.ResourceName, Monitor.Name, state.LastMemoryPercent);
             if (state.LastMemoryPercent > Monitor.ResourceThresholds.MemoryPercent)
             {
-                if (state.DetectionStates.TryAdd(DetectionType.MemoryUsage, new DetectionState()))
+                if (state.DetectionStates.TryAdd(DetectionType.MemoryThreshold, new DetectionState()))
                     Log.Information(
                         "{methodName}: {monitorType} {resourceName} for monitor {monitorName} is over the memory usage threshold of {percent}% ({actualPercentage}%).",
                         nameof(CheckCpuCounters), MonitorType, state.ResourceName, Monitor.Name,
@@ -335,7 +335,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             {
                 // Same rule as for CPU: the memory clear flag is raised only when a notification
                 // had already gone out.
-                if (state.DetectionStates.TryRemove(DetectionType.MemoryUsage, out var value) &&
+                if (state.DetectionStates.TryRemove(DetectionType.MemoryThreshold, out var value) &&
                     value.HasSentNotification) _resourceAlertCleared = true;
             }
         }
@@ -351,11 +351,11 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 {
                     if (ResourceNameToStateLookup.TryGetValue(resourceName, out var existingState))
                     {
-                        if (existingState.DetectionStates.TryRemove(DetectionType.CpuUsage, out var cpuState) &&
+                        if (existingState.DetectionStates.TryRemove(DetectionType.CpuThreshold, out var cpuState) &&
                             cpuState.HasSentNotification)
                             _resourceAlertCleared = true;
 
-                        if (existingState.DetectionStates.TryRemove(DetectionType.MemoryUsage, out var memoryState) &&
+                        if (existingState.DetectionStates.TryRemove(DetectionType.MemoryThreshold, out var memoryState) &&
                             memoryState.HasSentNotification)
                             _resourceAlertCleared = true;
                     }
@@ -426,8 +426,8 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 // This applies the same rule to usage alerts: no resource may still be over a CPU
                 // or memory threshold.
                 if (ResourceNameToStateLookup.All(x =>
-                    !x.Value.DetectionStates.ContainsKey(DetectionType.CpuUsage) &&
-                    !x.Value.DetectionStates.ContainsKey(DetectionType.MemoryUsage)))
+                    !x.Value.DetectionStates.ContainsKey(DetectionType.CpuThreshold) &&
+                    !x.Value.DetectionStates.ContainsKey(DetectionType.MemoryThreshold)))
                 {
                     if (Monitor.Response.ResolveAlert)
                         await _brinefenDirectApi.ClearRmmAlert("resource_monitor", Monitor.Id, _deviceUuid);
@@ -468,7 +468,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             if (Monitor.MonitorCpuUsage)
             {
                 var states = ResourceNameToStateLookup.Values.Where(x =>
-                    x.DetectionStates.TryGetValue(DetectionType.CpuUsage, out var cpuUsage) &&
+                    x.DetectionStates.TryGetValue(DetectionType.CpuThreshold, out var cpuUsage) &&
                     DateTimeOffset.Now - cpuUsage.FirstDetected >
                     TimeSpan.FromMinutes(Monitor.ResourceThresholds.CpuMinutes));
                 await SendCpuThresholdAlerts(states);
@@ -477,7 +477,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             if (Monitor.MonitorMemoryUsage)
             {
                 var states = ResourceNameToStateLookup.Values.Where(x =>
-                    x.DetectionStates.TryGetValue(DetectionType.MemoryUsage, out var memoryUsage) &&
+                    x.DetectionStates.TryGetValue(DetectionType.MemoryThreshold, out var memoryUsage) &&
                     DateTimeOffset.Now - memoryUsage.FirstDetected >
                     TimeSpan.FromMinutes(Monitor.ResourceThresholds.MemoryMinutes));
                 await SendMemoryThresholdAlerts(states);
@@ -505,7 +505,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             // Nothing is sent when every resource has already been reported. If any resource is
             // new, the whole set is sent again, including resources already reported.
-            if (resourceStates.All(x => x.DetectionStates[DetectionType.CpuUsage].HasSentNotification)) return;
+            if (resourceStates.All(x => x.DetectionStates[DetectionType.CpuThreshold].HasSentNotification)) return;
 
             IEnumerable<string> resourceNames = resourceStates.Select(x => x.ResourceName);
             IEnumerable<string> resourceNamesWithValues = resourceStates.Select(x =>
@@ -513,7 +513,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             Log.Information(
                 "{resouceType} Monitoring Alert: Sending {detectionType} alert for monitor {monitorName}.  Resources: {@resources}",
-                MonitorType, DetectionType.CpuUsage, Monitor.Name, resourceNamesWithValues);
+                MonitorType, DetectionType.CpuThreshold, Monitor.Name, resourceNamesWithValues);
 
             // This picks the singular or plural wording for the message. For example, with
             // CpuPercent 90 and CpuMinutes 5 the message reads "This resource was using over 90%
@@ -527,7 +527,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             switch (Monitor.Response.ResponseAction)
             {
-                case ResponseAction.TriggerRmmAlert:
+                case ResponseAction.CreateAlert:
                     await _serverApi.SendRmmAlert("resource_monitor",
                             $"{alertMessage}: {string.Join(", ", resourceNamesWithValues)}",
                             new RmmAlertProperties
@@ -548,7 +548,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                             // failure leaves them unmarked, so the send is retried on a later
                             // evaluation.
                             foreach (var state in resourceStates)
-                                state.DetectionStates[DetectionType.CpuUsage].HasSentNotification = true;
+                                state.DetectionStates[DetectionType.CpuThreshold].HasSentNotification = true;
                         })
                         .OnFailure(errorMessage =>
                         {
@@ -557,7 +557,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                                 nameof(CheckCpuCounters), errorMessage);
                         });
                     break;
-                case ResponseAction.PostActivityLog:
+                case ResponseAction.LogActivity:
 
                     await _brinefenDirectApi.PostActivityLog(_deviceUuid,
                             $"{MonitorType} Monitor - {Monitor.Name} - {alertMessage}: {string.Join(", ", resourceNamesWithValues)}",
@@ -565,7 +565,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                         .OnSuccess(() =>
                         {
                             foreach (var state in resourceStates)
-                                state.DetectionStates[DetectionType.CpuUsage].HasSentNotification = true;
+                                state.DetectionStates[DetectionType.CpuThreshold].HasSentNotification = true;
                         })
                         .OnFailure(errorMessage =>
                         {
@@ -581,7 +581,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
         {
             if (!resourceStates.Any()) return;
 
-            if (resourceStates.All(x => x.DetectionStates[DetectionType.MemoryUsage].HasSentNotification))
+            if (resourceStates.All(x => x.DetectionStates[DetectionType.MemoryThreshold].HasSentNotification))
                 return;
 
             IEnumerable<string> resourceNames = resourceStates.Select(x => x.ResourceName);
@@ -590,7 +590,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             Log.Information(
                 "{resouceType} Monitoring Alert: Sending {detectionType} alert for monitor {monitorName}.  Resource: {@resources}",
-                MonitorType, DetectionType.MemoryUsage, Monitor.Name, resourceNamesWithValues);
+                MonitorType, DetectionType.MemoryThreshold, Monitor.Name, resourceNamesWithValues);
 
             var alertMessage = resourceStates.Count() > 1
                 ? "These " + MonitorTypePlural.ToLower() + " were"
@@ -601,7 +601,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             switch (Monitor.Response.ResponseAction)
             {
-                case ResponseAction.TriggerRmmAlert:
+                case ResponseAction.CreateAlert:
                     await _serverApi.SendRmmAlert("resource_monitor",
                             $"{alertMessage}: {string.Join(", ", resourceNamesWithValues)}",
                             new RmmAlertProperties
@@ -621,20 +621,20 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                             // As with CPU, resources are marked only on success so that a failed
                             // send is retried later.
                             foreach (var state in resourceStates)
-                                state.DetectionStates[DetectionType.MemoryUsage].HasSentNotification = true;
+                                state.DetectionStates[DetectionType.MemoryThreshold].HasSentNotification = true;
                         }).OnFailure(errorMessage =>
                             Log.Warning(
                                 "{methodName}: Error sending RMM alert.  Message: {errorMessage}",
                                 nameof(CheckMemoryCounters), errorMessage));
                     break;
-                case ResponseAction.PostActivityLog:
+                case ResponseAction.LogActivity:
                     await _brinefenDirectApi.PostActivityLog(_deviceUuid,
                             $"{MonitorType} Monitor - {Monitor.Name} - {alertMessage}: {string.Join(", ", resourceNamesWithValues)}",
                             "ps_monitor", "Memory Threshold")
                         .OnSuccess(() =>
                         {
                             foreach (var state in resourceStates)
-                                state.DetectionStates[DetectionType.MemoryUsage].HasSentNotification = true;
+                                state.DetectionStates[DetectionType.MemoryThreshold].HasSentNotification = true;
                         })
                         .OnFailure(errorMessage =>
                         {
@@ -674,7 +674,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             switch (Monitor.Response.ResponseAction)
             {
-                case ResponseAction.TriggerRmmAlert:
+                case ResponseAction.CreateAlert:
                     var request = _serverApi.SendRmmAlert("ps_monitor",
                         $"{alertMessage}: {string.Join(", ", resourceNames)}",
                         new RmmAlertProperties
@@ -699,7 +699,7 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                                 state.DetectionStates[detectionType].HasSentNotification = true;
                         });
                     break;
-                case ResponseAction.PostActivityLog:
+                case ResponseAction.LogActivity:
                     var activityType = detectionType == DetectionType.Running
                         ? $"{MonitorType} Running"
                         : $"{MonitorType} Not Running";

@@ -27,7 +27,7 @@ namespace Jalmetec.Service.Services.Triggers
                     DebugHandler.write_debug("checking drive: " + drive.Name);
                     // Drives that can't be mapped to a physical disk, or aren't spinning hard
                     // disks, are skipped.
-                    if (!SSDCheck.GetPhysicalDrive(drive, out var deviceId) || SSDCheck.GetMediaType(deviceId) != MediaType.HardDisk)
+                    if (!SSDCheck.GetPhysicalDrive(drive, out var deviceId) || SSDCheck.GetMediaType(deviceId) != MediaType.HDD)
                         continue;
                     // DefragAnalysis fills both output slots: [0] is the needed flag and [1] the
                     // analysis report object.
@@ -42,7 +42,7 @@ namespace Jalmetec.Service.Services.Triggers
                         // read.
                         if (result == 0U)
                         {
-                            DebugHandler.write_debug("Defrag Needed:" + methodArgs[0]?.ToString() + "\n\n", DebugType.DEBUG);
+                            DebugHandler.write_debug("Defrag Needed:" + methodArgs[0]?.ToString() + "\n\n", DebugType.Debug);
                             if (!(methodArgs[0].ToString() == "True"))
                                 continue;
                             if (methodArgs[1] is ManagementBaseObject managementBaseObject)
@@ -57,7 +57,7 @@ namespace Jalmetec.Service.Services.Triggers
                             return AlertedTrigger.CreateClearableAlert(DefragTriggerName, alertMessage,
                                 Convert.ToBoolean(RegistryHandler.read_key(DefragTriggerName, "false")));
                         }
-                        DebugHandler.write_debug("No defrag info found: " + result.ToString(), DebugType.DEBUG);
+                        DebugHandler.write_debug("No defrag info found: " + result.ToString(), DebugType.Debug);
                     }
                 }
             }

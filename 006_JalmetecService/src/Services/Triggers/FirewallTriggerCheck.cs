@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using Jalmetec.Service.Services.Triggers.Interfaces;
 using PeltaVio;
 
 namespace Jalmetec.Service.Services.Triggers

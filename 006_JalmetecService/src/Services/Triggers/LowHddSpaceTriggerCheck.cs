@@ -4,7 +4,6 @@ using System.Linq;
 using System.Management;
 using System.Text;
 using Jalmetec.Contracts.Models;
-using Jalmetec.Service.Services.Triggers.Interfaces;
 using Jalmetec.Tools;
 using PeltaVio;
 using ZenveVia.Common.Tools.Logging;
@@ -123,9 +122,9 @@ namespace Jalmetec.Service.Services.Triggers
         {
             switch (kind)
             {
-                case ThresholdKind.Percentage:
+                case ThresholdKind.Percent:
                     return "%";
-                case ThresholdKind.Byte:
+                case ThresholdKind.GB:
                     return "GB";
                 default:
                     return kind.ToString();
@@ -214,7 +213,7 @@ namespace Jalmetec.Service.Services.Triggers
 
                 switch (th.Kind)
                 {
-                    case ThresholdKind.Percentage:
+                    case ThresholdKind.Percent:
                         // Uses decimal division, so 10 GB free of 400 GB gives 2.5 and alerts
                         // against a threshold of 5.
                         if (freeSpace / driveSize * 100 >= th.Value)
@@ -223,7 +222,7 @@ namespace Jalmetec.Service.Services.Triggers
                         }
 
                         break;
-                    case ThresholdKind.Byte:
+                    case ThresholdKind.GB:
                         if (freeSpace / BytesInGB >= th.Value)
                         {
                             return (false, null, 0, 0);
@@ -285,9 +284,9 @@ namespace Jalmetec.Service.Services.Triggers
         {
             switch (threshold.Kind)
             {
-                case ThresholdKind.Percentage:
+                case ThresholdKind.Percent:
                     return null;
-                case ThresholdKind.Byte:
+                case ThresholdKind.GB:
                     return null;
             }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Management;
-using Jalmetec.Service.Services.Triggers.Interfaces;
 using PeltaVio;
 
 namespace Jalmetec.Service.Services.Triggers

@@ -1,5 +1,4 @@
 using System;
-using Jalmetec.Service.Services.Triggers.Interfaces;
 using PeltaVio;
 using ZenveVia.Common.Tools;
 

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Jalmetec.Contracts.Services;
-using Jalmetec.Service.Services.Triggers.Interfaces;
 
 namespace Jalmetec.Service.Services.Triggers
 {

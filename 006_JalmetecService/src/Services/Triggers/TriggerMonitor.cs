@@ -16,7 +16,7 @@ namespace Jalmetec.Service.Services.Triggers
         {
             try
             {
-                DebugHandler.write_debug("Updating Trigger Settings:", DebugType.DEBUG, null);
+                DebugHandler.write_debug("Updating Trigger Settings:", DebugType.Debug, null);
                 var requestableAlerts = StorageService.Current.Device.RequestableAlerts;
                 foreach (var name in RegistryHandler.RegKey.GetValueNames())
                 {
@@ -28,13 +28,13 @@ namespace Jalmetec.Service.Services.Triggers
                         // whether the server lists that name as requestable.
                         RegistryHandler.write_key(name, requestableAlerts.Contains(name).ToString(),
                             Microsoft.Win32.RegistryValueKind.String);
-                        DebugHandler.write_debug(name + ": " + requestableAlerts.Contains(name), DebugType.DEBUG, null);
+                        DebugHandler.write_debug(name + ": " + requestableAlerts.Contains(name), DebugType.Debug, null);
                     }
                 }
             }
             catch (Exception e)
             {
-                DebugHandler.write_debug("Updating trigger settings: " + e.Message, DebugType.EXCEPTION, null);
+                DebugHandler.write_debug("Updating trigger settings: " + e.Message, DebugType.ERROR, null);
             }
         }
 

@@ -125,8 +125,9 @@ namespace Jalmetec.Service.Services.Triggers
             Log.Debug("Alerts found. Check if alert window allowed...");
 
             // check_trigger_spam is evaluated last and writes the new alert time, so it is only
-            // consumed when the window would actually be shown.
-            if (trigger.WindowEnabled && !StorageService.Current.Settings.AlertLimiter && check_trigger_spam())
+            // consumed when the window would actually be shown. AlertLimiter (-l/--limit_off)
+            // lifts the once-a-day limit.
+            if (trigger.WindowEnabled && (StorageService.Current.Settings.AlertLimiter || check_trigger_spam()))
             {
                 var triggerType = trigger.Key;
                 var triggerKey = trigger.Key;
@@ -157,13 +158,13 @@ namespace Jalmetec.Service.Services.Triggers
                     oldTime = Convert.ToDateTime(null);
                 }
                 var currentTime = DateTime.Now;
-                DebugHandler.write_debug("Last known alert time: " + oldTime, DebugType.DEBUG, null);
+                DebugHandler.write_debug("Last known alert time: " + oldTime, DebugType.Debug, null);
 
                 // Compares calendar dates, not elapsed hours: an alert at 23:50 allows another at
                 // 00:10 the next day.
                 if ((currentTime.Date - oldTime.Date).TotalDays < 1)    //less than a day has passed
                 {
-                    DebugHandler.write_debug("no trigger because less than a day: " + (currentTime - oldTime).TotalDays, DebugType.DEBUG, null);
+                    DebugHandler.write_debug("no trigger because less than a day: " + (currentTime - oldTime).TotalDays, DebugType.Debug, null);
                     return false;
                 }
 

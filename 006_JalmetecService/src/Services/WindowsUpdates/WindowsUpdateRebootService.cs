@@ -31,12 +31,12 @@ namespace Jalmetec.Service.Services.WindowsUpdates
             {
                 switch (rebootSettings.Type)
                 {
-                    case WindowsPatchRebootType.None:
+                    case WindowsPatchRebootType.Never:
                         Log.Information("Reboot type is {type}, skipping", rebootSettings.Type);
                         break;
-                    case WindowsPatchRebootType.Force:
+                    case WindowsPatchRebootType.Always:
                         Log.Information("Reboot type is {type}, triggering reboot", rebootSettings.Type);
-                        // Force restarts without asking, passing 30 to Reboot, unlike the prompt
+                        // Always restarts without asking, passing 30 to Reboot, unlike the prompt
                         // paths.
                         this.rebootService.Reboot(30);
                         break;

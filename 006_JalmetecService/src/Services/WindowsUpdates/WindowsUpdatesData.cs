@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using CSharpFunctionalExtensions;
 using Jalmetec.Contracts.Models;
-using Jalmetec.Extensions;
 using Jalmetec.Service.Services.Api.WebModels.WindowsPatchModels;
 using ZenveVia.Common.Tools;
 using Serilog;
@@ -458,15 +457,15 @@ namespace Jalmetec.Service.Services.WindowsUpdates
 
             if (title.Contains("Security Update", StringComparison.OrdinalIgnoreCase))
             {
-                return WindowsPatchCategory.Security;
+                return WindowsPatchCategory.SecurityUpdate;
             }
             if (title.Contains("Feature update", StringComparison.OrdinalIgnoreCase))
             {
-                return WindowsPatchCategory.FeaturePacks;
+                return WindowsPatchCategory.FeaturePack;
             }
             if (title.Contains("Definition Update", StringComparison.OrdinalIgnoreCase))
             {
-                return WindowsPatchCategory.Definition;
+                return WindowsPatchCategory.DefinitionUpdate;
             }
             return WindowsPatchCategory.Unknown;
         }

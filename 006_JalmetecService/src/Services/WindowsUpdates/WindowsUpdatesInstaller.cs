@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CSharpFunctionalExtensions;
 using Jalmetec.Contracts.Models;
-using Jalmetec.Extensions;
 using Jalmetec.Service.Services.Api;
 using Jalmetec.Service.Services.Api.WebModels.WindowsPatchModels;
 using ZenveVia.Common.Tools;
@@ -53,7 +52,7 @@ namespace Jalmetec.Service.Services.WindowsUpdates
         }
 
         /// <summary>
-        /// Category All with reboot type None. What None means is decided by the reboot service.
+        /// Category All with reboot type Never, so the reboot service skips the restart.
         /// </summary>
         public static Result _InstallAllAvailableUpdates(IWindowsUpdateRebootService windowsUpdateRebootService)
         {
@@ -61,7 +60,7 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                 new WindowsPatchPolicy
                 {
                     Categories = WindowsPatchCategory.All,
-                    RebootSettings = new WindowsPatchRebootSettings { Type = WindowsPatchRebootType.None }
+                    RebootSettings = new WindowsPatchRebootSettings { Type = WindowsPatchRebootType.Never }
                 });
         }
 

@@ -1,3 +1,4 @@
+using CSharpFunctionalExtensions;
 using IWshRuntimeLibrary;
 using PeltaVio;
 using ZenveVia.Common.Tools;
@@ -33,8 +34,7 @@ namespace Jalmetec.Tools.Services
 
                 Log.Debug($"Update shortcut by '{pathToShortcut}' path.");
 
-                string message = null;
-                if (!FileUtils.DeleteFileSafe(pathToShortcut, ref message))
+                if (!FileUtils.DeleteFileSafe(pathToShortcut, out var message))
                 {
                     Log.Warning("Can't delete shortcut: " + message);
                 }
@@ -48,8 +48,9 @@ namespace Jalmetec.Tools.Services
                     return;
                 }
 
-                Type t = Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8"));
-                IWshRuntimeLibrary.WshShell shell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(t);
+                // Created directly rather than from its CLSID: activating a COM object from a CLSID
+                // aborts the whole process under Mono.
+                IWshRuntimeLibrary.WshShell shell = new IWshRuntimeLibrary.WshShell();
 
                 IWshRuntimeLibrary.IWshShortcut shortcut = shell.CreateShortcut(pathToShortcut) as IWshRuntimeLibrary.IWshShortcut;
                 if(shortcut is null)

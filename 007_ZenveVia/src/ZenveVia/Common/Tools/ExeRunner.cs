@@ -1,5 +1,5 @@
 using CSharpFunctionalExtensions;
-using ProcessUtils;
+using static ZenveVia.Common.Tools.ProcessUtils;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -15,7 +15,7 @@ namespace ZenveVia.Common.Tools
 			// Parameters are joined with single spaces and never quoted, so callers must quote any
 			// argument that contains spaces themselves.
 			var argumentsString = string.Join(" ", parameters);
-			var result = ProcessUtils.ProcessUtils.ExecuteHiddenApp(timeout, exePath, argumentsString);
+			var result = ProcessUtils.ExecuteHiddenApp(timeout, exePath, argumentsString);
 			// Both outcomes carry the captured output lines, so a failed run still returns its
 			// output for diagnosis.
 			if (result.IsCompletedCorrectly)
@@ -30,7 +30,7 @@ namespace ZenveVia.Common.Tools
 			return Result.Try(() =>
 			{
 				var argumentsString = string.Join(" ", parameters);
-				return ProcessUtils.ProcessUtils.StartHiddenApp(exePath, argumentsString);
+				return ProcessUtils.StartHiddenApp(exePath, argumentsString);
 			});
 		}
 	}

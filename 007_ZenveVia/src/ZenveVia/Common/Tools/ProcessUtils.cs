@@ -259,6 +259,25 @@ namespace ZenveVia.Common.Tools
 		}
 
 		/// <summary>
+		/// The named-argument form of the package manager's calls: either without callbacks (the
+		/// output is returned into the result) or with line callbacks. useShellExecute is not used:
+		/// capturing the output needs the process started without the shell.
+		/// </summary>
+		public static ProcessResult ExecuteHiddenApp(
+			TimeSpan timeout,
+			string path,
+			string arguments,
+			Dictionary<string, string>? env_params,
+			Action<string>? outputLineCallback = null,
+			Action<string>? errorLineCallback = null,
+			bool useShellExecute = false)
+		{
+			return outputLineCallback == null && errorLineCallback == null
+				? ExecuteHiddenApp(timeout, path, arguments, false, env_params)
+				: ExecuteHiddenApp(timeout, path, arguments, outputLineCallback, errorLineCallback, env_params);
+		}
+
+		/// <summary>
 		/// Start the specified process. The standard output is returned to your own functions.
 		/// </summary>
 		/// <param name="timeout">Maximum process time</param>

@@ -64,20 +64,22 @@ namespace ZenveVia.Common.Tools
 
 	public static class ResultOtherExtensions
 	{
-		public static T GetValueOrDefault<T>(this Result<T> result, T @default) =>
+		public static T GetValueOrDefault<T>(this Result<T> result, T @default = default) =>
 			result.IsSuccess ? result.Value : @default;
 
 		/// <summary>
 		/// Succeeds only if both inputs succeed; otherwise the failure messages are joined with ",
 		/// ", for example "a, b" when both fail.
 		/// </summary>
-		public static Result<(T1, T2)> Merge<T1, T2>(Result<T1> result1, Result<T2> result2)
+		public static Result<(T1, T2)> Merge<T1, T2>(this Result<T1> result1, Result<T2> result2)
 		{
 			var statuses = new Result[] { result1, result2 };
 			if (statuses.All(r => r.IsSuccess))
 				return Result.Ok((result1.Value, result2.Value));
 			return Result.Fail<(T1, T2)>(string.Join(", ", statuses.Where(r => r.IsFailure).Select(r => r.Error)));
 		}
+
+		public static Result<T> ToResult<T>(this T value) => Result.Ok(value);
 
 	}
 }

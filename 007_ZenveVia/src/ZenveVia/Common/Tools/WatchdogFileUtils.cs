@@ -33,12 +33,7 @@ namespace ZenveVia.Common.Tools
         {
             try
             {
-                // Trimming backslashes stops a leading one from making Path.Combine treat the
-                // relative part as rooted and drop the base folder.
-                return Result.Ok(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    productName,
-                    self.Trim('\\')));
+                return Result.Ok(PathUtils.ToProgramDataPath(productName, self));
             }
             catch (Exception e)
             {

@@ -1,12 +1,15 @@
+using System;
 using Serilog.Events;
 
 namespace ZenveVia.Common.Tools.Logging
 {
-	internal class SplatLogger : Splat.ILogger
+	public class SplatLogger : Splat.ILogger
 	{
 		public static readonly string Marker = "[Squirrel]";
 
 		public Splat.LogLevel Level { get; set; }
+
+		protected virtual string Prefix => Marker;
 
 		public void Write(string message, Splat.LogLevel logLevel)
 		{
@@ -15,8 +18,20 @@ namespace ZenveVia.Common.Tools.Logging
 			if (logLevel < Level)
 				return;
 
-			Serilog.Log.Write(Convert(logLevel), $"{Marker} {message}");
+			Serilog.Log.Write(Convert(logLevel), $"{Prefix} {message}");
 		}
+
+		public void Write(Exception exception, string message, Splat.LogLevel logLevel)
+		{
+			if (logLevel < Level)
+				return;
+
+			Serilog.Log.Write(Convert(logLevel), exception, $"{Prefix} {message}");
+		}
+
+		public void Write(string message, Type type, Splat.LogLevel logLevel) => Write($"{type.Name}: {message}", logLevel);
+
+		public void Write(Exception exception, string message, Type type, Splat.LogLevel logLevel) => Write(exception, $"{type.Name}: {message}", logLevel);
 
 		private static LogEventLevel Convert(Splat.LogLevel logLevel)
 		{

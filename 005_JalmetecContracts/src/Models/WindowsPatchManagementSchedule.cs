@@ -3,7 +3,7 @@ namespace Jalmetec.Contracts.Models
     /// <summary>
     /// A wrapper for the patch management schedule
     /// </summary>
-    public class WindowsPatchManagmentSchedule : IWindowsPatchManagmentSchedule
+    public class WindowsPatchManagementSchedule : IWindowsPatchManagementSchedule, IWindowsPatchManagmentSchedule
     {
         /// <summary>
         /// Gets or sets the day of the week (index 1 starting with Monday)

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Jalmetec.Contracts.Models.SystemInfo;
+using Serilog;
+
+namespace Jalmetec.Service.Services
+{
+    /// <summary>
+    /// Finds antivirus products by their installed-program names and running processes, by the
+    /// WebRoot service's own detection, and by the Windows Security Center list when a WMI service
+    /// is given. Every source may be null and any source may fail; the others still count.
+    /// </summary>
+    public class AVDetectorService : IAVDetectorService
+    {
+        /// <summary>
+        /// Name reported, a text its installed-program name contains (null: none), and its process.
+        /// </summary>
+        private static readonly (string Name, string ProgramKeyword, string ProcessName)[] KnownAntiviruses =
+        {
+            ("Microsoft Defender Antivirus", null, "MsMpEng"),
+            ("Emsisoft Anti-Malware", "Emsisoft", "a2service"),
+            ("Bitdefender", "Bitdefender", "bdservicehost"),
+            ("Avast Antivirus", "Avast", "AvastSvc"),
+            ("AVG Antivirus", null, "AVGSvc"),
+            ("ESET", "ESET", "ekrn"),
+            ("Kaspersky", "Kaspersky", "avp"),
+            ("McAfee", "McAfee", "mcshield"),
+            ("Norton", "Norton", "NortonSecurity"),
+            ("Sophos", "Sophos", "SophosHealth"),
+            ("Malwarebytes", "Malwarebytes", "MBAMService"),
+            ("Trend Micro", "Trend Micro", "PccNTMon"),
+        };
+
+        private readonly IInstalledProgramsService _installedProgramsService;
+        private readonly IProcessService _processService;
+        private readonly IWebRootService _webRootService;
+        private readonly IWmiService _wmiService;
+
+        public AVDetectorService(IInstalledProgramsService installedProgramsService, IProcessService processService, IWebRootService webRootService, IWmiService wmiService)
+        {
+            _installedProgramsService = installedProgramsService;
+            _processService = processService;
+            _webRootService = webRootService;
+            _wmiService = wmiService;
+        }
+
+        /// <summary>
+        /// enabled is false when no antivirus is found.
+        /// </summary>
+        public (bool enabled, IEnumerable<Antivirus> installedAVs) GetInstalledAVs()
+        {
+            var found = new List<Antivirus>();
+
+            var programs = _installedProgramsService?.GetInstalledPrograms();
+            var programNames = programs != null && programs.Value.IsSuccess ? programs.Value.Value.Where(p => p != null).ToList() : new List<string>();
+
+            foreach (var known in KnownAntiviruses)
+            {
+                var byProgram = known.ProgramKeyword != null &&
+                                programNames.Any(p => p.IndexOf(known.ProgramKeyword, StringComparison.OrdinalIgnoreCase) >= 0);
+                var byProcess = _processService != null && _processService.IsProcessRunning(known.ProcessName) is var running &&
+                                running.IsSuccess && running.Value;
+                if (byProgram || byProcess)
+                    found.Add(new Antivirus(known.Name));
+            }
+
+            var webRoot = _webRootService?.DetectInstalled();
+            if (webRoot != null && webRoot.Value.IsSuccess && webRoot.Value.Value.installed)
+                found.Add(webRoot.Value.Value.antivirus);
+
+            foreach (var name in GetSecurityCenterAntiviruses())
+            {
+                if (found.All(av => !string.Equals(av.Name, name, StringComparison.OrdinalIgnoreCase)))
+                    found.Add(new Antivirus(name));
+            }
+
+            Log.Debug("Antiviruses found: {@antiviruses}", found.Select(av => av.Name));
+            return (found.Count > 0, found);
+        }
+
+        private IEnumerable<string> GetSecurityCenterAntiviruses()
+        {
+            if (_wmiService == null)
+                return Enumerable.Empty<string>();
+
+            try
+            {
+                using (var searcher = _wmiService.CreateSearcher(new WmiScope("root\\SecurityCenter2"), "SELECT displayName FROM AntiVirusProduct"))
+                {
+                    var names = new List<string>();
+                    foreach (var item in searcher.Query())
+                    {
+                        using (item)
+                        {
+                            if (item["displayName"] is string name && !string.IsNullOrWhiteSpace(name))
+                                names.Add(name);
+                        }
+                    }
+
+                    return names;
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Warning(e, "Can't read antiviruses from the Security Center.");
+                return Enumerable.Empty<string>();
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZenveVia.Common.Tools
+{
+    public interface IAppPathService
+    {
+        CSharpFunctionalExtensions.Result<string> GetBinPath();
+    }
+}

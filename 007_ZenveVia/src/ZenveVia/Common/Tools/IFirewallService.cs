@@ -1,0 +1,9 @@
+using CSharpFunctionalExtensions;
+
+namespace ZenveVia.Common.Tools
+{
+    public interface IFirewallService
+    {
+        Result AddApplication(string name, string exePath);
+    }
+}

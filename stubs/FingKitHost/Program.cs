@@ -1,0 +1,74 @@
+// Stands in for FingKitHost.exe, the Fing kit host that FingService downloads, starts with its
+// pipe path (\\.\pipe\<name>) and talks to through FingKitProxy: one JSON message a line,
+// requests {"command", "parameters"}, answers {"type", "result", "error"}. The licence check
+// stays in force: every licence key is refused (state Revoked), and every other command is
+// answered with an error, as the kit does nothing before a licence is validated. The host ends
+// when the client closes the pipe.
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace FingKitHost
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1)
+            {
+                Console.Error.WriteLine("Usage: FingKitHost <pipe path>");
+                return 1;
+            }
+
+            var pipeName = args[0].Substring(args[0].LastIndexOf('\\') + 1);
+            using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
+            {
+                pipe.WaitForConnection();
+                var encoding = new UTF8Encoding(false);
+                var reader = new StreamReader(pipe, encoding);
+                var writer = new StreamWriter(pipe, encoding) { AutoFlush = true };
+
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    var command = (string)JObject.Parse(line)["command"];
+                    writer.WriteLine(Answer(command));
+                }
+            }
+
+            return 0;
+        }
+
+        private static string Answer(string command)
+        {
+            switch (command)
+            {
+                case "ValidateLicenseKey":
+                    return JsonConvert.SerializeObject(new
+                    {
+                        type = "License",
+                        result = new { state = "Revoked", message = "The licence key was refused." },
+                        error = (string)null
+                    });
+                case "GetNetworkInterfaces":
+                    return Refuse("NetworkInterfaces");
+                case "Configure":
+                    return Refuse("Configure");
+                case "Start":
+                case "Stop":
+                case "RefreshDiscovery":
+                    return Refuse("Engine");
+                default:
+                    return JsonConvert.SerializeObject(new { type = "Engine", result = (object)null, error = $"Unknown command '{command}'." });
+            }
+        }
+
+        private static string Refuse(string type)
+        {
+            return JsonConvert.SerializeObject(new { type, result = (object)null, error = "No valid licence key." });
+        }
+    }
+}

@@ -1,0 +1,49 @@
+// Stands in for the enums of the Windows Update Agent COM API (WUApiLib); values as in wuapi.h.
+namespace WUApiLib
+{
+    public enum AutomaticUpdatesNotificationLevel
+    {
+        aunlDisabled = 1,
+        aunlScheduledInstallation = 4
+    }
+
+    public enum AutomaticUpdatesScheduledInstallationDay
+    {
+        ausidEveryDay = 0,
+        ausidEverySunday = 1,
+        ausidEveryMonday = 2,
+        ausidEveryTuesday = 3,
+        ausidEveryWednesday = 4,
+        ausidEveryThursday = 5,
+        ausidEveryFriday = 6,
+        ausidEverySaturday = 7
+    }
+
+    public enum InstallationRebootBehavior
+    {
+        irbNeverReboots = 0,
+        irbAlwaysRequiresReboot = 1,
+        irbCanRequestReboot = 2
+    }
+
+    public enum InstallationImpact
+    {
+        iiNormal = 0
+    }
+
+    public enum UpdateType
+    {
+        utSoftware = 1
+    }
+
+    public enum UpdateOperation
+    {
+        uoInstallation = 1
+    }
+
+    public enum OperationResultCode
+    {
+        orcSucceeded = 2,
+        orcSucceededWithErrors = 3
+    }
+}

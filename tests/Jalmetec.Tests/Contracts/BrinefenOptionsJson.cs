@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Jalmetec.Contracts.Models;
+using Jalmetec.Contracts.Models.ResourceMonitoring;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Jalmetec.Tests.Contracts
+{
+    // The service keeps BrinefenOptions, patch policies and Emsisoft schedule state in the
+    // registry as JsonConvert text and reads them back at start; it also decides whether a
+    // policy changed by comparing the JSON of the new and the stored copy.
+    public class BrinefenOptionsJson
+    {
+        const string ServerOptions = @"{
+            ""system_tray_hover_text"": ""Help desk"",
+            ""application_management_policy"": {
+                ""boot_delay_minutes"": 5,
+                ""schedule"": { ""freq"": ""monthly"", ""bymonthday"": ""15"", ""window"": { ""start"": ""7:05"" } }
+            },
+            ""emsisoft_scan_schedules"": [
+                { ""id"": ""s1"", ""freq"": ""weekly"", ""scan_type"": ""quick"", ""week_day"": ""3"", ""day_hour"": ""14"", ""quarantine"": ""1"", ""silent"": ""0"" }
+            ],
+            ""windows_patch_policies"": [
+                { ""id"": ""p1"", ""boot_delay_minutes"": 10, ""categories"": ""SecurityUpdate, Driver"",
+                  ""schedule"": { ""freq"": ""daily"", ""interval"": ""1"", ""window"": { ""start"": ""22:00"", ""end"": ""24:00"" } },
+                  ""reboot_settings"": { ""type"": ""prompt_schedule"", ""message"": ""Restart now?"", ""reboot_at"": ""02:30"" } }
+            ],
+            ""event_log"": [
+                { ""name"": ""Disk errors"", ""queries"": [ { ""event_id"": ""7"", ""severity"": ""Error"", ""source"": ""disk%"", ""message"": ""%"" } ] }
+            ],
+            ""process_monitors"": [
+                { ""id"": 4, ""name"": ""Backup"", ""alert_if"": ""not_running"", ""alert_after_minutes"": 2, ""monitor_cpu_usage"": true,
+                  ""resource_thresholds"": { ""cpu_percent"": 90, ""cpu_minutes"": 5 },
+                  ""response"": { ""response_action"": ""alert"", ""resolve_alert"": true },
+                  ""processes"": [ { ""name"": ""backup.exe"", ""kill_or_restart"": true } ] }
+            ],
+            ""system_tray_menu_items"": [
+                { ""title"": ""Portal"", ""url"": ""https://portal/{uuid}"", ""menu_type"": ""browser"",
+                  ""contact_form_policy"": { ""id"": 3, ""title"": ""Contact us"", ""user_id"": 12, ""field_requirements"": ""require_email_or_phone"" } }
+            ]
+        }";
+
+        [Fact]
+        public void ServerOptionsAreReadWithTheirConverters()
+        {
+            var options = JsonConvert.DeserializeObject<BrinefenOptions>(ServerOptions);
+
+            var appSchedule = options.ApplicationManagementPolicy.Schedule;
+            Assert.Equal(Freq.Monthly, appSchedule.Freq);
+            Assert.Equal(new TimeSpan(7, 5, 0), appSchedule.Window.Start);
+            // A window without an end lasts one hour.
+            Assert.Equal(new TimeSpan(8, 5, 0), appSchedule.Window.End);
+
+            var scan = options.EmsisoftScanSchedules.Single();
+            Assert.Equal(EmsisoftScanSchedule.ScanFrequency.Weekly, scan.Frequency);
+            Assert.Equal(EmsisoftScanSchedule.ScanType.Quick, scan.Type);
+            Assert.Equal(3, scan.WeekDay);
+            Assert.Equal(14, scan.DayHour);
+            Assert.True(scan.Quarantine);
+            Assert.False(scan.Silent);
+
+            var policy = options.WindowsPatchPolicies.Single();
+            Assert.Equal(WindowsPatchCategory.SecurityUpdate | WindowsPatchCategory.Driver, policy.Categories);
+            Assert.Equal(TimeSpan.FromDays(1), policy.Schedule.Window.End);
+            Assert.Equal(WindowsPatchRebootType.PromptSchedule, policy.RebootSettings.Type);
+            Assert.Equal(new TimeSpan(2, 30, 0), policy.RebootSettings.RebootAt);
+
+            var trigger = options.EventLogPolicies.Single().Queries.Single();
+            Assert.Equal(EventLogSeverity.Error, trigger.Severity);
+            Assert.Equal("disk%", trigger.Source);
+
+            var monitor = options.ProcessMonitors.Single();
+            Assert.Equal(ProcessServiceState.NotRunning, monitor.AlertIf);
+            Assert.Equal(ResponseAction.CreateAlert, monitor.Response.ResponseAction);
+            Assert.Equal(90, monitor.ResourceThresholds.CpuPercent);
+            Assert.True(monitor.Processes.Single().KillOrRestart);
+
+            var form = options.SystemTrayMenuItems.Single().ContactFormPolicy;
+            Assert.Equal("Contact us", form.Name);
+            Assert.Equal(12, form.UserId);
+            Assert.Equal(RequestFormFieldRequirements.RequirePhoneOrEmail, form.OtherFieldRequirements);
+        }
+
+        [Fact]
+        public void StoredOptionsReadBackToTheSameJson()
+        {
+            var options = JsonConvert.DeserializeObject<BrinefenOptions>(ServerOptions);
+
+            var stored = JsonConvert.SerializeObject(options);
+            var readBack = JsonConvert.DeserializeObject<BrinefenOptions>(stored);
+
+            Assert.Equal(stored, JsonConvert.SerializeObject(readBack));
+
+            var json = JObject.Parse(stored);
+            Assert.Equal("24:00", (string)json["windows_patch_policies"][0]["schedule"]["window"]["end"]);
+            Assert.Equal("02:30", (string)json["windows_patch_policies"][0]["reboot_settings"]["reboot_at"]);
+            Assert.Equal("prompt_schedule", (string)json["windows_patch_policies"][0]["reboot_settings"]["type"]);
+            Assert.Equal("1", (string)json["emsisoft_scan_schedules"][0]["quarantine"]);
+            Assert.Equal("not_running", (string)json["process_monitors"][0]["alert_if"]);
+
+            // EventLogService compares triggers across runs by value.
+            Assert.Equal(options.EventLogPolicies.Single().Queries.Single(), readBack.EventLogPolicies.Single().Queries.Single());
+        }
+
+        [Fact]
+        public void PatchPolicyJsonIsStableSoAnUnchangedPolicyIsNotRescheduled()
+        {
+            var policy = new WindowsPatchPolicy
+            {
+                Id = "p1",
+                BootDelayInMins = 15,
+                Categories = WindowsPatchCategory.All,
+                Schedule = new ScheduleSettings
+                {
+                    Freq = Freq.Weekly,
+                    ByDay = "MO",
+                    Window = new ScheduleSettings.WindowSettings { Start = new TimeSpan(1, 0, 0), End = new TimeSpan(3, 30, 0) }
+                },
+                RebootSettings = new WindowsPatchRebootSettings { Type = WindowsPatchRebootType.Always }
+            };
+
+            var stored = JsonConvert.SerializeObject(policy);
+            var readBack = JsonConvert.DeserializeObject<WindowsPatchPolicy>(stored);
+
+            Assert.Equal(stored, JsonConvert.SerializeObject(readBack));
+            Assert.Null(readBack.RebootSettings.RebootAt);
+            Assert.Equal(WindowsPatchCategory.All, readBack.Categories);
+        }
+
+        [Fact]
+        public void EmsisoftScheduleStateKeepsItsScheduleWhenReadBack()
+        {
+            var state = new EmsisoftScanScheduleSettings(new EmsisoftScanSchedule
+            {
+                Id = "s1",
+                Frequency = EmsisoftScanSchedule.ScanFrequency.Daily,
+                Type = EmsisoftScanSchedule.ScanType.Full,
+                DayHour = 23,
+                Silent = true
+            })
+            {
+                StartTick = new DateTime(2024, 5, 1, 23, 0, 0),
+                EndTick = new DateTime(2024, 5, 2, 1, 0, 0),
+                MissedCount = 2
+            };
+
+            var readBack = JsonConvert.DeserializeObject<EmsisoftScanScheduleSettings>(JsonConvert.SerializeObject(state));
+
+            Assert.NotNull(readBack.Schedule);
+            Assert.Equal("s1", readBack.Schedule.Id);
+            Assert.Equal(EmsisoftScanSchedule.ScanType.Full, readBack.Schedule.Type);
+            Assert.Equal(23, readBack.Schedule.DayHour);
+            Assert.True(readBack.Schedule.Silent);
+            Assert.Equal(state.EndTick, readBack.EndTick);
+            Assert.Equal(2, readBack.MissedCount);
+        }
+
+        [Fact]
+        public void UnknownEnumNameFallsBackToTheFirstMemberInsteadOfFailingTheRead()
+        {
+            var schedule = JsonConvert.DeserializeObject<ScheduleSettings>(@"{ ""freq"": ""yearly"", ""interval"": ""2"" }");
+
+            Assert.Equal(Freq.Unknown, schedule.Freq);
+            Assert.Equal("2", schedule.Interval);
+        }
+
+        [Theory]
+        [InlineData("25:00")]
+        [InlineData("24:30")]
+        [InlineData("noon")]
+        public void BadMilitaryTimeReadsAsNoTime(string rebootAt)
+        {
+            var settings = JsonConvert.DeserializeObject<WindowsPatchRebootSettings>(
+                @"{ ""type"": ""prompt"", ""reboot_at"": """ + rebootAt + @""" }");
+
+            Assert.Equal(WindowsPatchRebootType.Prompt, settings.Type);
+            Assert.Null(settings.RebootAt);
+        }
+
+        [Fact]
+        public void WindowWithoutStartIsDropped()
+        {
+            var schedule = JsonConvert.DeserializeObject<ScheduleSettings>(@"{ ""freq"": ""daily"", ""window"": { ""end"": ""10:00"" } }");
+
+            Assert.Equal(Freq.Daily, schedule.Freq);
+            Assert.Null(schedule.Window);
+        }
+
+        [Fact]
+        public void AnySeverityIsStoredAsPercent()
+        {
+            var trigger = new EventLogTrigger { EventId = "%", Severity = EventLogSeverity.Undefined, Source = "", Message = "fail%" };
+
+            var stored = JsonConvert.SerializeObject(trigger);
+            var readBack = JsonConvert.DeserializeObject<EventLogTrigger>(stored);
+
+            Assert.Equal("%", (string)JObject.Parse(stored)["severity"]);
+            Assert.Equal(trigger, readBack);
+        }
+    }
+}

@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace Jalmetec.Tests
+{
+    // Starts stubs/Server (the backend stand-in) with mono on 127.0.0.1 at a free port, with a
+    // fresh data folder, stubs/Server/seed.json and an empty feed folder, waits until it answers,
+    // and kills it on dispose. Use it as IClassFixture<ServerFixture>.
+    public class ServerFixture : IDisposable
+    {
+        // The one shop in stubs/Server/seed.json.
+        public const string ShopApiKey = "demo-shop-key";
+
+        readonly Process process;
+        readonly StringBuilder output = new StringBuilder();
+
+        public ServerFixture()
+        {
+            // The test runs from tests/Jalmetec.Tests/bin/<Configuration>/; the server is built
+            // into stubs/Server/bin/<Configuration>/.
+            var baseDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            var root = baseDirectory;
+            while (!File.Exists(Path.Combine(root, "Jalmetec.sln")))
+            {
+                root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("Jalmetec.sln not found above " + baseDirectory);
+            }
+
+            var exe = Path.Combine(root, "stubs", "Server", "bin", Path.GetFileName(baseDirectory), "Server.exe");
+            SeedPath = Path.Combine(root, "stubs", "Server", "seed.json");
+            DataPath = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            FeedPath = Path.Combine(DataPath, "updates");
+            Directory.CreateDirectory(FeedPath);
+
+            var port = FreePort();
+            Url = $"http://127.0.0.1:{port}";
+            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{SeedPath}\" --feed \"{FeedPath}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            });
+            // Drained so that the server never blocks on a full pipe; kept for failure messages.
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            WaitUntilAnswering();
+        }
+
+        // http://127.0.0.1:<port>, without a trailing slash: the agent's Settings.Url, and its
+        // LogDumperUrl.
+        public string Url { get; }
+
+        // The feed folder, served at Url + "/updates/".
+        public string FeedPath { get; }
+
+        // Where the server keeps state.json and the files it was sent.
+        public string DataPath { get; }
+
+        public string SeedPath { get; }
+
+        public string Output
+        {
+            get { lock (output) return output.ToString(); }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit(5000);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
+            process.Dispose();
+            try { Directory.Delete(DataPath, true); } catch { }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        void WaitUntilAnswering()
+        {
+            for (var i = 0; i < 300; i++)
+            {
+                if (process.HasExited)
+                {
+                    throw new InvalidOperationException($"The server stand-in exited with {process.ExitCode}:\n{Output}");
+                }
+
+                try
+                {
+                    using (var client = new WebClient())
+                    {
+                        client.DownloadString(Url + "/admin");
+                        return;
+                    }
+                }
+                catch (WebException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+
+            Dispose();
+            throw new TimeoutException($"The server stand-in did not answer at {Url}:\n{Output}");
+        }
+    }
+}
