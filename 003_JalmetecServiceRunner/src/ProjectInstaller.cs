@@ -22,7 +22,7 @@ namespace Jalmetec.Service.Runner
         /// </summary>
         public ProjectInstaller()
         {
-            var serviceName = Path.GetFileName(Assembly.GetEntryAssembly().Location).Split('.').FirstOrDefault();
+            var serviceName = Path.GetFileName(typeof(ProjectInstaller).Assembly.Location).Split('.').FirstOrDefault();
 
             try
             {

@@ -33,6 +33,17 @@ namespace Server
                 : new JObject { ["next_id"] = 1, ["devices"] = new JObject() };
         }
 
+        /// <summary>Called with the device uuid and {id, name} when an admin call queues an action.</summary>
+        public Action<string, JObject> ActionQueued;
+
+        public bool HasDevice(string uuid)
+        {
+            lock (this)
+            {
+                return _state["devices"][uuid] != null;
+            }
+        }
+
         public (int status, JToken reply) Handle(string method, string path, NameValueCollection query, string contentType, byte[] raw)
         {
             lock (this)
@@ -311,9 +322,10 @@ namespace Server
         {
             Need(body["device_uuid"]);
             body["status"] = "queued";
-            // The realtime channel (Phoenix-style websocket, its own issue) will tell the device
-            // here that an action waits; until then the device finds it by polling action_queue.
-            return Add("actions", body);
+            var action = Add("actions", body);
+            // The device's realtime channel, when it joined, is told that an action waits.
+            ActionQueued?.Invoke((string)body["device_uuid"], new JObject { ["id"] = action["id"], ["name"] = action["name"] });
+            return action;
         }
 
         /// <summary>

@@ -5,10 +5,10 @@
 // (shops with their API keys, languages and options). The README section "Server stand-in" gives
 // its command line, seed form and paths.
 //
-//   mono Server.exe --port 8900 --data DIR --seed seed.json [--feed DIR]
+//   mono Server.exe --port 8900 --data DIR --seed seed.json [--feed DIR] [--realtime-port 8901]
 //
 // This file holds the command line, the HTTP plumbing and the update feed; Backend.cs the data
-// and the API paths.
+// and the API paths; Realtime.cs the realtime channel (websocket), when --realtime-port is given.
 
 using System;
 using System.IO;
@@ -26,7 +26,7 @@ namespace Server
 
         public static int Main(string[] args)
         {
-            string port = null, data = null, seed = null, feed = null;
+            string port = null, data = null, seed = null, feed = null, realtimePort = null;
             for (var i = 0; i < args.Length; i += 2)
             {
                 var value = i + 1 < args.Length ? args[i + 1] : null;
@@ -36,6 +36,7 @@ namespace Server
                     case "--data": data = value; break;
                     case "--seed": seed = value; break;
                     case "--feed": feed = value; break;
+                    case "--realtime-port": realtimePort = value; break;
                     default: return Usage($"unknown option '{args[i]}'");
                 }
             }
@@ -52,6 +53,13 @@ namespace Server
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             Console.WriteLine($"Server stand-in listening on http://127.0.0.1:{port}/, data {Path.GetFullPath(data)}, feed {feed}");
+            if (realtimePort != null)
+            {
+                var realtime = new Realtime(backend, int.Parse(realtimePort));
+                backend.ActionQueued = (deviceUuid, action) => realtime.Push(deviceUuid, "action_queued", action);
+                realtime.Start();
+                Console.WriteLine($"Realtime channel at ws://127.0.0.1:{realtimePort}/socket");
+            }
 
             while (true)
             {
@@ -63,7 +71,7 @@ namespace Server
         private static int Usage(string error)
         {
             Console.Error.WriteLine(error);
-            Console.Error.WriteLine("usage: Server.exe --port N --data DIR --seed FILE [--feed DIR]");
+            Console.Error.WriteLine("usage: Server.exe --port N --data DIR --seed FILE [--feed DIR] [--realtime-port N]");
             return 2;
         }
 
@@ -74,8 +82,6 @@ namespace Server
             try
             {
                 var path = Uri.UnescapeDataString(request.Url.AbsolutePath).Trim('/');
-                // The realtime channel (Phoenix-style websocket) is its own issue; its path is
-                // answered here, before the JSON paths, when it comes.
                 if (request.HttpMethod == "GET" && path.StartsWith(FeedPrefix))
                 {
                     ServeFeedFile(feed, path.Substring(FeedPrefix.Length), response);

@@ -13,7 +13,7 @@ namespace Squirrel
     public class ReleaseEntry
     {
         private static readonly Regex FileNameRegex = new Regex(
-            @"^(?<name>.+?)-(?<version>\d+(\.\d+){1,3}(-[0-9A-Za-z]+)?)(-(?<kind>full|delta))?\.nupkg$",
+            @"^(?<name>.+?)-(?<version>\d+(\.\d+){1,3}(-(?!(full|delta)\.)[0-9A-Za-z]+)?)(-(?<kind>full|delta))?\.nupkg$",
             RegexOptions.IgnoreCase);
 
         public ReleaseEntry(string sha1, string filename, long filesize)

@@ -37,8 +37,10 @@ namespace Jalmetec.Tests
             Directory.CreateDirectory(FeedPath);
 
             var port = FreePort();
+            var realtimePort = FreePort();
             Url = $"http://127.0.0.1:{port}";
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{SeedPath}\" --feed \"{FeedPath}\"")
+            RealtimeUrl = $"ws://127.0.0.1:{realtimePort}/socket";
+            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{SeedPath}\" --feed \"{FeedPath}\" --realtime-port {realtimePort}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -55,6 +57,9 @@ namespace Jalmetec.Tests
         // http://127.0.0.1:<port>, without a trailing slash: the agent's Settings.Url, and its
         // LogDumperUrl.
         public string Url { get; }
+
+        // ws://127.0.0.1:<port>/socket: the agent's WebSocketUrl (the realtime channel).
+        public string RealtimeUrl { get; }
 
         // The feed folder, served at Url + "/updates/".
         public string FeedPath { get; }

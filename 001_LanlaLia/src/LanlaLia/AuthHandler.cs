@@ -1,40 +1,42 @@
 using System;
+using CSharpFunctionalExtensions;
 using PeltaVio;
 
 namespace LanlaLia
 {
     public static class AuthHandler
     {
-        public static bool check_auth(string api_key)
+        public static Result TryCheckAuth(InstallationConfig installationConfig, string semver)
         {
             try
             {
-                bool response = WebSync.http_get(InstallerSettings.url + "/device_api/auth", "shop_api_key=" + InstallerSettings.key);
+                DebugHandler.write_debug("Checking the API key, installer v" + semver);
+                bool response = WebSync.http_get(installationConfig.Url + "/device_api/auth", "shop_api_key=" + installationConfig.ApiKey);
                 if (response)
                 {
                     // The service's language is used only when none was set, and only for an empty
                     // string; a null language is left unchanged.
-                    if (InstallerSettings.language == "")
+                    if (installationConfig.Language == "")
                     {
-                        InstallerSettings.language = WebSync.readToken("language", "en");
+                        installationConfig.Language = WebSync.readToken("language", "en");
                     }
 
                     // A non-numeric branding_color makes Convert.ToInt32 throw, so the catch below
-                    // returns false even though the service accepted the key.
-                    InstallerSettings.style_color = Convert.ToInt32(WebSync.readToken("branding_color", "4"));
+                    // fails the check even though the service accepted the key.
+                    installationConfig.StyleColor = Convert.ToInt32(WebSync.readToken("branding_color", "4"));
 
-                    return true;
+                    return Result.Ok();
                 }
                 else
                 {
-                    return false;
+                    return Result.Fail("The API key could not be verified with " + installationConfig.Url + ": the key was refused or the server could not be reached.");
                 }
             }
             catch (Exception ex)
             {
                 // Any failure, including a network error, is reported as a failed check.
                 DebugHandler.write_debug("Error checking auth: " + ex.Message, DebugType.Info, null);
-                return false;
+                return Result.Fail("Error checking the API key: " + ex.Message);
             }
         }
     }

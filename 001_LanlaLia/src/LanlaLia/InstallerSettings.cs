@@ -1,49 +1,68 @@
 using System.Collections.Generic;
-using PeltaVio;
+using Flurl;
 
 namespace LanlaLia
 {
     /// <summary>
-    /// Static and process-wide. Until assigned, strings and lists are null, flags false and ints 0.
+    /// One install run's settings, filled from the command line or the forms and passed to every
+    /// step. Until assigned, strings and lists are null, flags false and ints 0.
     /// </summary>
-    public static class InstallerSettings
+    public class InstallationConfig
     {
-        public static string key { get; set; }
-        public static string customer_name { get; set; }
-        public static string customer_email { get; set; }
-        public static string customer_phone { get; set; }
+        public string ApiKey { get; set; }
+        public string CustomerName { get; set; }
+        public string CustomerEmail { get; set; }
+        public string CustomerPhone { get; set; }
 
-        public static string company_name { get; set; }
-        public static string install_path { get; set; }
-        public static List<string> triggers { get; set; }
-        public static string byok { get; set; }
-        public static bool mav { get; set; }
-        public static bool monitoring { get; set; }
+        public string CompanyName { get; set; }
+        public string InstallPath { get; set; }
         /// <summary>
-        /// Derived only from customer_id. Since an unset int is 0, this is true until customer_id
+        /// Null means every known trigger (TriggersUtils).
+        /// </summary>
+        public List<string> Triggers { get; set; }
+        public string EmsisoftKey { get; set; }
+        public bool MAV { get; set; }
+        public bool Monitoring { get; set; }
+        /// <summary>
+        /// Derived only from CustomerId. Since an unset int is 0, this is true until CustomerId
         /// is explicitly set to -1.
         /// </summary>
-        public static bool customer_facing
+        public bool CustomerFacing
         {
             get
             {
-                return customer_id != -1;
+                return CustomerId != -1;
             }
         }
 
-        public static bool pm { get; set; }
+        public bool PatchManagement { get; set; }
 
         /// <summary>
-        /// AuthHandler.check_auth fills this from the service only when it is the empty string.
+        /// AuthHandler.TryCheckAuth fills this from the service only when it is the empty string.
         /// </summary>
-        public static string language { get; set; }
-        public static string url { get; set; }
-        public static string UUID { get; set; }
-        public static bool console_mode { get; set; }
-        public static int style_color { get; set; }
-        public static int customer_id { get; set; }
-        public static int policy_id { get; set; }
-        public static List<Customer> customer_list { get; set; }
-        public static bool net462Installed { get; set; }
+        public string Language { get; set; }
+        /// <summary>
+        /// The server's base URL; ToString() gives it as set, without a trailing slash added.
+        /// </summary>
+        public Url Url { get; private set; }
+        public bool ConsoleMode { get; set; }
+        public bool MSI { get; set; }
+        public bool MigrationMode { get; set; }
+        /// <summary>
+        /// The log-source suffix after "Installer": " (migration)" in migration mode, else empty.
+        /// </summary>
+        public string IsMigration => MigrationMode ? " (migration)" : "";
+        /// <summary>
+        /// The shop's branding_color, set by AuthHandler.TryCheckAuth.
+        /// </summary>
+        public int StyleColor { get; set; }
+        public int CustomerId { get; set; }
+        public int PolicyId { get; set; }
+        public bool NET462Installed { get; set; }
+
+        public void SetUrlFromString(string url)
+        {
+            Url = new Url(url);
+        }
     }
 }

@@ -67,20 +67,20 @@ namespace LanlaLia
 
                 (bool _, bool TryParseCommandsIsFailure, InstallationConfig installationConfig, string TryParseCommandsResultError) = TryParseCommandsResult;
 
-                // installationConfig can be null here when parsing failed, and it is read before
-                // the parse failure is checked.
+                // installationConfig is null when parsing failed, so the parse failure is checked
+                // first.
+                if (TryParseCommandsIsFailure)
+                {
+                    Log.Error("Installer: Error when parsing command args: {error}", TryParseCommandsResultError);
+                    return 1;
+                }
+
                 if (embeddedConfigResult.IsFailure)
                 {
                     DebugHandler.ShowErrorAndCloseProcess(
                         consoleMode: installationConfig.ConsoleMode,
                         "Can't read embedded configuration, try re-download installer",
-                        installationConfig.IsMigration);
-                }
-
-                if (TryParseCommandsIsFailure)
-                {
-                    Log.Error(TryParseCommandsResultError, "Installer" + installationConfig.IsMigration + ": Error when parsing command args");
-                    return 1;
+                        "Installer" + installationConfig.IsMigration);
                 }
 
                 Log.Debug("Command args has been successfully parsed");

@@ -1,0 +1,21 @@
+// Placeholder so that LanlaLia compiles: only the members Program.cs and Installer.cs call. The
+// form itself (controls, designer file) is issue 12's work.
+using System.Windows.Forms;
+
+namespace LanlaLia
+{
+    public partial class frmProgress : Form
+    {
+        private readonly InstallationConfig _installationConfig;
+
+        public frmProgress(InstallationConfig installationConfig)
+        {
+            _installationConfig = installationConfig;
+        }
+
+        public void set_message(string message)
+        {
+            Text = message;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Placeholder so that LanlaLia compiles: only the members Program.cs and Installer.cs call. The
+// form itself (controls, designer file) is issue 12's work.
+using System.Windows.Forms;
+
+namespace LanlaLia
+{
+    public partial class frmServices : Form
+    {
+        private readonly InstallationConfig _installationConfig;
+
+        public frmServices(InstallationConfig installationConfig)
+        {
+            _installationConfig = installationConfig;
+        }
+    }
+}

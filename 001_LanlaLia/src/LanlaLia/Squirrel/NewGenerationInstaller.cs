@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using ZenveVia.Common.Tools;
+using ResourceManager = Jalmetec.ResourceManager;
+
+namespace LanlaLia.Squirrel
+{
+    /// <summary>
+    /// Lays out the install from the files the build embeds under resourceNamespace (LanlaLia.csproj,
+    /// target EmbedInstallPackage): "&lt;ns&gt;.&lt;file&gt;" goes to &lt;path&gt;\&lt;Name&gt;\ (the runners),
+    /// "&lt;ns&gt;.app.&lt;file&gt;" to &lt;path&gt;\&lt;Name&gt;\app-&lt;version&gt;\ (the service, tray app,
+    /// libraries, config.json), the version being the embedded service's, as the runners and the
+    /// update manager read it.
+    /// </summary>
+    public class NewGenerationInstaller
+    {
+        private const string BuiltName = "Jalmetec";
+
+        private readonly string _resourceNamespace;
+        private readonly Action<bool, string, string> _logCb;
+        private string _rootDirectory;
+        private string _apiUrl;
+
+        public NewGenerationInstaller(string resourceNamespace, Action<bool, string, string> logCb)
+        {
+            _resourceNamespace = resourceNamespace;
+            _logCb = logCb;
+        }
+
+        private string ServiceRunnerFileName => ProductNameProvider.Instanse.Name + ".Service.Runner.exe";
+
+        /// <summary>
+        /// Throws when the installer holds no service or no service runner.
+        /// </summary>
+        public void Unpack(string downloadDirectory, InstallationConfig installationConfig)
+        {
+            var appPrefix = _resourceNamespace + ".app.";
+            var serviceResource = appPrefix + BuiltName + ".Service.exe";
+            if (!ResourceManager.IsResourceExists(serviceResource) || !ResourceManager.IsResourceExists(_resourceNamespace + "." + BuiltName + ".Service.Runner.exe"))
+            {
+                throw new Exception("The installer holds no service or service runner under " + _resourceNamespace);
+            }
+
+            var versionProbe = Path.GetTempFileName();
+            ResourceManager.ExtractToFile(serviceResource, versionProbe);
+            var version = AssemblyName.GetAssemblyName(versionProbe).Version.ToString(3);
+            File.Delete(versionProbe);
+
+            _rootDirectory = Path.Combine(downloadDirectory, ProductNameProvider.Instanse.Name);
+            _apiUrl = installationConfig.Url.ToString();
+            var appDirectory = Path.Combine(_rootDirectory, "app-" + version);
+            Directory.CreateDirectory(appDirectory);
+
+            foreach (var resource in typeof(NewGenerationInstaller).Assembly.GetManifestResourceNames().Where(r => r.StartsWith(_resourceNamespace + ".")))
+            {
+                var isApp = resource.StartsWith(appPrefix);
+                var filePath = Path.Combine(isApp ? appDirectory : _rootDirectory, ToProductFileName(resource.Substring(isApp ? appPrefix.Length : _resourceNamespace.Length + 1)));
+                _logCb(false, "Unpacking " + resource, filePath);
+                ResourceManager.ExtractToFile(resource, filePath);
+            }
+        }
+
+        /// <summary>
+        /// Installs the service from the unpacked service runner with the framework's InstallUtil
+        /// (003's ProjectInstaller, /u = the API URL the service is started with). Returns
+        /// InstallUtil's exit code, 0 when the service was installed.
+        /// </summary>
+        public int RegisterService()
+        {
+            var installUtilPath = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "installutil.exe");
+            var arguments = $"/u=\"{_apiUrl}\" \"{ServiceRunnerFileName}\"";
+            _logCb(false, "Registering the service", installUtilPath + " " + arguments + " in " + _rootDirectory);
+
+            var result = ProcessUtils.ExecuteHiddenApp(TimeSpan.FromMinutes(5), installUtilPath, arguments, _rootDirectory,
+                line => _logCb(false, "installutil", line),
+                line => _logCb(true, "installutil", line));
+
+            _logCb(result.ExitCode != 0, "installutil exit code " + result.ExitCode, result.ToString());
+            return result.ExitCode;
+        }
+
+        /// <summary>
+        /// The runners, service and tray app carry the product's name (ProductNameProvider), the
+        /// libraries keep theirs: Jalmetec.Service.Runner.exe becomes Brinefen.Service.Runner.exe.
+        /// </summary>
+        private static string ToProductFileName(string builtFileName) =>
+            builtFileName.StartsWith(BuiltName + ".Service.") || builtFileName.StartsWith(BuiltName + ".App.")
+                ? ProductNameProvider.Instanse.Name + builtFileName.Substring(BuiltName.Length)
+                : builtFileName;
+    }
+}

@@ -1,0 +1,163 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using LanlaLia;
+using LanlaLia.Squirrel;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Jalmetec.Tests.Installer
+{
+    // LanlaLia.exe --console as a user runs it, against stubs/Server, with ProgramFiles and Mono's
+    // registry (MONO_REGISTRY_PATH) in a temporary folder. Errors end the installer by killing its
+    // own process (DebugHandler), so only a nonzero exit code is asserted for them.
+    public class ConsoleInstallTests : IClassFixture<ServerFixture>, IDisposable
+    {
+        readonly ServerFixture server;
+        readonly string root = Path.Combine(Path.GetTempPath(), "install-" + Guid.NewGuid().ToString("N"));
+
+        public ConsoleInstallTests(ServerFixture server)
+        {
+            this.server = server;
+            Directory.CreateDirectory(root);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(root, true); } catch { }
+        }
+
+        string ProgramFiles => Path.Combine(root, "pf");
+
+        string InstallFolder => Path.Combine(ProgramFiles, "ZenveVia", "Jalmetec");
+
+        string RegistryPath => Path.Combine(root, "reg");
+
+        (int exitCode, string output) Install(string arguments)
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanlaLia.exe");
+            var psi = new ProcessStartInfo("mono", $"\"{exe}\" --console {arguments}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = root,
+            };
+            psi.EnvironmentVariables["ProgramFiles"] = ProgramFiles;
+            psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
+            var output = new StringBuilder();
+            using (var process = Process.Start(psi))
+            {
+                process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+                process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                if (!process.WaitForExit(180000))
+                {
+                    process.Kill();
+                }
+
+                process.WaitForExit();
+                lock (output) return (process.ExitCode, output.ToString());
+            }
+        }
+
+        JObject Devices()
+        {
+            using (var client = new WebClient())
+            {
+                return JObject.Parse(client.DownloadString(server.Url + "/admin/devices"));
+            }
+        }
+
+        [Fact]
+        public void Install_creates_the_device_on_the_server_and_cleans_up_when_the_service_cannot_be_registered()
+        {
+            var before = Devices().Properties().Select(p => p.Name).ToList();
+
+            var (exitCode, output) = Install($"-k {ServerFixture.ShopApiKey} -u {server.Url} -n \"Test PC\" -p 555 -c Acme -t bsod defrag --monitoring");
+
+            var device = Devices().Properties().Where(p => !before.Contains(p.Name)).Select(p => (JObject)p.Value).Single();
+            Assert.Equal(ServerFixture.ShopApiKey, (string)device["api_key"]);
+            Assert.Equal("Test PC", (string)device["device"]["customer_name"]);
+            Assert.Equal("Acme", (string)device["device"]["customer_company_name"]);
+            Assert.Equal("555", (string)device["device"]["customer_phone_number"]);
+            Assert.Equal("en", (string)device["device"]["language"]);
+            Assert.Equal(new[] { "bsod_trigger", "defrag_trigger" }, device["device"]["requestable_alerts"].Select(t => (string)t));
+            Assert.True((bool)device["addon"]["monitoring"]["monitoring"]);
+            Assert.Equal((string)device["uuid"], (string)device["windows_update"]["uuid"]);
+
+            // Mono's installutil refuses the /u option, so registering fails: the installer shows
+            // its error, then removes the install folder and the registry values it wrote.
+            Assert.Contains("Error registering application files", output);
+            Assert.NotEqual(0, exitCode);
+            Assert.False(Directory.Exists(InstallFolder), output);
+            Assert.Empty(Directory.Exists(RegistryPath) ? Directory.GetFiles(RegistryPath, "values.xml", SearchOption.AllDirectories) : new string[0]);
+        }
+
+        [Fact]
+        public void Unpack_lays_out_the_runners_and_the_app_version_folder()
+        {
+            var config = new InstallationConfig();
+            config.SetUrlFromString(server.Url);
+            var installer = new NewGenerationInstaller(resourceNamespace: "LanlaLia.Resources", logCb: (_, __, ___) => { });
+
+            installer.Unpack(downloadDirectory: root, installationConfig: config);
+
+            var installFolder = Path.Combine(root, "Jalmetec");
+            Assert.True(File.Exists(Path.Combine(installFolder, "Jalmetec.Service.Runner.exe")));
+            Assert.True(File.Exists(Path.Combine(installFolder, "Jalmetec.App.Runner.exe")));
+            var appFolder = Directory.GetDirectories(installFolder, "app-*").Single();
+            var serviceExe = Path.Combine(appFolder, "Jalmetec.Service.exe");
+            Assert.Equal("app-" + AssemblyName.GetAssemblyName(serviceExe).Version.ToString(3), Path.GetFileName(appFolder));
+            foreach (var file in new[] { "Jalmetec.Service.exe.config", "Jalmetec.App.dll", "Jalmetec.dll", "ZenveVia.Common.Tools.dll", "Newtonsoft.Json.dll" })
+            {
+                Assert.True(File.Exists(Path.Combine(appFolder, file)), file);
+            }
+
+            var configJson = JObject.Parse(File.ReadAllText(Path.Combine(appFolder, "config.json")));
+            Assert.StartsWith("http://127.0.0.1:", (string)configJson["ApiUrl"]);
+            Assert.StartsWith("http://127.0.0.1:", (string)configJson["UpdateUrl"]);
+        }
+
+        [Fact]
+        public void A_key_the_server_refuses_stops_before_anything_is_installed()
+        {
+            var before = Devices().Count;
+
+            var (exitCode, output) = Install($"-k not-a-shop-key -u {server.Url}");
+
+            Assert.Contains("The API key could not be verified", output);
+            Assert.NotEqual(0, exitCode);
+            Assert.Equal(before, Devices().Count);
+            Assert.False(Directory.Exists(InstallFolder));
+        }
+
+        [Fact]
+        public void A_relative_install_path_is_refused()
+        {
+            var before = Devices().Count;
+
+            var (exitCode, output) = Install($"-k {ServerFixture.ShopApiKey} -u {server.Url} -i relative/dir");
+
+            Assert.Contains("Installation path should be absolute, not relative", output);
+            Assert.NotEqual(0, exitCode);
+            Assert.Equal(before, Devices().Count);
+            Assert.False(Directory.Exists(Path.Combine(root, "relative")));
+        }
+
+        [Fact]
+        public void A_parse_error_is_logged_and_exits_1()
+        {
+            var (exitCode, output) = Install($"-k {ServerFixture.ShopApiKey} -u {server.Url} --customerid abc");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("Error when parsing command args", output);
+            Assert.Contains("'abc' is not a valid integer", output);
+        }
+    }
+}
