@@ -11,19 +11,13 @@ namespace PeltaVio
     /// </summary>
     public static class RegistryHandler
     {
-        #region Fields
-
-        private static RegistryKey regKey;
-
-        #endregion Fields
-
         #region Properties
 
         /// <summary>
-        /// Opened or created once under HKLM and cached, so the product name is read only on first
-        /// use. Creating the key needs write access to HKLM.
+        /// Opened or created under HKLM on each use, so values written through other keys since are
+        /// seen. Creating the key needs write access to HKLM.
         /// </summary>
-        public static RegistryKey RegKey => regKey ?? (regKey = Registry.LocalMachine.CreateSubKey(ProductKey));
+        public static RegistryKey RegKey => Registry.LocalMachine.CreateSubKey(ProductKey);
 
         public static String ProductKey
         {
@@ -47,7 +41,8 @@ namespace PeltaVio
             try
             {
                 // Non-string values come back as their ToString text, e.g. a DWORD 5 as "5".
-                return (RegKey.GetValue(key) ?? @default).ToString();
+                using (var regKey = RegKey)
+                    return (regKey.GetValue(key) ?? @default).ToString();
             }
             catch (Exception er)
             {
@@ -62,8 +57,11 @@ namespace PeltaVio
             {
                 // The value is always passed as a string; for DWord, SetValue converts it to an
                 // integer. Failures are only logged.
-                RegKey.SetValue(key, (value ?? "").ToString(), type);
-                RegKey.Flush();
+                using (var regKey = RegKey)
+                {
+                    regKey.SetValue(key, (value ?? "").ToString(), type);
+                    regKey.Flush();
+                }
             }
             catch (Exception er)
             {
@@ -76,12 +74,15 @@ namespace PeltaVio
             try
             {
                 // DeleteValue throws for a missing value, so an absent one returns quietly.
-                if (RegKey.GetValue(key) == null)
+                using (var regKey = RegKey)
                 {
-                    return;
+                    if (regKey.GetValue(key) == null)
+                    {
+                        return;
+                    }
+                    regKey.DeleteValue(key);
+                    regKey.Flush();
                 }
-                RegKey.DeleteValue(key);
-                RegKey.Flush();
             }
             catch (Exception er)
             {

@@ -75,7 +75,7 @@ namespace Jalmetec.Tests.Installer
         }
 
         [Fact]
-        public void Install_creates_the_device_on_the_server_and_cleans_up_when_the_service_cannot_be_registered()
+        public void Install_creates_the_device_on_the_server_registers_the_service_and_keeps_its_values()
         {
             var before = Devices().Properties().Select(p => p.Name).ToList();
 
@@ -91,12 +91,14 @@ namespace Jalmetec.Tests.Installer
             Assert.True((bool)device["addon"]["monitoring"]["monitoring"]);
             Assert.Equal((string)device["uuid"], (string)device["windows_update"]["uuid"]);
 
-            // Mono's installutil refuses the /u option, so registering fails: the installer shows
-            // its error, then removes the install folder and the registry values it wrote.
-            Assert.Contains("Error registering application files", output);
-            Assert.NotEqual(0, exitCode);
-            Assert.False(Directory.Exists(InstallFolder), output);
-            Assert.Empty(Directory.Exists(RegistryPath) ? Directory.GetFiles(RegistryPath, "values.xml", SearchOption.AllDirectories) : new string[0]);
+            // The service is registered, the layout stays and the product key holds what the
+            // installer and the service read.
+            Assert.Equal(0, exitCode);
+            Assert.True(File.Exists(Path.Combine(InstallFolder, "Jalmetec.Service.Runner.exe")), output);
+            var values = File.ReadAllText(Directory.GetFiles(RegistryPath, "values.xml", SearchOption.AllDirectories).Single());
+            Assert.Contains((string)device["uuid"], values);
+            Assert.Contains((string)device["computer_uuid"], values);
+            Assert.Contains("Test PC", values);
         }
 
         [Fact]

@@ -1,8 +1,9 @@
 using System;
+using System.Collections;
+using System.Configuration.Install;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using ZenveVia.Common.Tools;
 using ResourceManager = Jalmetec.ResourceManager;
 
@@ -64,22 +65,27 @@ namespace LanlaLia.Squirrel
         }
 
         /// <summary>
-        /// Installs the service from the unpacked service runner with the framework's InstallUtil
-        /// (003's ProjectInstaller, /u = the API URL the service is started with). Returns
-        /// InstallUtil's exit code, 0 when the service was installed.
+        /// Runs the service runner's ProjectInstaller in process, as installutil does, with /u the
+        /// API URL; 0 when it installed.
         /// </summary>
         public int RegisterService()
         {
-            var installUtilPath = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "installutil.exe");
-            var arguments = $"/u=\"{_apiUrl}\" \"{ServiceRunnerFileName}\"";
-            _logCb(false, "Registering the service", installUtilPath + " " + arguments + " in " + _rootDirectory);
+            var runnerPath = Path.Combine(_rootDirectory, ServiceRunnerFileName);
+            _logCb(false, "Registering the service", runnerPath + " /u=" + _apiUrl);
 
-            var result = ProcessUtils.ExecuteHiddenApp(TimeSpan.FromMinutes(5), installUtilPath, arguments, _rootDirectory,
-                line => _logCb(false, "installutil", line),
-                line => _logCb(true, "installutil", line));
-
-            _logCb(result.ExitCode != 0, "installutil exit code " + result.ExitCode, result.ToString());
-            return result.ExitCode;
+            try
+            {
+                var installer = new AssemblyInstaller(runnerPath, new[] { "/u=" + _apiUrl }) { UseNewContext = true };
+                var state = new Hashtable();
+                installer.Install(state);
+                installer.Commit(state);
+                return 0;
+            }
+            catch (Exception e)
+            {
+                _logCb(true, "Error registering the service", e.ToString());
+                return 1;
+            }
         }
 
         /// <summary>
