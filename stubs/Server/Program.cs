@@ -101,12 +101,13 @@ namespace Server
             catch (Exception e)
             {
                 // The listener may have answered and closed the response itself (e.g. 411 for a
-                // POST without Content-Length); then there is nothing left to write.
+                // POST without Content-Length), or the client left after the headers were sent;
+                // then there is nothing left to write.
                 try
                 {
                     Write(response, 500, "application/json", Encoding.UTF8.GetBytes(new JObject { ["error"] = e.Message }.ToString()));
                 }
-                catch (ObjectDisposedException)
+                catch (InvalidOperationException)
                 {
                 }
             }

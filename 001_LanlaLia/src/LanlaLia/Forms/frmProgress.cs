@@ -1,9 +1,11 @@
-// Placeholder so that LanlaLia compiles: only the members Program.cs and Installer.cs call. The
-// form itself (controls, designer file) is issue 12's work.
 using System.Windows.Forms;
+using ZenveVia.Common.Tools;
 
 namespace LanlaLia
 {
+    /// <summary>
+    /// Shows the installer's progress messages while the install runs on the UI thread.
+    /// </summary>
     public partial class frmProgress : Form
     {
         private readonly InstallationConfig _installationConfig;
@@ -11,11 +13,18 @@ namespace LanlaLia
         public frmProgress(InstallationConfig installationConfig)
         {
             _installationConfig = installationConfig;
+            InitializeComponent();
+            Text = ProductNameProvider.Instanse.Name + " Setup";
         }
 
+        /// <summary>
+        /// The install runs on the UI thread and blocks its message loop, so the pending window
+        /// messages are handled here for the form to show the text at once.
+        /// </summary>
         public void set_message(string message)
         {
-            Text = message;
+            lblMessage.Text = message;
+            Application.DoEvents();
         }
     }
 }

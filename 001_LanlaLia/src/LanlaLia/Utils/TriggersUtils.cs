@@ -11,9 +11,9 @@ public static class TriggersUtils
 {
     /// <summary>
     /// The known alert names, used as the default set and as the check for which saved names are
-    /// enabled.
+    /// enabled; the wizard's trigger page lists them.
     /// </summary>
-    private static readonly string[] Triggers = { "app_crash", "bsod", "defrag", "device_manager", "firewall", "low_hd_space", "no_av", "smart_failure" };
+    internal static readonly string[] Triggers = { "app_crash", "bsod", "defrag", "device_manager", "firewall", "low_hd_space", "no_av", "smart_failure" };
     public static List<string> BuildTriggers(List<string> list, InstallationConfig installationConfig)
     {
         try

@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Threading;
+using System.Windows.Forms;
+using Jalmetec.App;
+using Jalmetec.Contracts;
+using Jalmetec.Service.ClientCommunication;
+using Xunit;
+
+namespace Jalmetec.Tests.App
+{
+    // The tray app's side of the service's calls. The screen ones need an X display (Xvfb).
+    public class MonitoringCallbackTests
+    {
+        [Fact]
+        public void ExecuteHiddenAppReturnsTheExitCodeAndBothOutputsAndPassesTheEnvironment()
+        {
+            var result = new MonitoringCallback(null).ExecuteHiddenApp(TimeSpan.FromSeconds(30), "/bin/sh",
+                "-c \"echo $GREETING; echo oops >&2; exit 3\"", new Dictionary<string, string> { { "GREETING", "hello" } });
+
+            Assert.True(result.IsCompletedCorrectly);
+            Assert.Equal(3, result.ExitCode);
+            Assert.Contains(result.Lines, line => line.Text == "hello");
+            Assert.Contains(result.Lines, line => line.Text == "oops");
+        }
+
+        [Fact]
+        public void ExecuteHiddenAppStopsWaitingAtTheTimeout()
+        {
+            var watch = Stopwatch.StartNew();
+            var result = new MonitoringCallback(null).ExecuteHiddenApp(TimeSpan.FromSeconds(1), "/bin/sleep", "10");
+
+            Assert.False(result.IsCompletedCorrectly);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(8), watch.Elapsed.ToString());
+        }
+
+        [Fact]
+        public void GetThumbnailBytesIsAJpegOfTheScreen200PixelsWide()
+        {
+            var bytes = new MonitoringCallback(null).GetThumbnailBytes();
+
+            using (var image = Image.FromStream(new MemoryStream(bytes)))
+            {
+                var screen = SystemInformation.VirtualScreen;
+                Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
+                Assert.Equal(200, image.Width);
+                Assert.Equal((int)(screen.Height * (200.0 / screen.Width)), image.Height);
+            }
+        }
+
+        [Fact]
+        public void AfterSubscribeAndPingTheServiceReachesTheTray()
+        {
+            var address = $"net.tcp://127.0.0.1:{FreePort()}/Jalmetec/MonitoringService";
+            var binding = new NetTcpBinding(SecurityMode.None);
+            var service = new MonitoringService();
+            var host = new ServiceHost(service);
+            host.AddServiceEndpoint(typeof(IMonitoringService), binding, address);
+            host.Open();
+            try
+            {
+                // The tray as Program makes it: a NotifyIcon on a thread running the message loop.
+                // Mono posts Application.Exit's quit to the first WinForms thread of the process,
+                // which here may be another test's, so the loop is left to end with the process.
+                NotifyIcon icon = null;
+                MonitoringCallback callback = null;
+                var ready = new ManualResetEventSlim();
+                var ui = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    icon = new NotifyIcon();
+                    callback = new MonitoringCallback(icon);
+                    ready.Set();
+                    Application.Run();
+                });
+                ui.IsBackground = true;
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                Assert.True(ready.Wait(TimeSpan.FromSeconds(30)), "no tray icon: the tests need an X display (xvfb-run)");
+
+                var client = new DuplexChannelFactory<IMonitoringService>(new InstanceContext(callback), binding, address).CreateChannel();
+                client.Subscribe();
+                client.Ping();
+
+                // Subscribe takes the app's channel on a worker thread: notify until it arrives.
+                for (var i = 0; i < 50 && icon.Text != "Synced by the service"; i++)
+                {
+                    service.UpdateShop(null, "Synced by the service", false);
+                    Thread.Sleep(100);
+                }
+                Assert.Equal("Synced by the service", icon.Text);
+                Assert.True(icon.Visible);
+                ((ICommunicationObject)client).Abort();
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
