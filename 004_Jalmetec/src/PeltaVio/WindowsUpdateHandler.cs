@@ -38,9 +38,8 @@ namespace PeltaVio
         {
             try
             {
-                // Cleared at the start of each gather; wu_error is set only if error_message is
-                // non-empty once the gather steps finish.
-                error_message = "";
+                // The setter helpers' error from the last apply_settings is sent once as wu_error,
+                // then cleared.
                 var status = new wpm_status();
 
                 DebugHandler.write_debug("Checking Windows Update info...");
@@ -52,9 +51,10 @@ namespace PeltaVio
                     status.wu_latest = WindowsUpdateHandler.get_recent_windows_updates();
                 }
 
-                if (error_message != "")
+                if (!string.IsNullOrEmpty(error_message))
                 {
                     status.wu_error = error_message;
+                    error_message = "";
                 }
                 status.uuid = uuid;
                 return status;

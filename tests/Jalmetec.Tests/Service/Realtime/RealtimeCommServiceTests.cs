@@ -158,7 +158,7 @@ namespace Jalmetec.Tests.Part006
             public void Stop() => throw new NotSupportedException();
         }
 
-        class DeviceStorage : IStorageService
+        internal class DeviceStorage : IStorageService
         {
             public Shop Shop => null;
             public Device Device { get; set; }
