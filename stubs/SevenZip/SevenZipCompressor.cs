@@ -1,7 +1,7 @@
 // Stands in for SevenZipSharp's SevenZipCompressor, which is not served on NuGet here. It keeps
 // the members SevenZipArchive calls and hands the work to DotNetZip, so the archive it writes is a
 // zip archive (deflate), whatever ArchiveFormat and CompressionMethod say; no native 7-Zip library
-// is loaded, SetLibraryPath only records the path.
+// is loaded, SetLibraryPath ignores the path.
 using System.IO;
 using Ionic.Zip;
 
@@ -32,11 +32,8 @@ namespace SevenZip
 
     public class SevenZipCompressor
     {
-        private static string _libraryPath;
-
         public static void SetLibraryPath(string libraryPath)
         {
-            _libraryPath = libraryPath;
         }
 
         public OutArchiveFormat ArchiveFormat { get; set; }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
 namespace Jalmetec.Tests
 {
@@ -21,17 +22,8 @@ namespace Jalmetec.Tests
 
         public ServerFixture()
         {
-            // The test runs from tests/Jalmetec.Tests/bin/<Configuration>/; the server is built
-            // into stubs/Server/bin/<Configuration>/.
-            var baseDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            var root = baseDirectory;
-            while (!File.Exists(Path.Combine(root, "Jalmetec.sln")))
-            {
-                root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("Jalmetec.sln not found above " + baseDirectory);
-            }
-
-            var exe = Path.Combine(root, "stubs", "Server", "bin", Path.GetFileName(baseDirectory), "Server.exe");
-            SeedPath = Path.Combine(root, "stubs", "Server", "seed.json");
+            var exe = Path.Combine(BuildOutput(Path.Combine("stubs", "Server")), "Server.exe");
+            SeedPath = Path.Combine(Repository, "stubs", "Server", "seed.json");
             DataPath = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             FeedPath = Path.Combine(DataPath, "updates");
             Directory.CreateDirectory(FeedPath);
@@ -40,19 +32,29 @@ namespace Jalmetec.Tests
             var realtimePort = FreePort();
             Url = $"http://127.0.0.1:{port}";
             RealtimeUrl = $"ws://127.0.0.1:{realtimePort}/socket";
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{SeedPath}\" --feed \"{FeedPath}\" --realtime-port {realtimePort}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            });
-            // Drained so that the server never blocks on a full pipe; kept for failure messages.
-            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = ChildProcess.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{SeedPath}\" --feed \"{FeedPath}\" --realtime-port {realtimePort}"), output);
             WaitUntilAnswering();
         }
+
+        // The test runs from tests/Jalmetec.Tests/bin/<Configuration>/, below the folder of Jalmetec.sln.
+        static string BaseDirectory => AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+
+        public static string Repository
+        {
+            get
+            {
+                var root = BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "Jalmetec.sln")))
+                {
+                    root = Path.GetDirectoryName(root) ?? throw new InvalidOperationException("Jalmetec.sln not found above " + BaseDirectory);
+                }
+
+                return root;
+            }
+        }
+
+        // Where the solution builds a project: <repository>/<project>/bin/<Configuration>/.
+        public static string BuildOutput(string project) => Path.Combine(Repository, project, "bin", Path.GetFileName(BaseDirectory));
 
         // http://127.0.0.1:<port>, without a trailing slash: the agent's Settings.Url, and its
         // LogDumperUrl.
@@ -73,6 +75,30 @@ namespace Jalmetec.Tests
         {
             get { lock (output) return output.ToString(); }
         }
+
+        // GET and POST (JSON) at Url + path, the answer parsed.
+        public JToken Get(string path)
+        {
+            using (var client = new WebClient())
+            {
+                return JToken.Parse(client.DownloadString(Url + path));
+            }
+        }
+
+        public JToken Post(string path, JObject body)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                return JToken.Parse(client.UploadString(Url + path, body.ToString()));
+            }
+        }
+
+        // The devices the server holds, by uuid.
+        public JObject Devices() => (JObject)Get("/admin/devices");
+
+        // A device created for the shop, as the installer creates it: its uuid.
+        public string NewDevice() => (string)Post("/device_api/device", new JObject { ["apiKey"] = ShopApiKey, ["device"] = new JObject() })["uuid"];
 
         public void Dispose()
         {

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
 using LanlaLia;
 using LanlaLia.Squirrel;
 using Newtonsoft.Json.Linq;
@@ -40,48 +38,20 @@ namespace Jalmetec.Tests.Installer
         (int exitCode, string output) Install(string arguments)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanlaLia.exe");
-            var psi = new ProcessStartInfo("mono", $"\"{exe}\" --console {arguments}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = root,
-            };
+            var psi = new ProcessStartInfo("mono", $"\"{exe}\" --console {arguments}") { WorkingDirectory = root };
             psi.EnvironmentVariables["ProgramFiles"] = ProgramFiles;
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
-            var output = new StringBuilder();
-            using (var process = Process.Start(psi))
-            {
-                process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-                process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                if (!process.WaitForExit(180000))
-                {
-                    process.Kill();
-                }
-
-                process.WaitForExit();
-                lock (output) return (process.ExitCode, output.ToString());
-            }
-        }
-
-        JObject Devices()
-        {
-            using (var client = new WebClient())
-            {
-                return JObject.Parse(client.DownloadString(server.Url + "/admin/devices"));
-            }
+            return ChildProcess.Run(psi);
         }
 
         [Fact]
         public void Install_creates_the_device_on_the_server_registers_the_service_and_keeps_its_values()
         {
-            var before = Devices().Properties().Select(p => p.Name).ToList();
+            var before = server.Devices().Properties().Select(p => p.Name).ToList();
 
             var (exitCode, output) = Install($"-k {ServerFixture.ShopApiKey} -u {server.Url} -n \"Test PC\" -p 555 -c Acme -t bsod defrag --monitoring");
 
-            var device = Devices().Properties().Where(p => !before.Contains(p.Name)).Select(p => (JObject)p.Value).Single();
+            var device = server.Devices().Properties().Where(p => !before.Contains(p.Name)).Select(p => (JObject)p.Value).Single();
             Assert.Equal(ServerFixture.ShopApiKey, (string)device["api_key"]);
             Assert.Equal("Test PC", (string)device["device"]["customer_name"]);
             Assert.Equal("Acme", (string)device["device"]["customer_company_name"]);
@@ -129,26 +99,26 @@ namespace Jalmetec.Tests.Installer
         [Fact]
         public void A_key_the_server_refuses_stops_before_anything_is_installed()
         {
-            var before = Devices().Count;
+            var before = server.Devices().Count;
 
             var (exitCode, output) = Install($"-k not-a-shop-key -u {server.Url}");
 
             Assert.Contains("The API key could not be verified", output);
             Assert.NotEqual(0, exitCode);
-            Assert.Equal(before, Devices().Count);
+            Assert.Equal(before, server.Devices().Count);
             Assert.False(Directory.Exists(InstallFolder));
         }
 
         [Fact]
         public void A_relative_install_path_is_refused()
         {
-            var before = Devices().Count;
+            var before = server.Devices().Count;
 
             var (exitCode, output) = Install($"-k {ServerFixture.ShopApiKey} -u {server.Url} -i relative/dir");
 
             Assert.Contains("Installation path should be absolute, not relative", output);
             Assert.NotEqual(0, exitCode);
-            Assert.Equal(before, Devices().Count);
+            Assert.Equal(before, server.Devices().Count);
             Assert.False(Directory.Exists(Path.Combine(root, "relative")));
         }
 

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -34,47 +32,19 @@ namespace Jalmetec.Tests.Installer
         (int exitCode, string output) Install(string scenario, string arguments)
         {
             var host = FormsDriver.WriteHost(root);
-            var psi = new ProcessStartInfo("mono", $"\"{host}\" {scenario} {arguments}")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = root,
-            };
+            var psi = new ProcessStartInfo("mono", $"\"{host}\" {scenario} {arguments}") { WorkingDirectory = root };
             psi.EnvironmentVariables["DISPLAY"] = xvfb.Display;
             psi.EnvironmentVariables["MONO_PATH"] = AppDomain.CurrentDomain.BaseDirectory;
             psi.EnvironmentVariables["ProgramFiles"] = Path.Combine(root, "pf");
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
-            var output = new StringBuilder();
-            using (var process = Process.Start(psi))
-            {
-                process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-                process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                if (!process.WaitForExit(180000))
-                {
-                    process.Kill();
-                }
-
-                process.WaitForExit();
-                lock (output) return (process.ExitCode, output.ToString());
-            }
-        }
-
-        JObject Devices()
-        {
-            using (var client = new WebClient())
-            {
-                return JObject.Parse(client.DownloadString(server.Url + "/admin/devices"));
-            }
+            return ChildProcess.Run(psi);
         }
 
         JObject NewDevice(Action install)
         {
-            var before = Devices().Properties().Select(p => p.Name).ToList();
+            var before = server.Devices().Properties().Select(p => p.Name).ToList();
             install();
-            return Devices().Properties().Where(p => !before.Contains(p.Name)).Select(p => (JObject)p.Value).SingleOrDefault();
+            return server.Devices().Properties().Where(p => !before.Contains(p.Name)).Select(p => (JObject)p.Value).SingleOrDefault();
         }
 
         [Fact]

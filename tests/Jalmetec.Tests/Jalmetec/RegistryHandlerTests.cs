@@ -33,7 +33,8 @@ namespace Jalmetec.Tests.Part004
             try
             {
                 Assert.Equal("5", RegistryHandler.read_key(name));
-                Assert.Equal(RegistryValueKind.DWord, RegistryHandler.RegKey.GetValueKind(name));
+                using (var regKey = RegistryHandler.RegKey)
+                    Assert.Equal(RegistryValueKind.DWord, regKey.GetValueKind(name));
             }
             finally
             {

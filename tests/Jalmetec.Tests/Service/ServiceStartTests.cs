@@ -32,11 +32,8 @@ namespace Jalmetec.Tests.Part006
             this.server = server;
             installFolder = Path.Combine(root, "pf", "ZenveVia", "Jalmetec");
 
-            var configuration = Path.GetFileName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var repository = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(repository, "Jalmetec.sln"))) repository = Path.GetDirectoryName(repository.TrimEnd(Path.DirectorySeparatorChar));
-            var serviceOutput = Path.Combine(repository, "006_JalmetecService", "bin", configuration);
-            var runnerOutput = Path.Combine(repository, "003_JalmetecServiceRunner", "bin", configuration);
+            var serviceOutput = ServerFixture.BuildOutput("006_JalmetecService");
+            var runnerOutput = ServerFixture.BuildOutput("003_JalmetecServiceRunner");
 
             var version = AssemblyName.GetAssemblyName(Path.Combine(serviceOutput, "Jalmetec.Service.exe")).Version.ToString(3);
             appFolder = Path.Combine(installFolder, "app-" + version);
@@ -55,8 +52,8 @@ namespace Jalmetec.Tests.Part006
 
             // The device as the installer leaves it: created on the server, its uuid in the
             // registry. A ping check and a trigger interval are the options to look for.
-            uuid = (string)Call("POST", "/device_api/device", new JObject { ["apiKey"] = ServerFixture.ShopApiKey, ["device"] = new JObject() })["uuid"];
-            Call("POST", "/admin/devices/" + uuid, JObject.Parse(
+            uuid = server.NewDevice();
+            server.Post("/admin/devices/" + uuid, JObject.Parse(
                 "{device: {time_trigger_interval: 45}, options: {system_checks: [{id: 7, name: 'gateway', check_type: 'ping', remote_host: '127.0.0.1', schedule_every_seconds: 60, alarm_after: 3}]}}"));
             // Mono keeps each registry key as a folder (lower case) with its values in values.xml.
             var productKey = Path.Combine(root, "reg", "LocalMachine", (Environment.Is64BitOperatingSystem ? @"SOFTWARE\Wow6432Node\ZenveVia" : @"SOFTWARE\ZenveVia").ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar), "jalmetec");
@@ -68,15 +65,6 @@ namespace Jalmetec.Tests.Part006
         public void Dispose()
         {
             try { Directory.Delete(root, true); } catch { }
-        }
-
-        JToken Call(string method, string path, JObject body = null)
-        {
-            using (var client = new WebClient())
-            {
-                client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                return JToken.Parse(method == "GET" ? client.DownloadString(server.Url + path) : client.UploadString(server.Url + path, method, body.ToString()));
-            }
         }
 
         string RegistryValue(string name)
@@ -112,23 +100,11 @@ namespace Jalmetec.Tests.Part006
 
         Process Start(string workingDirectory, string fileName, string arguments, StringBuilder output)
         {
-            var psi = new ProcessStartInfo(fileName, arguments)
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = workingDirectory,
-            };
+            var psi = new ProcessStartInfo(fileName, arguments) { RedirectStandardInput = true, WorkingDirectory = workingDirectory };
             psi.EnvironmentVariables["ProgramFiles"] = Path.Combine(root, "pf");
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            var process = Process.Start(psi);
-            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
+            return ChildProcess.Start(psi, output);
         }
 
         static string Text(StringBuilder output)
@@ -145,10 +121,10 @@ namespace Jalmetec.Tests.Part006
             JObject device = null;
             for (var i = 0; i < 400; i++)
             {
-                device = (JObject)Call("GET", "/admin/devices/" + uuid);
+                device = (JObject)server.Get("/admin/devices/" + uuid);
                 if (device["system_information"] != null && device["version"] != null && RegistryValue("ping_checks") != null
-                    && Call("GET", "/admin/alerts?device_uuid=" + uuid).Any() && device["windows_update"] != null
-                    && Call("GET", "/admin/logs?device_uuid=" + uuid).Any()) break;
+                    && server.Get("/admin/alerts?device_uuid=" + uuid).Any() && device["windows_update"] != null
+                    && server.Get("/admin/logs?device_uuid=" + uuid).Any()) break;
                 if (process.HasExited) Assert.True(false, Text(output));
                 Thread.Sleep(100);
             }
@@ -160,7 +136,7 @@ namespace Jalmetec.Tests.Part006
             Assert.Equal("127.0.0.1", (string)pingChecks.Single()["remote_host"]);
             Assert.Equal("Demo Shop", RegistryValue("shop_name"));
             Assert.Equal("45", RegistryValue("timer_val"));
-            Assert.Contains(Call("GET", "/admin/alerts?device_uuid=" + uuid), alert => (string)alert["trigger"] == "time_trigger");
+            Assert.Contains(server.Get("/admin/alerts?device_uuid=" + uuid), alert => (string)alert["trigger"] == "time_trigger");
             Assert.All(WcfPorts, port => Assert.True(Listening(port), "port " + port));
         }
 

@@ -18,7 +18,10 @@ namespace Jalmetec.Service.Services.Triggers
             {
                 DebugHandler.write_debug("Updating Trigger Settings:", DebugType.Debug, null);
                 var requestableAlerts = StorageService.Current.Device.RequestableAlerts;
-                foreach (var name in RegistryHandler.RegKey.GetValueNames())
+                string[] names;
+                using (var regKey = RegistryHandler.RegKey)
+                    names = regKey.GetValueNames();
+                foreach (var name in names)
                 {
                     // Only registry values whose name contains "_trigger" are rewritten; other
                     // values in the key are left untouched.

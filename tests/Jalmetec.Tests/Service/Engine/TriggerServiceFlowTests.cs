@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Jalmetec.Contracts.Models;
 using Jalmetec.Service.Configuration;
@@ -28,15 +27,10 @@ namespace Jalmetec.Tests.Part006.Engine
         public TriggerServiceFlowTests(ServerFixture server)
         {
             this.server = server;
-            using (var client = new WebClient())
-            {
-                client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                deviceUuid = (string)JObject.Parse(client.UploadString(server.Url + "/device_api/device",
-                    new JObject { ["apiKey"] = ServerFixture.ShopApiKey, ["device"] = new JObject() }.ToString()))["uuid"];
-            }
+            deviceUuid = server.NewDevice();
 
             var configuration = JsonConvert.DeserializeObject<BrinefenServiceConfiguration>("{}");
-            var storage = new RealtimeCommServiceTests.DeviceStorage { Device = new Device { Uuid = deviceUuid } };
+            var storage = new FakeStorage { Device = new Device { Uuid = deviceUuid } };
             triggers = new TriggerService(null, new ServerApi(new Uri(server.Url), storage, configuration, null), check,
                 new BrinefenRegistryService("Jalmetec", vendorKey, Registry.CurrentUser));
         }
@@ -46,13 +40,7 @@ namespace Jalmetec.Tests.Part006.Engine
             Registry.CurrentUser.DeleteSubKeyTree(vendorKey, false);
         }
 
-        List<JObject> Alerts()
-        {
-            using (var client = new WebClient())
-            {
-                return JArray.Parse(client.DownloadString($"{server.Url}/admin/alerts?device_uuid={deviceUuid}")).Cast<JObject>().ToList();
-            }
-        }
+        List<JObject> Alerts() => server.Get($"/admin/alerts?device_uuid={deviceUuid}").Cast<JObject>().ToList();
 
         [Fact]
         public async Task An_alert_is_sent_then_cleared_once_its_check_resolves()
@@ -70,14 +58,10 @@ namespace Jalmetec.Tests.Part006.Engine
 
             // The stored status is now "not triggered", so a further resolved pass clears nothing,
             // not even an alert raised since by another path.
-            using (var client = new WebClient())
+            server.Post("/device_api/triggers", new JObject
             {
-                client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                client.UploadString(server.Url + "/device_api/triggers", new JObject
-                {
-                    ["device_uuid"] = deviceUuid, ["triggers"] = new JObject { ["no_av_trigger"] = new JObject { ["description"] = "raised elsewhere" } },
-                }.ToString());
-            }
+                ["device_uuid"] = deviceUuid, ["triggers"] = new JObject { ["no_av_trigger"] = new JObject { ["description"] = "raised elsewhere" } },
+            });
             await triggers.CheckTriggers(true);
             Assert.Equal(new[] { true, false }, Alerts().Select(a => (bool)a["cleared"]));
         }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalmetec.Contracts.Models;
@@ -11,6 +10,7 @@ using Jalmetec.Service.Services;
 using Jalmetec.Service.Services.Api;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Jalmetec.Tests.Part006.Engine;
 using Phoenix.Socket;
 using Xunit;
 
@@ -29,9 +29,9 @@ namespace Jalmetec.Tests.Part006
         public RealtimeCommServiceTests(ServerFixture server)
         {
             this.server = server;
-            deviceUuid = (string)Post("device_api/device", new JObject { ["apiKey"] = ServerFixture.ShopApiKey, ["device"] = new JObject() })["uuid"];
+            deviceUuid = server.NewDevice();
             var configuration = JsonConvert.DeserializeObject<BrinefenServiceConfiguration>(new JObject { ["WebSocketUrl"] = server.RealtimeUrl }.ToString());
-            var storage = new DeviceStorage { Device = new Device { Uuid = deviceUuid } };
+            var storage = new FakeStorage { Device = new Device { Uuid = deviceUuid } };
             realtime = new RealtimeCommService(null, configuration, new ServerApi(new Uri(server.Url), storage, configuration, null),
                 null, engine, new ScriptService(null, configuration), null, null, null, null, storage, null);
         }
@@ -44,7 +44,7 @@ namespace Jalmetec.Tests.Part006
             await realtime.Connect();
             Assert.Equal(State.Open, realtime.SocketState);
 
-            var id = (int)Post("admin/actions", new JObject { ["device_uuid"] = deviceUuid, ["name"] = "sync" })["id"];
+            var id = (int)server.Post("/admin/actions", new JObject { ["device_uuid"] = deviceUuid, ["name"] = "sync" })["id"];
 
             Assert.True(engine.Synced.Task.Wait(TimeSpan.FromSeconds(20)), "no sync\n" + server.Output);
             Assert.Equal("done", (string)WaitForDone(id)["status"]);
@@ -63,7 +63,7 @@ namespace Jalmetec.Tests.Part006
             try
             {
                 await realtime.Connect();
-                var id = (int)Post("admin/actions", new JObject
+                var id = (int)server.Post("/admin/actions", new JObject
                 {
                     ["device_uuid"] = deviceUuid, ["name"] = "run_script",
                     ["parameters"] = new JObject
@@ -90,7 +90,7 @@ namespace Jalmetec.Tests.Part006
         public async Task An_unknown_action_is_acknowledged_with_an_error()
         {
             await realtime.Connect();
-            var id = (int)Post("admin/actions", new JObject { ["device_uuid"] = deviceUuid, ["name"] = "make_coffee" })["id"];
+            var id = (int)server.Post("/admin/actions", new JObject { ["device_uuid"] = deviceUuid, ["name"] = "make_coffee" })["id"];
 
             var result = WaitForDone(id)["result"];
             Assert.False((bool)result["success"]);
@@ -100,7 +100,7 @@ namespace Jalmetec.Tests.Part006
         [Fact]
         public async Task The_stale_check_reconnects_and_takes_actions_queued_while_closed()
         {
-            var id = (int)Post("admin/actions", new JObject { ["device_uuid"] = deviceUuid, ["name"] = "sync" })["id"];
+            var id = (int)server.Post("/admin/actions", new JObject { ["device_uuid"] = deviceUuid, ["name"] = "sync" })["id"];
             Assert.Equal(State.Closed, realtime.SocketState);
 
             await realtime.CheckForStaleState();
@@ -126,22 +126,7 @@ namespace Jalmetec.Tests.Part006
             throw new TimeoutException($"action {id} not done\n{server.Output}");
         }
 
-        JArray Get(string path)
-        {
-            using (var client = new WebClient())
-            {
-                return JArray.Parse(client.DownloadString($"{server.Url}/{path}?device_uuid={deviceUuid}"));
-            }
-        }
-
-        JObject Post(string path, JObject body)
-        {
-            using (var client = new WebClient())
-            {
-                client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                return JObject.Parse(client.UploadString($"{server.Url}/{path}", body.ToString()));
-            }
-        }
+        JToken Get(string path) => server.Get($"/{path}?device_uuid={deviceUuid}");
 
         class SyncRecorder : IEngineService
         {
@@ -156,23 +141,6 @@ namespace Jalmetec.Tests.Part006
             public bool Initialize() => throw new NotSupportedException();
             public void Run() => throw new NotSupportedException();
             public void Stop() => throw new NotSupportedException();
-        }
-
-        internal class DeviceStorage : IStorageService
-        {
-            public Shop Shop => null;
-            public Device Device { get; set; }
-            public ISettings Settings => null;
-            public IManagedAntiVirusSettings ManagedAntiVirusSettings => null;
-            public IWindowsPatchManagementSettings WindowsPatchManagementSettings => null;
-            public IPatchManagementSettings PatchManagementSettings => null;
-            public RemoteApplication[] RemoteApplications => null;
-            public PingCheck[] PingChecks => null;
-            public void UpdateCustomerContracts(string name, string email, string phoneNumber) => throw new NotSupportedException();
-
-            public void Update(Shop newShop = null, Device newDevice = null, IManagedAntiVirusSettings newManagedAntiVirusSettings = null,
-                IPatchManagementSettings newPatchManagementSettings = null, IWindowsPatchManagementSettings newWindowsPatchManagementSettings = null,
-                PingCheck[] newPingChecks = null, RemoteApplication[] newRemoteApplications = null) => throw new NotSupportedException();
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using CSharpFunctionalExtensions;
 using Newtonsoft.Json;
 
@@ -9,16 +8,6 @@ namespace ZenveVia.Common.Tools
         /// <summary>
         /// Malformed JSON gives a failed Result with the parser's message instead of an exception.
         /// </summary>
-        public static Result<T> SafeDeserialize<T>(string json)
-        {
-            try
-            {
-                return Result.Ok(JsonConvert.DeserializeObject<T>(json));
-            }
-            catch (Exception e)
-            {
-                return Result.Fail<T>(e.Message);
-            }
-        }
+        public static Result<T> SafeDeserialize<T>(string json) => Result.Try(() => JsonConvert.DeserializeObject<T>(json));
     }
 }

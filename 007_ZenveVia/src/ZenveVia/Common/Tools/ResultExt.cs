@@ -12,17 +12,8 @@ namespace ZenveVia.Common.Tools
     /// </summary>
     public static class ResultExt
     {
-        public static Result<T> Try<T>(Func<T> func, bool logError = true, string name = null)
-        {
-            try
-            {
-                return Result.Ok(func());
-            }
-            catch (Exception e)
-            {
-                return Fail<T>(e, logError, name);
-            }
-        }
+        public static Result<T> Try<T>(Func<T> func, bool logError = true, string name = null) =>
+            Result.Try(func, ErrorHandler(logError, name));
 
         public static Result<T> Try<T>(Func<Result<T>> func, bool logError = true, string name = null)
         {
@@ -35,22 +26,12 @@ namespace ZenveVia.Common.Tools
             }
             catch (Exception e)
             {
-                return Fail<T>(e, logError, name);
+                return Result.Fail<T>(ErrorHandler(logError, name)(e));
             }
         }
 
-        public static Result TryAction(Action action, bool logError = true, string name = null)
-        {
-            try
-            {
-                action();
-                return Result.Ok();
-            }
-            catch (Exception e)
-            {
-                return Fail(e, logError, name);
-            }
-        }
+        public static Result TryAction(Action action, bool logError = true, string name = null) =>
+            Result.Try(action, ErrorHandler(logError, name));
 
         public static async Task<Result> TryAsync(Func<Task> func, bool logError = true, string name = null)
         {
@@ -61,7 +42,7 @@ namespace ZenveVia.Common.Tools
             }
             catch (Exception e)
             {
-                return Fail(e, logError, name);
+                return Result.Fail(ErrorHandler(logError, name)(e));
             }
         }
 
@@ -73,7 +54,7 @@ namespace ZenveVia.Common.Tools
             }
             catch (Exception e)
             {
-                return Fail<T>(e, logError, name);
+                return Result.Fail<T>(ErrorHandler(logError, name)(e));
             }
         }
 
@@ -135,18 +116,7 @@ namespace ZenveVia.Common.Tools
             return result;
         }
 
-        private static Result Fail(Exception e, bool logError, string name)
-        {
-            if (logError)
-                Log.Error(e, "{name} failed", name);
-            return Result.Fail(e.Message);
-        }
-
-        private static Result<T> Fail<T>(Exception e, bool logError, string name)
-        {
-            if (logError)
-                Log.Error(e, "{name} failed", name);
-            return Result.Fail<T>(e.Message);
-        }
+        private static Func<Exception, string> ErrorHandler(bool logError, string name) =>
+            logError ? LogError(name) : e => e.Message;
     }
 }
