@@ -70,7 +70,7 @@ namespace Server
             var body = method == "GET" || (contentType ?? "").StartsWith("multipart/") ? new JObject() : Parse(raw);
             switch (method + " " + path)
             {
-                // Installer and legacy PeltaVio calls (GAPS.md "Server calls").
+                // Installer and legacy PeltaVio calls.
                 case "GET device_api/auth":
                 {
                     var shop = Shop(query["shop_api_key"]);

@@ -7,9 +7,9 @@ using Serilog;
 namespace Jalmetec.Service.Services
 {
     /// <summary>
-    /// Finds antivirus products by their installed-program names and running processes, by the
-    /// WebRoot service's own detection, and by the Windows Security Center list when a WMI service
-    /// is given. Every source may be null and any source may fail; the others still count.
+    /// Finds antivirus products by their installed-program names and running processes, and by the
+    /// WebRoot service's own detection. Every source may be null and any source may fail; the others
+    /// still count. Its callers pass no WMI service.
     /// </summary>
     public class AVDetectorService : IAVDetectorService
     {
@@ -35,14 +35,12 @@ namespace Jalmetec.Service.Services
         private readonly IInstalledProgramsService _installedProgramsService;
         private readonly IProcessService _processService;
         private readonly IWebRootService _webRootService;
-        private readonly IWmiService _wmiService;
 
         public AVDetectorService(IInstalledProgramsService installedProgramsService, IProcessService processService, IWebRootService webRootService, IWmiService wmiService)
         {
             _installedProgramsService = installedProgramsService;
             _processService = processService;
             _webRootService = webRootService;
-            _wmiService = wmiService;
         }
 
         /// <summary>
@@ -69,43 +67,8 @@ namespace Jalmetec.Service.Services
             if (webRoot != null && webRoot.Value.IsSuccess && webRoot.Value.Value.installed)
                 found.Add(webRoot.Value.Value.antivirus);
 
-            foreach (var name in GetSecurityCenterAntiviruses())
-            {
-                if (found.All(av => !string.Equals(av.Name, name, StringComparison.OrdinalIgnoreCase)))
-                    found.Add(new Antivirus(name));
-            }
-
             Log.Debug("Antiviruses found: {@antiviruses}", found.Select(av => av.Name));
             return (found.Count > 0, found);
-        }
-
-        private IEnumerable<string> GetSecurityCenterAntiviruses()
-        {
-            if (_wmiService == null)
-                return Enumerable.Empty<string>();
-
-            try
-            {
-                using (var searcher = _wmiService.CreateSearcher(new WmiScope("root\\SecurityCenter2"), "SELECT displayName FROM AntiVirusProduct"))
-                {
-                    var names = new List<string>();
-                    foreach (var item in searcher.Query())
-                    {
-                        using (item)
-                        {
-                            if (item["displayName"] is string name && !string.IsNullOrWhiteSpace(name))
-                                names.Add(name);
-                        }
-                    }
-
-                    return names;
-                }
-            }
-            catch (Exception e)
-            {
-                Log.Warning(e, "Can't read antiviruses from the Security Center.");
-                return Enumerable.Empty<string>();
-            }
         }
     }
 }

@@ -10,28 +10,9 @@ namespace Jalmetec.Service.Services
     /// </summary>
     public class RebootService : IRebootService
     {
-        private readonly Func<bool> _isRebootPending;
-        private readonly Func<string, string, ProcessUtils.ProcessResult> _execute;
-
-        public RebootService()
-            : this(() => new SystemInformationService(RegistryService.Current, null).IsRebootPending(),
-                (file, arguments) => ProcessUtils.ExecuteHiddenApp(TimeSpan.FromMinutes(1), file, arguments, true))
-        {
-        }
-
-        /// <summary>
-        /// isRebootPending tells whether Windows waits for a restart; execute runs a program with
-        /// arguments and returns its result.
-        /// </summary>
-        public RebootService(Func<bool> isRebootPending, Func<string, string, ProcessUtils.ProcessResult> execute)
-        {
-            _isRebootPending = isRebootPending;
-            _execute = execute;
-        }
-
         public bool RebootIfRequired()
         {
-            if (!_isRebootPending())
+            if (!new SystemInformationService(RegistryService.Current, null).IsRebootPending())
             {
                 Log.Debug("No reboot is pending.");
                 return false;
@@ -43,7 +24,7 @@ namespace Jalmetec.Service.Services
 
         public bool Reboot(int secondsToWait = 30)
         {
-            var result = _execute("shutdown.exe", $"/r /t {secondsToWait}");
+            var result = ProcessUtils.ExecuteHiddenApp(TimeSpan.FromMinutes(1), "shutdown.exe", $"/r /t {secondsToWait}", true);
             if (result.IsCompletedCorrectly && result.ExitCode == 0)
             {
                 Log.Information("Reboot scheduled in {seconds} seconds.", secondsToWait);

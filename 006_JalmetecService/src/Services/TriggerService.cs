@@ -46,7 +46,7 @@ namespace Jalmetec.Service.Services
             }
             catch (Exception e)
             {
-                DebugHandler.write_debug("Trigger Checks: " + e.Message, DebugType.ERROR);
+                DebugHandler.write_debug("Trigger Checks: " + e.Message, DebugType.FAILED);
             }
         }
 

@@ -94,16 +94,6 @@ namespace Jalmetec.Tests.Installer
             });
         }
 
-        // Any dialog that opens (the installer's error message box): its title, then its button.
-        public static void Dialog()
-        {
-            On(WaitFor(f => true), form =>
-            {
-                Console.WriteLine("driver: dialog " + form.Text);
-                form.Controls.OfType<Button>().Single().PerformClick();
-            });
-        }
-
         static Form WaitFor(Func<Form, bool> match)
         {
             var deadline = DateTime.UtcNow + Timeout;

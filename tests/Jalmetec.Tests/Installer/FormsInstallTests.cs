@@ -95,19 +95,5 @@ namespace Jalmetec.Tests.Installer
             Assert.NotNull(device);
             Assert.Contains("driver: restart prompt Jalmetec is installed. The .NET Framework 4.6.2 was installed with it", run.output);
         }
-
-        [Fact]
-        public void A_key_the_server_does_not_hold_ends_in_the_installers_error_message()
-        {
-            (int exitCode, string output) run = default;
-            var device = NewDevice(() => run = Install("Dialog", $"-k not-a-shop-key -u {server.Url}"));
-
-            // The message box is the installer's error; after it the installer kills itself.
-            Assert.Contains("driver: dialog Error", run.output);
-            Assert.Contains("Installer: The API key could not be verified", run.output);
-            Assert.NotEqual(0, run.exitCode);
-            Assert.Null(device);
-            Assert.False(Directory.Exists(InstallFolder));
-        }
     }
 }

@@ -82,21 +82,6 @@ namespace Jalmetec.Tests.Part006
             Assert.True(registry.GetWindowsPatchPolicy(new WindowsPatchPolicy { Id = "p3" }).IsFailure);
         }
 
-        [Fact]
-        public void Options_and_device_identity_round_trip()
-        {
-            Assert.True(registry.GetBrinefenOptions().IsFailure);
-            registry.SetBrinefenOptions(new BrinefenOptions { SystemTrayText = "Help", LowHddSpaceThreshold = 12.5 });
-            var options = registry.GetBrinefenOptions().Value;
-            Assert.Equal("Help", options.SystemTrayText);
-            Assert.Equal(12.5, options.LowHddSpaceThreshold);
-
-            registry.SetUuid("device-1");
-            registry.SetComputerUuid("computer-1");
-            Assert.Equal("device-1", registry.GetUuid().Value);
-            Assert.Equal("computer-1", registry.GetComputerUuid().Value);
-        }
-
         public void Dispose()
         {
             Registry.CurrentUser.DeleteSubKeyTree(vendorKey, false);

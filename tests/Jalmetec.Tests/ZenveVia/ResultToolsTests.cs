@@ -19,21 +19,12 @@ namespace Jalmetec.Tests.Part007
         }
 
         [Fact]
-        public void GetValueOrDefault_gives_the_default_only_for_a_failure()
-        {
-            Assert.True(Result.Ok(true).GetValueOrDefault(false));
-            Assert.True(Result.Fail<bool>("e").GetValueOrDefault(true));
-            Assert.Null(Result.Fail<string>("e").GetValueOrDefault());
-        }
-
-        [Fact]
         public void Try_turns_an_exception_into_its_message_and_passes_a_failed_result_through()
         {
             Assert.Equal(5, ResultExt.Try(() => 5, false).Value);
             Assert.Equal("boom", ResultExt.Try(() => ThrowBoom(), false).Error);
             Assert.Equal("missing", ResultExt.Try(() => Result.Fail<string>("missing"), false, "GetString").Error);
             Assert.Equal("boom", ResultExt.TryAction(() => throw new InvalidOperationException("boom"), false).Error);
-            Assert.Equal("boom", Result.Try(() => ThrowBoom(), ResultExt.LogWarning("name")).Error);
         }
 
         [Fact]

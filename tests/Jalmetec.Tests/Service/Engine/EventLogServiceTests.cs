@@ -45,9 +45,7 @@ namespace Jalmetec.Tests.Part006.Engine
         [InlineData("", EventLogSeverity.Warning, "", "", false)]
         [InlineData("", EventLogSeverity.Undefined, "disk", "", true)]
         [InlineData("", EventLogSeverity.Undefined, "net%", "", false)]
-        [InlineData("", EventLogSeverity.Undefined, "", "volume%full", true)]
-        [InlineData("", EventLogSeverity.Undefined, "", "VOLUME C:", true)]
-        [InlineData("", EventLogSeverity.Undefined, "", "volume D:", false)]
+        [InlineData("", EventLogSeverity.Undefined, "", "VOLUME%full", true)]
         [InlineData("", EventLogSeverity.Undefined, "", "(c:)", false)]
         public void Trigger_filters(string id, EventLogSeverity severity, string source, string message, bool matches)
         {

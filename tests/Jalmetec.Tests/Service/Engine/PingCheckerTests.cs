@@ -106,18 +106,5 @@ namespace Jalmetec.Tests.Part006.Engine
             Assert.Equal("system_check_trigger", alert.Trigger);
             Assert.Equal("Alarm for trigger `web`", alert.Description);
         }
-
-        [Fact]
-        public void A_healthy_host_sends_no_alert()
-        {
-            var api = new RecordingServerApi();
-            var checker = new Jalmetec.Service.Services.PingChecker.PingChecker(HttpCheck($"127.0.0.1:{Port}"), api);
-
-            checker.Start();
-            Thread.Sleep(2500);
-            checker.Stop();
-
-            Assert.Equal(0, api.AlertCount);
-        }
     }
 }

@@ -1,52 +1,59 @@
-using System.Collections.Generic;
+using System;
+using System.IO;
 using Jalmetec.Service.Services;
+using Microsoft.Win32;
 using Xunit;
-using ZenveVia.Common.Tools;
 
 namespace Jalmetec.Tests.Part006.Engine
 {
-    // RebootIfRequired restarts only when Windows reports a pending reboot; a restart is
-    // shutdown.exe /r with the wait in seconds, and counts only when that command succeeds.
-    public class RebootServiceTests
+    // RebootIfRequired restarts only when Windows reports a pending reboot (here a computer
+    // rename: Mono's registry lowercases the key names that the other checks look for); a
+    // restart is shutdown.exe /r with the wait in seconds, and counts only when that succeeds.
+    // A shutdown.exe on PATH records its arguments and exits with the code in a file beside it.
+    public class RebootServiceTests : IDisposable
     {
-        readonly List<(string File, string Arguments)> commands = new List<(string, string)>();
-        ProcessUtils.ProcessResult answer = new ProcessUtils.ProcessResult { IsCompletedCorrectly = true, ExitCode = 0 };
+        const string ComputerNameKey = @"SYSTEM\CurrentControlSet\Control\ComputerName";
+        readonly string bin = Path.Combine(Path.GetTempPath(), "shutdown-" + Guid.NewGuid().ToString("N"));
+        readonly string path = Environment.GetEnvironmentVariable("PATH");
 
-        RebootService Create(bool pending) => new RebootService(() => pending, (file, arguments) =>
+        public RebootServiceTests()
         {
-            commands.Add((file, arguments));
-            return answer;
-        });
-
-        [Fact]
-        public void Nothing_happens_without_a_pending_reboot()
-        {
-            Assert.False(Create(false).RebootIfRequired());
-            Assert.Empty(commands);
+            Directory.CreateDirectory(bin);
+            var shutdown = Path.Combine(bin, "shutdown.exe");
+            File.WriteAllText(shutdown, $"#!/bin/sh\necho \"$@\" > '{bin}/args'\nexit $(cat '{bin}/code')\n");
+            File.WriteAllText(Path.Combine(bin, "code"), "0");
+            System.Diagnostics.Process.Start("chmod", $"+x \"{shutdown}\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         }
 
-        [Fact]
-        public void A_pending_reboot_restarts_after_the_default_wait()
+        public void Dispose()
         {
-            Assert.True(Create(true).RebootIfRequired());
-            Assert.Equal(new[] { ("shutdown.exe", "/r /t 30") }, commands);
+            Environment.SetEnvironmentVariable("PATH", path);
+            Registry.LocalMachine.DeleteSubKeyTree(ComputerNameKey, false);
+            Directory.Delete(bin, true);
         }
 
+        string Arguments => File.Exists(Path.Combine(bin, "args")) ? File.ReadAllText(Path.Combine(bin, "args")).Trim() : null;
+
         [Fact]
-        public void Reboot_passes_the_wait()
+        public void Only_a_pending_reboot_restarts_after_the_default_wait()
         {
-            Assert.True(Create(false).Reboot(5));
-            Assert.Equal(("shutdown.exe", "/r /t 5"), commands[0]);
+            Assert.False(new RebootService().RebootIfRequired());
+            Assert.Null(Arguments);
+
+            // A rename waiting for the restart: the active name differs from the configured one.
+            using (var key = Registry.LocalMachine.CreateSubKey(ComputerNameKey + @"\ActiveComputerName")) key.SetValue("ComputerName", "OLD-PC");
+            using (var key = Registry.LocalMachine.CreateSubKey(ComputerNameKey + @"\ComputerName")) key.SetValue("ComputerName", "NEW-PC");
+            Assert.True(new RebootService().RebootIfRequired());
+            Assert.Equal("/r /t 30", Arguments);
         }
 
         [Fact]
         public void A_failed_command_is_no_reboot()
         {
-            answer = ProcessUtils.ProcessResult.CreateFailed("denied");
-            Assert.False(Create(true).RebootIfRequired());
-
-            answer = new ProcessUtils.ProcessResult { IsCompletedCorrectly = true, ExitCode = 1190 };
-            Assert.False(Create(true).Reboot());
+            File.WriteAllText(Path.Combine(bin, "code"), "1190");
+            Assert.False(new RebootService().Reboot(5));
+            Assert.Equal("/r /t 5", Arguments);
         }
     }
 }

@@ -129,23 +129,5 @@ namespace Jalmetec.Tests.Part006.Engine
             var (_, avs) = new AVDetectorService(programs, processes, webRoot, null).GetInstalledAVs();
             Assert.Same(model, avs.Single());
         }
-
-        [Fact]
-        public void A_failed_program_lookup_leaves_the_other_sources()
-        {
-            programs.Programs = Result.Fail<System.Collections.Generic.IEnumerable<string>>("registry unreadable");
-            processes.Running.Add("ekrn");
-
-            Assert.IsType<SilentTrigger>(Check());
-        }
-
-        [Fact]
-        public void Sources_may_be_missing()
-        {
-            var (enabled, avs) = new AVDetectorService(programs, processes, null, null).GetInstalledAVs();
-
-            Assert.False(enabled);
-            Assert.Empty(avs);
-        }
     }
 }

@@ -6,7 +6,7 @@ namespace Jalmetec.Tests.Contracts
 {
     // Validate checks every attribute (Range too, not only Required), as an Emsisoft schedule
     // with an out-of-range day or hour must be refused.
-    public class ValidationModelBaseRules
+    public class ValidationModelBaseRulesTests
     {
         [Theory]
         [InlineData(0, 0)]

@@ -11,12 +11,12 @@ namespace Jalmetec.Tests.Runners
 {
     // Both runners choose among app-<version> folders beside their exe: newest parsable version
     // first, folders whose suffix is no version skipped, an older folder when the newest fails.
-    public class RunnerFolders : IDisposable
+    public class RunnerFoldersTests : IDisposable
     {
         readonly string root = Path.Combine(Path.GetTempPath(), "runner-" + Guid.NewGuid().ToString("N"));
         readonly string marker;
 
-        public RunnerFolders()
+        public RunnerFoldersTests()
         {
             Directory.CreateDirectory(root);
             marker = Path.Combine(root, "marker.txt");
@@ -53,7 +53,7 @@ namespace Jalmetec.Tests.Runners
             psi.EnvironmentVariables["RUNNER_MARKER"] = marker;
             using (var process = Process.Start(psi))
             {
-                for (var i = 0; i < 600 && !File.Exists(marker); i++) System.Threading.Thread.Sleep(100);
+                for (var i = 0; i < 600 && !(File.Exists(marker) && new FileInfo(marker).Length > 0); i++) System.Threading.Thread.Sleep(100);
                 if (!process.HasExited) process.Kill();
             }
             return File.Exists(marker) ? File.ReadAllText(marker) : null;

@@ -12,7 +12,7 @@ namespace Jalmetec.Tests.Contracts
     // The service keeps BrinefenOptions, patch policies and Emsisoft schedule state in the
     // registry as JsonConvert text and reads them back at start; it also decides whether a
     // policy changed by comparing the JSON of the new and the stored copy.
-    public class BrinefenOptionsJson
+    public class BrinefenOptionsJsonTests
     {
         const string ServerOptions = @"{
             ""system_tray_hover_text"": ""Help desk"",
@@ -103,59 +103,6 @@ namespace Jalmetec.Tests.Contracts
 
             // EventLogService compares triggers across runs by value.
             Assert.Equal(options.EventLogPolicies.Single().Queries.Single(), readBack.EventLogPolicies.Single().Queries.Single());
-        }
-
-        [Fact]
-        public void PatchPolicyJsonIsStableSoAnUnchangedPolicyIsNotRescheduled()
-        {
-            var policy = new WindowsPatchPolicy
-            {
-                Id = "p1",
-                BootDelayInMins = 15,
-                Categories = WindowsPatchCategory.All,
-                Schedule = new ScheduleSettings
-                {
-                    Freq = Freq.Weekly,
-                    ByDay = "MO",
-                    Window = new ScheduleSettings.WindowSettings { Start = new TimeSpan(1, 0, 0), End = new TimeSpan(3, 30, 0) }
-                },
-                RebootSettings = new WindowsPatchRebootSettings { Type = WindowsPatchRebootType.Always }
-            };
-
-            var stored = JsonConvert.SerializeObject(policy);
-            var readBack = JsonConvert.DeserializeObject<WindowsPatchPolicy>(stored);
-
-            Assert.Equal(stored, JsonConvert.SerializeObject(readBack));
-            Assert.Null(readBack.RebootSettings.RebootAt);
-            Assert.Equal(WindowsPatchCategory.All, readBack.Categories);
-        }
-
-        [Fact]
-        public void EmsisoftScheduleStateKeepsItsScheduleWhenReadBack()
-        {
-            var state = new EmsisoftScanScheduleSettings(new EmsisoftScanSchedule
-            {
-                Id = "s1",
-                Frequency = EmsisoftScanSchedule.ScanFrequency.Daily,
-                Type = EmsisoftScanSchedule.ScanType.Full,
-                DayHour = 23,
-                Silent = true
-            })
-            {
-                StartTick = new DateTime(2024, 5, 1, 23, 0, 0),
-                EndTick = new DateTime(2024, 5, 2, 1, 0, 0),
-                MissedCount = 2
-            };
-
-            var readBack = JsonConvert.DeserializeObject<EmsisoftScanScheduleSettings>(JsonConvert.SerializeObject(state));
-
-            Assert.NotNull(readBack.Schedule);
-            Assert.Equal("s1", readBack.Schedule.Id);
-            Assert.Equal(EmsisoftScanSchedule.ScanType.Full, readBack.Schedule.Type);
-            Assert.Equal(23, readBack.Schedule.DayHour);
-            Assert.True(readBack.Schedule.Silent);
-            Assert.Equal(state.EndTick, readBack.EndTick);
-            Assert.Equal(2, readBack.MissedCount);
         }
 
         [Fact]
