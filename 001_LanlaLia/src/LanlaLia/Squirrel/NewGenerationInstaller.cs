@@ -89,11 +89,11 @@ namespace LanlaLia.Squirrel
         }
 
         /// <summary>
-        /// The runners, service and tray app carry the product's name (ProductNameProvider), the
+        /// The runners, service, tray app and uninstaller carry the product's name (ProductNameProvider), the
         /// libraries keep theirs: Jalmetec.Service.Runner.exe becomes Brinefen.Service.Runner.exe.
         /// </summary>
         private static string ToProductFileName(string builtFileName) =>
-            builtFileName.StartsWith(BuiltName + ".Service.") || builtFileName.StartsWith(BuiltName + ".App.")
+            builtFileName.StartsWith(BuiltName + ".Service.") || builtFileName.StartsWith(BuiltName + ".App.") || builtFileName.StartsWith(BuiltName + ".Uninstaller.")
                 ? ProductNameProvider.Instanse.Name + builtFileName.Substring(BuiltName.Length)
                 : builtFileName;
     }
