@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -11,7 +13,10 @@ using System.Threading;
 using System.Windows.Forms;
 using Jalmetec.App;
 using Jalmetec.Contracts;
+using Jalmetec.Contracts.Models;
 using Jalmetec.Service.ClientCommunication;
+using Jalmetec.Service.Services;
+using Jalmetec.Tests.Part006.Engine;
 using Xunit;
 
 namespace Jalmetec.Tests.App
@@ -66,25 +71,7 @@ namespace Jalmetec.Tests.App
             host.Open();
             try
             {
-                // The tray as Program makes it: a NotifyIcon on a thread running the message loop.
-                // Mono posts Application.Exit's quit to the first WinForms thread of the process,
-                // which here may be another test's, so the loop is left to end with the process.
-                NotifyIcon icon = null;
-                MonitoringCallback callback = null;
-                var ready = new ManualResetEventSlim();
-                var ui = new Thread(() =>
-                {
-                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                    icon = new NotifyIcon();
-                    callback = new MonitoringCallback(icon);
-                    ready.Set();
-                    Application.Run();
-                });
-                ui.IsBackground = true;
-                ui.SetApartmentState(ApartmentState.STA);
-                ui.Start();
-                Assert.True(ready.Wait(TimeSpan.FromSeconds(30)), "no tray icon: the tests need an X display (xvfb-run)");
-
+                var (icon, callback, _) = Tray();
                 var client = new DuplexChannelFactory<IMonitoringService>(new InstanceContext(callback), binding, address).CreateChannel();
                 client.Subscribe();
                 client.Ping();
@@ -103,6 +90,63 @@ namespace Jalmetec.Tests.App
             {
                 host.Abort();
             }
+        }
+
+        [Fact]
+        public void TheMenuHoldsTheServicesRemoteApplicationsAndAClickRunsOne()
+        {
+            var address = $"net.tcp://127.0.0.1:{FreePort()}/Jalmetec/UserRequestService";
+            var binding = new NetTcpBinding(SecurityMode.None);
+            var storage = new FakeStorage { RemoteApplications = new[] { new RemoteApplication { Title = "Help desk", Application = "https://help.example/", Type = "browser" } } };
+            var run = new RecordingRemoteApplications();
+            var host = new ServiceHost(new UserRequestService(storage, run, null, null, null));
+            host.AddServiceEndpoint(typeof(IUserRequestService), binding, address);
+            host.Open();
+            try
+            {
+                var (icon, callback, ui) = Tray(new ChannelFactory<IUserRequestService>(binding, address).CreateChannel);
+                callback.UpdateShop(null, "Synced", false);
+
+                Assert.Equal(new[] { "Help desk", "Contact details" }, icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(item => item.Text));
+                ui.Send(_ => icon.ContextMenuStrip.Items[0].PerformClick(), null);
+                Assert.True(run.Titles.TryTake(out var title, TimeSpan.FromSeconds(30)), "the click didn't reach the service");
+                Assert.Equal("Help desk", title);
+            }
+            finally
+            {
+                host.Abort();
+            }
+        }
+
+        // The tray as Program makes it: a NotifyIcon on a thread running the message loop. Mono
+        // posts Application.Exit's quit to the first WinForms thread of the process, which here
+        // may be another test's, so the loop is left to end with the process.
+        static (NotifyIcon, MonitoringCallback, SynchronizationContext) Tray(Func<IUserRequestService> requests = null)
+        {
+            NotifyIcon icon = null;
+            MonitoringCallback callback = null;
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
+                icon = new NotifyIcon();
+                callback = new MonitoringCallback(icon, requests);
+                ready.Set();
+                Application.Run();
+            });
+            ui.IsBackground = true;
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            Assert.True(ready.Wait(TimeSpan.FromSeconds(30)), "no tray icon: the tests need an X display (xvfb-run)");
+            return (icon, callback, context);
+        }
+
+        class RecordingRemoteApplications : IRemoteApplicationsService
+        {
+            public readonly BlockingCollection<string> Titles = new BlockingCollection<string>();
+
+            public void RunApplication(string text) => Titles.Add(text);
         }
 
         static int FreePort()

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Jalmetec.App.Models;
 using Jalmetec.Contracts;
 using Jalmetec.Contracts.Models;
 using Jalmetec.Tools;
@@ -13,7 +16,8 @@ using Serilog;
 namespace Jalmetec.App
 {
     /// <summary>
-    /// What the service asks of the tray app (MonitoringService). The calls come on WCF threads, at
+    /// What the service asks of the tray app (MonitoringService), and the tray menu that makes the
+    /// user's requests to it (UserRequestService). The calls come on WCF threads, at
     /// once, so a dialog waiting for the user holds back no other call; the tray icon and the
     /// dialogs are handled on the UI thread the instance was made on.
     /// </summary>
@@ -30,11 +34,13 @@ namespace Jalmetec.App
 
         private readonly SynchronizationContext ui = SynchronizationContext.Current;
         private readonly NotifyIcon icon;
+        private readonly Func<IUserRequestService> requests;
         private string trayText = Title;
 
-        public MonitoringCallback(NotifyIcon icon)
+        public MonitoringCallback(NotifyIcon icon, Func<IUserRequestService> requests = null)
         {
             this.icon = icon;
+            this.requests = requests ?? (() => Requests.Value.CreateChannel());
         }
 
         /// <summary>
@@ -68,6 +74,23 @@ namespace Jalmetec.App
             {
                 SetText(trayText);
                 icon.Visible = !TrayHidden;
+            });
+            Request(requests =>
+            {
+                var applications = requests.RemoteApplications ?? new RemoteApplication[0];
+                Ui(() => icon.ContextMenuStrip = Menu(applications));
+            });
+        }
+
+        /// <summary>
+        /// After each Subscribe: the tray as the last sync left it, for an app started after it.
+        /// </summary>
+        public void Subscribed()
+        {
+            Request(requests =>
+            {
+                var options = requests.Device?.BrinefenOptionStorage;
+                UpdateShop(requests.Shop, options?.SystemTrayText, options?.SystemTrayHidden ?? false);
             });
         }
 
@@ -139,9 +162,102 @@ namespace Jalmetec.App
             return result;
         }
 
-        private static void Request(Action<IUserRequestService> call)
+        /// <summary>
+        /// The shop's remote applications, then the contact details; a click calls the service off
+        /// the UI thread.
+        /// </summary>
+        private ContextMenuStrip Menu(RemoteApplication[] applications)
         {
-            var channel = Requests.Value.CreateChannel();
+            var menu = new ContextMenuStrip();
+            foreach (var application in applications)
+            {
+                menu.Items.Add(application.Title, null, (sender, e) => Task.Run(() =>
+                {
+                    if (application.RequestFormPolicy == null)
+                    {
+                        Request(requests => requests.RunRemoteApplication(application.Title));
+                    }
+                    else
+                    {
+                        SendRequest(application.RequestFormPolicy);
+                    }
+                }));
+            }
+            menu.Items.Add("Contact details", null, (sender, e) => Task.Run(UpdateContacts));
+            return menu;
+        }
+
+        private void SendRequest(ContactFormPolicy policy)
+        {
+            var (values, withScreenshot) = Ui(() => Fill(policy.Name ?? Title, $"{policy.InstructionsTitle}\n{policy.InstructionsBody}",
+                new[] { "Subject", "Description", "Name", "E-mail", "Phone" }, new string[5], texts => Missing(policy, texts), "Attach a screenshot"));
+            if (values == null)
+            {
+                return;
+            }
+
+            var screenshotPath = Path.Combine(Path.GetTempPath(), $"{Title}-request-screenshot.png");
+            if (!withScreenshot || !ScreenCapture.TakeSnapshot(screenshotPath))
+            {
+                screenshotPath = null;
+            }
+            var contactInfo = $"Name: {values[2]}\nE-mail: {values[3]}\nPhone: {values[4]}";
+            var sent = false;
+            Request(requests => sent = requests.SendBrinefenRequestService(values[0], values[1], policy.TicketProblemType, policy.UserId,
+                policy.TicketTypeId, contactInfo, screenshotPath, policy.CustomFields).Result);
+            Log.Information("Request sent: {sent}", sent);
+            Ui(() => sent
+                ? MessageBox.Show(policy.SuccessBody, policy.SuccessTitle ?? Title, MessageBoxButtons.OK, MessageBoxIcon.Information)
+                : MessageBox.Show(policy.DefaultError?.Body ?? "The request could not be sent.", policy.DefaultError?.Title ?? Title, MessageBoxButtons.OK, MessageBoxIcon.Error));
+        }
+
+        /// <summary>
+        /// The contact field the policy requires that is left empty, or null.
+        /// </summary>
+        private static string Missing(ContactFormPolicy policy, string[] texts)
+        {
+            var noEmail = string.IsNullOrWhiteSpace(texts[3]);
+            var noPhone = string.IsNullOrWhiteSpace(texts[4]);
+            if (policy.RequireName == true && string.IsNullOrWhiteSpace(texts[2]))
+            {
+                return "Please enter your name.";
+            }
+            switch (policy.OtherFieldRequirements)
+            {
+                case RequestFormFieldRequirements.RequireEmail when noEmail:
+                case RequestFormFieldRequirements.RequirePhoneAndEmail when noEmail:
+                    return "Please enter your e-mail address.";
+                case RequestFormFieldRequirements.RequirePhone when noPhone:
+                case RequestFormFieldRequirements.RequirePhoneAndEmail when noPhone:
+                    return "Please enter your phone number.";
+                case RequestFormFieldRequirements.RequirePhoneOrEmail when noEmail && noPhone:
+                    return "Please enter your e-mail address or phone number.";
+            }
+            return null;
+        }
+
+        private void UpdateContacts()
+        {
+            GenericContact contact = null;
+            Request(requests =>
+            {
+                var device = requests.Device;
+                contact = new GenericContact { Name = device?.CustomerName, Email = device?.CustomerEmail, Phone = device?.CustomerPhoneNumber };
+            });
+            var (values, _) = contact == null ? (null, false) : Ui(() => Fill("Contact details", "How your technician can reach you:",
+                new[] { "Name", "E-mail", "Phone" }, new[] { contact.Name, contact.Email, contact.Phone }, texts => null));
+            if (values == null)
+            {
+                return;
+            }
+
+            contact = new GenericContact { Name = values[0], Email = values[1], Phone = values[2] };
+            Request(requests => requests.UpdateCustomerContacts(contact.Name, contact.Email, contact.Phone));
+        }
+
+        private void Request(Action<IUserRequestService> call)
+        {
+            var channel = requests();
             try
             {
                 call(channel);
@@ -174,6 +290,47 @@ namespace Jalmetec.App
                 form.Controls.Add(buttons);
                 form.Controls.Add(new Label { Text = text, Dock = withTextBox ? DockStyle.Top : DockStyle.Fill, Height = 80 });
                 return form.ShowDialog() == DialogResult.Yes ? answer.Text : null;
+            }
+        }
+
+        /// <summary>
+        /// Labelled boxes (Description takes several lines), a check box if checkText is given, and
+        /// Send/Cancel; Send is refused with missing's text while it gives one. Returns the boxes'
+        /// texts and the check, or null texts for Cancel.
+        /// </summary>
+        private static (string[], bool) Fill(string title, string text, string[] labels, string[] values, Func<string[], string> missing, string checkText = null)
+        {
+            using (var form = new Form { Text = title, Width = 420, Height = 200 + 30 * labels.Length, StartPosition = FormStartPosition.CenterScreen, TopMost = true })
+            {
+                var fields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
+                var boxes = labels.Select((label, i) => new TextBox { Text = values[i], Width = 280, Multiline = label == "Description", Height = label == "Description" ? 80 : 20 }).ToArray();
+                for (var i = 0; i < labels.Length; i++)
+                {
+                    fields.Controls.Add(new Label { Text = labels[i], AutoSize = true });
+                    fields.Controls.Add(boxes[i]);
+                }
+                var check = new CheckBox { Text = checkText, Dock = DockStyle.Bottom, Visible = checkText != null };
+                var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
+                var send = new Button { Text = "Send", AutoSize = true };
+                buttons.Controls.Add(new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, AutoSize = true });
+                buttons.Controls.Add(send);
+                send.Click += (sender, e) =>
+                {
+                    var error = missing(boxes.Select(box => box.Text).ToArray());
+                    if (error == null)
+                    {
+                        form.DialogResult = DialogResult.OK;
+                    }
+                    else
+                    {
+                        MessageBox.Show(form, error, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    }
+                };
+                form.Controls.Add(fields);
+                form.Controls.Add(check);
+                form.Controls.Add(buttons);
+                form.Controls.Add(new Label { Text = text, Dock = DockStyle.Top, Height = 60 });
+                return form.ShowDialog() == DialogResult.OK ? (boxes.Select(box => box.Text).ToArray(), check.Checked) : (null, false);
             }
         }
     }

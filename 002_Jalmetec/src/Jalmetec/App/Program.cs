@@ -14,7 +14,7 @@ using Serilog;
 namespace Jalmetec.App
 {
     /// <summary>
-    /// The tray app the runner starts: one instance, a tray icon, and a session with the service's
+    /// The tray app the runner starts: a tray icon with its menu, and a session with the service's
     /// IMonitoringService, pinged well inside the service's two-minute heartbeat. It runs until the
     /// service sends ApplicationShutdownRequired or the process is ended.
     /// </summary>
@@ -26,32 +26,23 @@ namespace Jalmetec.App
         public static void Main(string[] args)
         {
             Logger.ConfigureLocal(false, typeof(Program).GetAssemblyVersion());
-            using (new Mutex(true, $"{ProductNameProvider.Instanse.Name}.App", out var createdNew))
+            Log.Information("Starting the app {version}", typeof(Program).GetAssemblyVersion());
+            // The callbacks come on WCF threads and are handed to this thread's message loop.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            using (var icon = new NotifyIcon { Icon = SystemIcons.Application, Text = ProductNameProvider.Instanse.Name, Visible = true })
             {
-                if (!createdNew)
-                {
-                    Log.Information("The app is already running");
-                    return;
-                }
-
-                Log.Information("Starting the app {version}", typeof(Program).GetAssemblyVersion());
-                // The callbacks come on WCF threads and are handed to this thread's message loop.
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                using (var icon = new NotifyIcon { Icon = SystemIcons.Application, Text = ProductNameProvider.Instanse.Name, Visible = true })
-                {
-                    var callback = new MonitoringCallback(icon);
-                    new Thread(() => KeepSubscribed(callback)) { IsBackground = true }.Start();
-                    Application.Run();
-                }
-                Log.Information("The app stopped");
+                var callback = new MonitoringCallback(icon);
+                new Thread(() => KeepSubscribed(callback)) { IsBackground = true }.Start();
+                Application.Run();
             }
+            Log.Information("The app stopped");
         }
 
         /// <summary>
         /// Subscribes, then pings; when the service can't be reached (not started yet, restarted),
         /// the next round subscribes on a new channel.
         /// </summary>
-        private static void KeepSubscribed(IMonitoringCallback callback)
+        private static void KeepSubscribed(MonitoringCallback callback)
         {
             IMonitoringService service = null;
             while (true)
@@ -64,6 +55,7 @@ namespace Jalmetec.App
                         service = new DuplexChannelFactory<IMonitoringService>(new InstanceContext(callback), binding, address).CreateChannel();
                         service.Subscribe();
                         Log.Information("Subscribed on IMonitoringService");
+                        callback.Subscribed();
                     }
                     service.Ping();
                 }

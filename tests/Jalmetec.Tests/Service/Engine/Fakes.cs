@@ -81,7 +81,7 @@ namespace Jalmetec.Tests.Part006.Engine
         public IManagedAntiVirusSettings ManagedAntiVirusSettings => null;
         public IWindowsPatchManagementSettings WindowsPatchManagementSettings => null;
         public IPatchManagementSettings PatchManagementSettings => null;
-        public RemoteApplication[] RemoteApplications => new RemoteApplication[0];
+        public RemoteApplication[] RemoteApplications { get; set; } = new RemoteApplication[0];
         public PingCheck[] PingChecks => new PingCheck[0];
         public void UpdateCustomerContracts(string name, string email, string phoneNumber) => throw new NotSupportedException();
         public void Update(Shop newShop = null, Device newDevice = null, IManagedAntiVirusSettings newManagedAntiVirusSettings = null,
