@@ -10,6 +10,7 @@ namespace Fclp
     /// Parses "-x value", "--name value", "--name=value" and "-x:value". Bare bools are true;
     /// lists take the values up to the next option; options nobody set up are ignored.
     /// Callbacks fire in setup order, with the default when the option is absent and one was set.
+    /// When help is asked for, the help is shown and no option is bound.
     /// </summary>
     public class FluentCommandLineParser
     {
@@ -87,6 +88,12 @@ namespace Fclp
                 }
             }
 
+            if (helpCalled)
+            {
+                HelpOption.ShowHelp(_options);
+                return new CommandLineParserResult(new List<string>()) { HelpCalled = true };
+            }
+
             var errors = new List<string>();
             foreach (var option in _options)
             {
@@ -95,11 +102,6 @@ namespace Fclp
                 {
                     errors.Add(error);
                 }
-            }
-
-            if (helpCalled)
-            {
-                HelpOption.ShowHelp(_options);
             }
 
             return new CommandLineParserResult(errors);
@@ -137,6 +139,8 @@ namespace Fclp
         }
 
         public bool HasErrors => _errors.Count > 0;
+
+        public bool HelpCalled { get; set; }
 
         public string ErrorText => string.Join(Environment.NewLine, _errors);
     }

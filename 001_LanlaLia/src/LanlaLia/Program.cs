@@ -116,9 +116,9 @@ namespace LanlaLia
                 if (installationConfig.CustomerFacing && ProductNameProvider.Instanse.Name == "Jalmetec")
                 {
                     var installProgress = new frmProgress(installationConfig);
-                    installProgress.set_message("Please wait. Loading...");
                     installProgress.Show();
                     installProgress.BringToFront();
+                    installProgress.set_message("Please wait. Loading...");
 
                     // The blocking shop lookup runs while the progress form is visible, and the
                     // form closes once the dialog is built.

@@ -41,6 +41,8 @@ namespace Jalmetec.Tests.Installer
             var psi = new ProcessStartInfo("mono", $"\"{exe}\" --console {arguments}") { WorkingDirectory = root };
             psi.EnvironmentVariables["ProgramFiles"] = ProgramFiles;
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
+            // No X display, as from a plain console: a message box fails at once instead of waiting.
+            psi.EnvironmentVariables.Remove("DISPLAY");
             return ChildProcess.Run(psi);
         }
 
@@ -120,6 +122,18 @@ namespace Jalmetec.Tests.Installer
             Assert.NotEqual(0, exitCode);
             Assert.Equal(before, server.Devices().Count);
             Assert.False(Directory.Exists(Path.Combine(root, "relative")));
+        }
+
+        [Fact]
+        public void Help_lists_the_options_and_installs_nothing()
+        {
+            var before = server.Devices().Count;
+
+            var (_, output) = Install($"--help -k {ServerFixture.ShopApiKey} -u {server.Url}");
+
+            Assert.Contains("Device contact phone number", output);
+            Assert.Equal(before, server.Devices().Count);
+            Assert.False(Directory.Exists(InstallFolder));
         }
 
         [Fact]

@@ -9,13 +9,11 @@ namespace LanlaLia
     /// </summary>
     public partial class frmCustomerInstaller : Form
     {
-        private readonly Shop _shop;
         private readonly InstallationConfig _installationConfig;
 
         public frmCustomerInstaller(Shop shop, InstallationConfig installationConfig)
         {
             _installationConfig = installationConfig;
-            _shop = shop;
             InitializeComponent();
 
             lblShopName.Text = shop.Name;

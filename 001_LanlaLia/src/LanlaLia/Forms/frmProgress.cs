@@ -8,11 +8,8 @@ namespace LanlaLia
     /// </summary>
     public partial class frmProgress : Form
     {
-        private readonly InstallationConfig _installationConfig;
-
         public frmProgress(InstallationConfig installationConfig)
         {
-            _installationConfig = installationConfig;
             InitializeComponent();
             Text = ProductNameProvider.Instanse.Name + " Setup";
         }

@@ -43,6 +43,7 @@ namespace LanlaLia
             // 
             // btnRestartNow
             // 
+            this.btnRestartNow.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.btnRestartNow.Location = new System.Drawing.Point(162, 76);
             this.btnRestartNow.Name = "btnRestartNow";
             this.btnRestartNow.Size = new System.Drawing.Size(105, 23);

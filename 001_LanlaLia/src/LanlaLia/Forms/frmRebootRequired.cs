@@ -11,11 +11,8 @@ namespace LanlaLia
     /// </summary>
     public partial class frmRebootRequired : Form
     {
-        private readonly InstallationConfig _installationConfig;
-
         public frmRebootRequired(InstallationConfig installationConfig)
         {
-            _installationConfig = installationConfig;
             InitializeComponent();
             Text = ProductNameProvider.Instanse.Name + " Setup";
             lblMessage.Text = string.Format(lblMessage.Text, ProductNameProvider.Instanse.Name);
