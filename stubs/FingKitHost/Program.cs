@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -23,7 +24,9 @@ namespace FingKitHost
                 return 1;
             }
 
-            var pipeName = args[0].Substring(args[0].LastIndexOf('\\') + 1);
+            // Mono's process start parses arguments with shell rules and drops the backslashes,
+            // so the path comes as \\.\pipe\<name> or as \.pipe<name>.
+            var pipeName = Regex.Replace(args[0], @"^\\*\.\\*pipe\\*", "");
             using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
             {
                 pipe.WaitForConnection();

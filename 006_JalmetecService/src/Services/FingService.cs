@@ -122,7 +122,7 @@ namespace Jalmetec.Service.Services
             }, false, "FingScan");
         }
 
-        private Task<Result> StartFingKitHostAndRunScan()
+        private async Task<Result> StartFingKitHostAndRunScan()
         {
             var fingKitProxy = _fingKitProxyFactory.ConnectToFingKit(FingKitHostPipeName);
 
@@ -130,7 +130,7 @@ namespace Jalmetec.Service.Services
             {
                 var fingKitHostStartResult = _exeRunner.Start(FingKitHostExePath, new[] {FingKitHostPipeNameForHost});
                 
-                return fingKitHostStartResult
+                return await fingKitHostStartResult
                     .OnSuccess(async (Process fingHostProcess) =>
                     {
                         using (fingHostProcess)

@@ -130,8 +130,10 @@ namespace Jalmetec.Tests.Part006.Engine
     {
         public Result<IEnumerable<string>> Programs = Result.Ok<IEnumerable<string>>(new string[0]);
 
+        public Result<bool> Installed = Result.Ok(false);
+
         public Result<IEnumerable<string>> GetInstalledPrograms() => Programs;
-        public Result<bool> IsProgramInstalled(string name) => throw new NotSupportedException();
+        public Result<bool> IsProgramInstalled(string name) => Installed;
         public Result<string> GetUninstaller(string keyNameOrDisplayName) => throw new NotSupportedException();
     }
 
