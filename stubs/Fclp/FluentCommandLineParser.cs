@@ -91,7 +91,7 @@ namespace Fclp
             if (helpCalled)
             {
                 HelpOption.ShowHelp(_options);
-                return new CommandLineParserResult(new List<string>()) { HelpCalled = true };
+                return new CommandLineParserResult(new List<string>());
             }
 
             var errors = new List<string>();
@@ -139,8 +139,6 @@ namespace Fclp
         }
 
         public bool HasErrors => _errors.Count > 0;
-
-        public bool HelpCalled { get; set; }
 
         public string ErrorText => string.Join(Environment.NewLine, _errors);
     }
