@@ -95,7 +95,8 @@ namespace Jalmetec.Tests.App
         [Fact]
         public void TheMenuHoldsTheServicesRemoteApplicationsAndAClickRunsOne()
         {
-            var address = $"net.tcp://127.0.0.1:{FreePort()}/Jalmetec/UserRequestService";
+            // The app's own endpoint (002_Jalmetec/App.config, the test host's config).
+            var address = "net.tcp://127.0.0.1:8302/Jalmetec/UserRequestService";
             var binding = new NetTcpBinding(SecurityMode.None);
             var storage = new FakeStorage { RemoteApplications = new[] { new RemoteApplication { Title = "Help desk", Application = "https://help.example/", Type = "browser" } } };
             var run = new RecordingRemoteApplications();
@@ -104,7 +105,7 @@ namespace Jalmetec.Tests.App
             host.Open();
             try
             {
-                var (icon, callback, ui) = Tray(new ChannelFactory<IUserRequestService>(binding, address).CreateChannel);
+                var (icon, callback, ui) = Tray();
                 callback.UpdateShop(null, "Synced", false);
 
                 Assert.Equal(new[] { "Help desk", "Contact details" }, icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(item => item.Text));
@@ -121,7 +122,7 @@ namespace Jalmetec.Tests.App
         // The tray as Program makes it: a NotifyIcon on a thread running the message loop. Mono
         // posts Application.Exit's quit to the first WinForms thread of the process, which here
         // may be another test's, so the loop is left to end with the process.
-        static (NotifyIcon, MonitoringCallback, SynchronizationContext) Tray(Func<IUserRequestService> requests = null)
+        static (NotifyIcon, MonitoringCallback, SynchronizationContext) Tray()
         {
             NotifyIcon icon = null;
             MonitoringCallback callback = null;
@@ -131,7 +132,7 @@ namespace Jalmetec.Tests.App
             {
                 SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
                 icon = new NotifyIcon();
-                callback = new MonitoringCallback(icon, requests);
+                callback = new MonitoringCallback(icon);
                 ready.Set();
                 Application.Run();
             });

@@ -34,13 +34,11 @@ namespace Jalmetec.App
 
         private readonly SynchronizationContext ui = SynchronizationContext.Current;
         private readonly NotifyIcon icon;
-        private readonly Func<IUserRequestService> requests;
         private string trayText = Title;
 
-        public MonitoringCallback(NotifyIcon icon, Func<IUserRequestService> requests = null)
+        public MonitoringCallback(NotifyIcon icon)
         {
             this.icon = icon;
-            this.requests = requests ?? (() => Requests.Value.CreateChannel());
         }
 
         /// <summary>
@@ -255,9 +253,9 @@ namespace Jalmetec.App
             Request(requests => requests.UpdateCustomerContacts(contact.Name, contact.Email, contact.Phone));
         }
 
-        private void Request(Action<IUserRequestService> call)
+        private static void Request(Action<IUserRequestService> call)
         {
-            var channel = requests();
+            var channel = Requests.Value.CreateChannel();
             try
             {
                 call(channel);
