@@ -20,6 +20,24 @@ namespace Jalmetec.Tests
             return process;
         }
 
+        // Kills the process if it still runs, and disposes it.
+        public static void Stop(Process process)
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit(5000);
+                }
+            }
+            catch (System.InvalidOperationException)
+            {
+            }
+
+            process.Dispose();
+        }
+
         // Runs the process to its end (killed after 3 minutes): its exit code and output.
         public static (int exitCode, string output) Run(ProcessStartInfo psi)
         {

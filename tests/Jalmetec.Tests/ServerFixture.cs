@@ -102,23 +102,12 @@ namespace Jalmetec.Tests
 
         public void Dispose()
         {
-            try
-            {
-                if (!process.HasExited)
-                {
-                    process.Kill();
-                    process.WaitForExit(5000);
-                }
-            }
-            catch (InvalidOperationException)
-            {
-            }
-
-            process.Dispose();
+            ChildProcess.Stop(process);
             try { Directory.Delete(DataPath, true); } catch { }
         }
 
-        static int FreePort()
+        // A loopback port nothing listens on.
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -6,8 +6,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using System.Windows.Forms;
@@ -63,7 +61,7 @@ namespace Jalmetec.Tests.App
         [Fact]
         public void AfterSubscribeAndPingTheServiceReachesTheTray()
         {
-            var address = $"net.tcp://127.0.0.1:{FreePort()}/Jalmetec/MonitoringService";
+            var address = $"net.tcp://127.0.0.1:{ServerFixture.FreePort()}/Jalmetec/MonitoringService";
             var binding = new NetTcpBinding(SecurityMode.None);
             var service = new MonitoringService();
             var host = new ServiceHost(service);
@@ -148,15 +146,6 @@ namespace Jalmetec.Tests.App
             public readonly BlockingCollection<string> Titles = new BlockingCollection<string>();
 
             public void RunApplication(string text) => Titles.Add(text);
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

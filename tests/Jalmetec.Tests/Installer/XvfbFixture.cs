@@ -36,19 +36,7 @@ namespace Jalmetec.Tests.Installer
 
         public void Dispose()
         {
-            try
-            {
-                if (!process.HasExited)
-                {
-                    process.Kill();
-                    process.WaitForExit(5000);
-                }
-            }
-            catch (InvalidOperationException)
-            {
-            }
-
-            process.Dispose();
+            ChildProcess.Stop(process);
         }
     }
 }

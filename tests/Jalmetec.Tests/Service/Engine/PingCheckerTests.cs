@@ -59,15 +59,6 @@ namespace Jalmetec.Tests.Part006.Engine
             listener.Stop();
         }
 
-        static int ClosedPort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         static PingCheck HttpCheck(string host, int everySeconds = 1) =>
             new PingCheck { Name = "web", CheckType = "http", RemoteHost = host, ScheduleValue = everySeconds, ReArmAfter = 600 };
 
@@ -85,7 +76,7 @@ namespace Jalmetec.Tests.Part006.Engine
             var failing = new Jalmetec.Service.Services.PingChecker.PingChecker(HttpCheck($"http://127.0.0.1:{Port}/health"), new RecordingServerApi());
             Assert.False(await failing.Check());
 
-            var closed = new Jalmetec.Service.Services.PingChecker.PingChecker(HttpCheck($"127.0.0.1:{ClosedPort()}"), new RecordingServerApi());
+            var closed = new Jalmetec.Service.Services.PingChecker.PingChecker(HttpCheck($"127.0.0.1:{ServerFixture.FreePort()}"), new RecordingServerApi());
             Assert.False(await closed.Check());
         }
 
@@ -93,7 +84,7 @@ namespace Jalmetec.Tests.Part006.Engine
         public void Lasting_failures_send_one_alert()
         {
             var api = new RecordingServerApi();
-            var checker = new Jalmetec.Service.Services.PingChecker.PingChecker(HttpCheck($"127.0.0.1:{ClosedPort()}"), api);
+            var checker = new Jalmetec.Service.Services.PingChecker.PingChecker(HttpCheck($"127.0.0.1:{ServerFixture.FreePort()}"), api);
 
             checker.Start();
             var watch = Stopwatch.StartNew();
