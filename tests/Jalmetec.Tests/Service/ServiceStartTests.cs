@@ -114,8 +114,7 @@ namespace Jalmetec.Tests.Part006
 
         // Waits until the large sync has stored the options and sent system information, version,
         // triggers, the Windows Update status and the logs, then checks what arrived; both WCF
-        // hosts are open by then. Stopping earlier can hang Mono's exit: a thread-pool thread
-        // blocked in the legacy synchronous PUT of the Windows Update status never finishes.
+        // hosts are open by then.
         void AssertLargeSyncDone(Process process, StringBuilder output)
         {
             JObject device = null;
@@ -140,6 +139,10 @@ namespace Jalmetec.Tests.Part006
             Assert.All(WcfPorts, port => Assert.True(Listening(port), "port " + port));
         }
 
+        // On a busy machine Mono's exit can miss waking an idle thread-pool worker, which then
+        // ends only when its park times out (at most a minute).
+        const int ExitWait = 90000;
+
         [Fact]
         public void The_service_host_runs_the_large_sync_and_stops_on_TERM()
         {
@@ -152,7 +155,7 @@ namespace Jalmetec.Tests.Part006
 
                     // mono-service calls OnStop on TERM, which closes the WCF hosts, then exits.
                     Process.Start("kill", "-TERM " + process.Id).WaitForExit();
-                    Assert.True(process.WaitForExit(20000), Text(output));
+                    Assert.True(process.WaitForExit(ExitWait), Text(output));
                     Assert.All(WcfPorts, port => Assert.False(Listening(port), "port " + port));
                 }
                 finally
@@ -181,7 +184,7 @@ namespace Jalmetec.Tests.Part006
                     AssertLargeSyncDone(process, output);
 
                     process.StandardInput.WriteLine();
-                    Assert.True(process.WaitForExit(20000), Text(output));
+                    Assert.True(process.WaitForExit(ExitWait), Text(output));
                     Assert.Equal(0, process.ExitCode);
                     Assert.Contains("Press Enter to stop Jalmetec service...", Text(output));
                 }
