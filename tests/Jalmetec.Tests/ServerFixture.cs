@@ -23,16 +23,16 @@ namespace Jalmetec.Tests
         public ServerFixture()
         {
             var exe = Path.Combine(BuildOutput(Path.Combine("stubs", "Server")), "Server.exe");
-            SeedPath = Path.Combine(Repository, "stubs", "Server", "seed.json");
+            var seedPath = Path.Combine(Repository, "stubs", "Server", "seed.json");
             DataPath = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
-            FeedPath = Path.Combine(DataPath, "updates");
-            Directory.CreateDirectory(FeedPath);
+            // The feed folder, served at Url + "/updates/".
+            var feedPath = Directory.CreateDirectory(Path.Combine(DataPath, "updates")).FullName;
 
             var port = FreePort();
             var realtimePort = FreePort();
             Url = $"http://127.0.0.1:{port}";
             RealtimeUrl = $"ws://127.0.0.1:{realtimePort}/socket";
-            process = ChildProcess.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{SeedPath}\" --feed \"{FeedPath}\" --realtime-port {realtimePort}"), output);
+            process = ChildProcess.Start(new ProcessStartInfo("mono", $"\"{exe}\" --port {port} --data \"{DataPath}\" --seed \"{seedPath}\" --feed \"{feedPath}\" --realtime-port {realtimePort}"), output);
             WaitUntilAnswering();
         }
 
@@ -63,13 +63,8 @@ namespace Jalmetec.Tests
         // ws://127.0.0.1:<port>/socket: the agent's WebSocketUrl (the realtime channel).
         public string RealtimeUrl { get; }
 
-        // The feed folder, served at Url + "/updates/".
-        public string FeedPath { get; }
-
         // Where the server keeps state.json and the files it was sent.
         public string DataPath { get; }
-
-        public string SeedPath { get; }
 
         public string Output
         {

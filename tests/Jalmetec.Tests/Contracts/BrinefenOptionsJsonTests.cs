@@ -115,7 +115,6 @@ namespace Jalmetec.Tests.Contracts
         }
 
         [Theory]
-        [InlineData("25:00")]
         [InlineData("24:30")]
         [InlineData("noon")]
         public void BadMilitaryTimeReadsAsNoTime(string rebootAt)

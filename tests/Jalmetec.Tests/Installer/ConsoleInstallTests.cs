@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using LanlaLia;
-using LanlaLia.Squirrel;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -63,39 +61,18 @@ namespace Jalmetec.Tests.Installer
             Assert.True((bool)device["addon"]["monitoring"]["monitoring"]);
             Assert.Equal((string)device["uuid"], (string)device["windows_update"]["uuid"]);
 
-            // The service is registered, the layout stays and the product key holds what the
-            // installer and the service read.
+            // The service is registered, the layout stays (the runners, app-<version> of the
+            // service's version) and the product key holds what the installer and the service read.
             Assert.Equal(0, exitCode);
             Assert.True(File.Exists(Path.Combine(InstallFolder, "Jalmetec.Service.Runner.exe")), output);
+            Assert.True(File.Exists(Path.Combine(InstallFolder, "Jalmetec.App.Runner.exe")));
+            var appFolder = Directory.GetDirectories(InstallFolder, "app-*").Single();
+            Assert.Equal("app-" + AssemblyName.GetAssemblyName(Path.Combine(appFolder, "Jalmetec.Service.exe")).Version.ToString(3), Path.GetFileName(appFolder));
+            Assert.True(File.Exists(Path.Combine(appFolder, "Jalmetec.App.dll")));
             var values = File.ReadAllText(Directory.GetFiles(RegistryPath, "values.xml", SearchOption.AllDirectories).Single());
             Assert.Contains((string)device["uuid"], values);
             Assert.Contains((string)device["computer_uuid"], values);
             Assert.Contains("Test PC", values);
-        }
-
-        [Fact]
-        public void Unpack_lays_out_the_runners_and_the_app_version_folder()
-        {
-            var config = new InstallationConfig();
-            config.SetUrlFromString(server.Url);
-            var installer = new NewGenerationInstaller(resourceNamespace: "LanlaLia.Resources", logCb: (_, __, ___) => { });
-
-            installer.Unpack(downloadDirectory: root, installationConfig: config);
-
-            var installFolder = Path.Combine(root, "Jalmetec");
-            Assert.True(File.Exists(Path.Combine(installFolder, "Jalmetec.Service.Runner.exe")));
-            Assert.True(File.Exists(Path.Combine(installFolder, "Jalmetec.App.Runner.exe")));
-            var appFolder = Directory.GetDirectories(installFolder, "app-*").Single();
-            var serviceExe = Path.Combine(appFolder, "Jalmetec.Service.exe");
-            Assert.Equal("app-" + AssemblyName.GetAssemblyName(serviceExe).Version.ToString(3), Path.GetFileName(appFolder));
-            foreach (var file in new[] { "Jalmetec.Service.exe.config", "Jalmetec.App.dll", "Jalmetec.dll", "ZenveVia.Common.Tools.dll", "Newtonsoft.Json.dll" })
-            {
-                Assert.True(File.Exists(Path.Combine(appFolder, file)), file);
-            }
-
-            var configJson = JObject.Parse(File.ReadAllText(Path.Combine(appFolder, "config.json")));
-            Assert.StartsWith("http://127.0.0.1:", (string)configJson["ApiUrl"]);
-            Assert.StartsWith("http://127.0.0.1:", (string)configJson["UpdateUrl"]);
         }
 
         [Fact]

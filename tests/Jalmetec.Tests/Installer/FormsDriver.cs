@@ -73,7 +73,8 @@ namespace Jalmetec.Tests.Installer
             });
         }
 
-        // The customer installer: reads the shop it shows, then Install.
+        // The customer installer with --net462: reads the shop it shows, Install, then Later on the
+        // restart prompt.
         public static void Customer()
         {
             On(WaitFor(f => f is frmCustomerInstaller), form =>
@@ -81,12 +82,6 @@ namespace Jalmetec.Tests.Installer
                 Console.WriteLine("driver: shop " + Find(form, "lblShopName").Text + " | " + Find(form, "lblShopPhone").Text);
                 Click(form, "btnInstall");
             });
-        }
-
-        // The customer installer with --net462: Install, then Later on the restart prompt.
-        public static void CustomerThenRestartLater()
-        {
-            Customer();
             On(WaitFor(f => f is frmRebootRequired), form =>
             {
                 Console.WriteLine("driver: restart prompt " + Find(form, "lblMessage").Text);

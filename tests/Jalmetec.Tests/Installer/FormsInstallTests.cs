@@ -72,10 +72,10 @@ namespace Jalmetec.Tests.Installer
         }
 
         [Fact]
-        public void The_customer_installer_shows_the_shop_of_the_key_and_installs()
+        public void The_customer_installer_shows_the_shop_installs_and_with_net462_ends_at_the_restart_prompt()
         {
             (int exitCode, string output) run = default;
-            var device = NewDevice(() => run = Install("Customer", $"-k {ServerFixture.ShopApiKey} -u {server.Url} -n \"Reception PC\""));
+            var device = NewDevice(() => run = Install("Customer", $"-k {ServerFixture.ShopApiKey} -u {server.Url} -n \"Reception PC\" --net462"));
 
             Assert.True(run.exitCode == 0, run.output);
             Assert.Contains("driver: shop Demo Shop | +1 555 0100", run.output);
@@ -83,16 +83,6 @@ namespace Jalmetec.Tests.Installer
             Assert.True((bool)device["device"]["customer_installed"]);
             Assert.Equal(8, device["device"]["requestable_alerts"].Count());
             Assert.True(File.Exists(Path.Combine(InstallFolder, "Jalmetec.Service.Runner.exe")));
-        }
-
-        [Fact]
-        public void With_net462_the_install_ends_at_the_restart_prompt()
-        {
-            (int exitCode, string output) run = default;
-            var device = NewDevice(() => run = Install("CustomerThenRestartLater", $"-k {ServerFixture.ShopApiKey} -u {server.Url} --net462"));
-
-            Assert.True(run.exitCode == 0, run.output);
-            Assert.NotNull(device);
             Assert.Contains("driver: restart prompt Jalmetec is installed. The .NET Framework 4.6.2 was installed with it", run.output);
         }
     }

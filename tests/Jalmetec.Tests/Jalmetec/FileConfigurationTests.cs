@@ -52,24 +52,14 @@ namespace Jalmetec.Tests.Part004
         }
 
         [Fact]
-        public void A_missing_key_takes_its_production_fallback_or_stays_null()
+        public void A_missing_key_takes_its_production_fallback_or_stays_null_and_the_marker_means_production()
         {
-            var values = ReadWith("{ \"ApiUrl\": \"http://127.0.0.1:5000\", \"pubnub\": \"sub-key\" }");
+            var values = ReadWith("{ \"UpdateUrl\": \"https://PRODUCTION.updates.example/feed\", \"pubnub\": \"sub-key\" }");
 
-            Assert.Equal("http://127.0.0.1:5000", values[0]);
-            Assert.Equal("https://updates.product.example", values[1]);
+            Assert.Equal("https://app.product.example", values[0]);
             Assert.Equal("sub-key", values[2]);
             Assert.Null(values[3]);
             Assert.Equal("https://ld.logs.example", values[4]);
-            Assert.Equal("Develop", values[5]);
-        }
-
-        [Fact]
-        public void An_update_url_with_the_production_marker_means_production()
-        {
-            var values = ReadWith("{ \"UpdateUrl\": \"https://PRODUCTION.updates.example/feed\" }");
-
-            Assert.Equal("https://app.product.example", values[0]);
             Assert.Equal("Production", values[5]);
         }
 
@@ -82,6 +72,7 @@ namespace Jalmetec.Tests.Part004
             Assert.Equal("https://updates.product.example", values[1]);
             Assert.Equal("YOUR_PUBNUB_SUBSCRIBE_KEY", values[2]);
             Assert.Null(values[4]);
+            Assert.Equal("Develop", values[5]);
         }
     }
 }

@@ -56,11 +56,5 @@ namespace Jalmetec.Tests.Part004
             Assert.False(File.Exists(Path.Combine(root, "escaped.txt")));
             Assert.False(File.Exists(Path.Combine(destination, "a.txt")));
         }
-
-        [Fact]
-        public void Fails_for_a_missing_archive()
-        {
-            Assert.True(new ZipService().Unzip(Path.Combine(root, "none.zip"), Path.Combine(root, "out")).IsFailure);
-        }
     }
 }

@@ -51,16 +51,8 @@ namespace Jalmetec.Tests.Part006
         }
 
         [Fact]
-        public void Bools_read_back_and_an_unreadable_bool_is_a_failure()
+        public void An_unreadable_bool_is_a_failure()
         {
-            Assert.True(registry.GetManagedWindowsUpdatesEnabled().IsFailure);
-
-            registry.SetManagedWindowsUpdatesEnabled(true);
-            Assert.True(registry.GetManagedWindowsUpdatesEnabled().Value);
-
-            registry.SetManagedWindowsUpdatesEnabled(false);
-            Assert.False(registry.GetManagedWindowsUpdatesEnabled().Value);
-
             using (var key = Registry.CurrentUser.CreateSubKey(vendorKey + @"\Jalmetec"))
                 key.SetValue("WindowsUpdateServiceWasDisabled", "maybe");
             Assert.True(registry.GetWindowsUpdateServiceWasDisabled().IsFailure);

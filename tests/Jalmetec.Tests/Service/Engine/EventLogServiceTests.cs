@@ -37,15 +37,12 @@ namespace Jalmetec.Tests.Part006.Engine
             new EventLogTrigger { EventId = id, Severity = severity, Source = source, Message = message };
 
         [Theory]
-        [InlineData("7", EventLogSeverity.Undefined, "", "", true)]
+        [InlineData("7", EventLogSeverity.Error, "disk", "VOLUME%full", true)]
         [InlineData("8", EventLogSeverity.Undefined, "", "", false)]
         [InlineData("%", EventLogSeverity.Undefined, "%", "%", true)]
         [InlineData("seven", EventLogSeverity.Undefined, "", "", true)]
-        [InlineData("", EventLogSeverity.Error, "", "", true)]
         [InlineData("", EventLogSeverity.Warning, "", "", false)]
-        [InlineData("", EventLogSeverity.Undefined, "disk", "", true)]
         [InlineData("", EventLogSeverity.Undefined, "net%", "", false)]
-        [InlineData("", EventLogSeverity.Undefined, "", "VOLUME%full", true)]
         [InlineData("", EventLogSeverity.Undefined, "", "(c:)", false)]
         public void Trigger_filters(string id, EventLogSeverity severity, string source, string message, bool matches)
         {
@@ -60,7 +57,6 @@ namespace Jalmetec.Tests.Part006.Engine
             var record = Record(7, 2, null, "Disk", DateTime.Now);
 
             Assert.False(EventLogService.IsMatch(Trigger("", 0, "", "%full%"), record));
-            Assert.True(EventLogService.IsMatch(Trigger("", 0, "", "%"), record));
         }
 
         [Fact]

@@ -115,10 +115,12 @@ namespace Jalmetec.Tests.Part006.Engine
             Assert.Single(directApi.Activities);
         }
 
-        [Fact]
-        public async Task Dropping_under_the_threshold_clears_a_sent_alert()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task Dropping_under_the_threshold_clears_a_sent_alert_once_only_with_resolve(bool resolve)
         {
-            var monitor = Monitor(-1, 0);
+            var monitor = Monitor(-1, 0, resolve: resolve);
             var watcher = Watch(monitor);
             watcher.CheckCpu(state);
             Thread.Sleep(20);
@@ -129,23 +131,7 @@ namespace Jalmetec.Tests.Part006.Engine
             await watcher.ClearAlerts();
             await watcher.ClearAlerts();
 
-            Assert.Equal(new[] { ("resource_monitor", 42, "device-1") }, directApi.Cleared);
-        }
-
-        [Fact]
-        public async Task Without_resolve_the_alert_stays()
-        {
-            var monitor = Monitor(-1, 0, resolve: false);
-            var watcher = Watch(monitor);
-            watcher.CheckCpu(state);
-            Thread.Sleep(20);
-            await watcher.Evaluate();
-
-            monitor.ResourceThresholds.CpuPercent = 50;
-            watcher.CheckCpu(state);
-            await watcher.ClearAlerts();
-
-            Assert.Empty(directApi.Cleared);
+            Assert.Equal(resolve ? new[] { ("resource_monitor", 42, "device-1") } : new (string, int, string)[0], directApi.Cleared);
         }
     }
 }

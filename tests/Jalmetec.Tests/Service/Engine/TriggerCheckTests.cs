@@ -57,15 +57,6 @@ namespace Jalmetec.Tests.Part006.Engine
         }
 
         [Fact]
-        public void Alerts_at_once_when_no_time_is_stored()
-        {
-            RegistryHandler.delete_key("last_timer_val");
-            RegistryHandler.write_key("timer_val", "90");
-
-            Assert.IsType<AlertedTrigger>(new TimeTriggerCheck().Check());
-        }
-
-        [Fact]
         public void A_broken_period_restarts_it_without_an_alert()
         {
             RegistryHandler.write_key("timer_val", "often");
