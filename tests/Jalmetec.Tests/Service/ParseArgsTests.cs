@@ -15,6 +15,16 @@ namespace Jalmetec.Tests.Part006
         }
 
         [Fact]
+        public void UrlAndLimitOffAreTakenAndTheTimerKeepsItsDefault()
+        {
+            var settings = Parse("/opt/Jalmetec/Jalmetec.Service.Runner.exe", "-u", "http://127.0.0.1:8900", "-l");
+
+            Assert.Equal("http://127.0.0.1:8900", settings.Url);
+            Assert.True(settings.AlertLimiter);
+            Assert.Equal(21600000, settings.TimerInterval);
+        }
+
+        [Fact]
         public void ABadTimerValueFailsTheParse()
         {
             Assert.Null(Parse("Jalmetec.Service.exe", "--timer", "soon"));
