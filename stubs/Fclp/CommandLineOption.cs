@@ -87,18 +87,13 @@ namespace Fclp
             {
                 parsed = first;
             }
-            else if (type == typeof(int))
+            else if (!int.TryParse(first, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number))
             {
-                if (!int.TryParse(first, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number))
-                {
-                    return $"Option '{Name}': '{first}' is not a valid integer.";
-                }
-
-                parsed = number;
+                return $"Option '{Name}': '{first}' is not a valid integer.";
             }
             else
             {
-                return $"Option '{Name}': values of type {type.Name} are not supported.";
+                parsed = number;
             }
 
             _callback?.Invoke((T)parsed);

@@ -47,31 +47,17 @@ namespace FingKitHost
 
         private static string Answer(string command)
         {
-            switch (command)
+            if (command == "ValidateLicenseKey")
             {
-                case "ValidateLicenseKey":
-                    return JsonConvert.SerializeObject(new
-                    {
-                        type = "License",
-                        result = new { state = "Revoked", message = "The licence key was refused." },
-                        error = (string)null
-                    });
-                case "GetNetworkInterfaces":
-                    return Refuse("NetworkInterfaces");
-                case "Configure":
-                    return Refuse("Configure");
-                case "Start":
-                case "Stop":
-                case "RefreshDiscovery":
-                    return Refuse("Engine");
-                default:
-                    return JsonConvert.SerializeObject(new { type = "Engine", result = (object)null, error = $"Unknown command '{command}'." });
+                return JsonConvert.SerializeObject(new
+                {
+                    type = "License",
+                    result = new { state = "Revoked", message = "The licence key was refused." },
+                    error = (string)null
+                });
             }
-        }
 
-        private static string Refuse(string type)
-        {
-            return JsonConvert.SerializeObject(new { type, result = (object)null, error = "No valid licence key." });
+            return JsonConvert.SerializeObject(new { type = "Engine", result = (object)null, error = "No valid licence key." });
         }
     }
 }

@@ -11,15 +11,13 @@ namespace Phoenix
     public class Channel
     {
         private readonly Socket.Socket _socket;
-        private readonly JObject _parameters;
         private readonly List<KeyValuePair<string, Action<JObject>>> _handlers = new List<KeyValuePair<string, Action<JObject>>>();
         private string _joinRef;
 
-        internal Channel(Socket.Socket socket, string topic, JObject parameters)
+        internal Channel(Socket.Socket socket, string topic)
         {
             _socket = socket;
             Topic = topic;
-            _parameters = parameters;
         }
 
         public string Topic { get; }
@@ -28,7 +26,7 @@ namespace Phoenix
         public Task<JObject> Join()
         {
             _joinRef = Guid.NewGuid().ToString("N");
-            return _socket.Push(Topic, "phx_join", _parameters, _joinRef);
+            return _socket.Push(Topic, "phx_join", new JObject(), _joinRef);
         }
 
         /// <summary>Calls the callback with the payload of each event of this name pushed to the topic.</summary>

@@ -46,7 +46,6 @@ namespace Phoenix.Socket
 
         public State State { get; private set; } = State.Closed;
 
-        public event Action OnOpen;
         public event Action<string> OnClose;
         public event Action<string> OnError;
 
@@ -66,7 +65,6 @@ namespace Phoenix.Socket
             State = State.Open;
             _heartbeat = new Timer(_ => Push("phoenix", "heartbeat", new JObject(), null), null, HeartbeatInterval, HeartbeatInterval);
             _ = Task.Run(ReceiveLoop);
-            OnOpen?.Invoke();
         }
 
         public void Disconnect()
@@ -81,9 +79,9 @@ namespace Phoenix.Socket
             _webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "disconnect", CancellationToken.None);
         }
 
-        public Channel Channel(string topic, JObject parameters = null)
+        public Channel Channel(string topic)
         {
-            var channel = new Channel(this, topic, parameters ?? new JObject());
+            var channel = new Channel(this, topic);
             lock (_channels)
             {
                 _channels.Add(channel);

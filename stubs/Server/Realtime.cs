@@ -131,9 +131,6 @@ namespace Server
 
                     Console.WriteLine($"WS join {topic} -> {status}");
                     break;
-                case "phx_leave":
-                    connection.Topics.TryRemove(topic, out _);
-                    break;
                 default:
                     status = "error";
                     response["reason"] = $"no event '{@event}'";

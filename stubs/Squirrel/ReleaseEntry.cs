@@ -13,7 +13,7 @@ namespace Squirrel
     public class ReleaseEntry
     {
         private static readonly Regex FileNameRegex = new Regex(
-            @"^(?<name>.+?)-(?<version>\d+(\.\d+){1,3}(-(?!(full|delta)\.)[0-9A-Za-z]+)?)(-(?<kind>full|delta))?\.nupkg$",
+            @"^.+?-(?<version>\d+(\.\d+){1,3}(-(?!(full|delta)\.)[0-9A-Za-z]+)?)(-(?<kind>full|delta))?\.nupkg$",
             RegexOptions.IgnoreCase);
 
         public ReleaseEntry(string sha1, string filename, long filesize)
@@ -25,7 +25,6 @@ namespace Squirrel
             SHA1 = sha1;
             Filename = filename;
             Filesize = filesize;
-            PackageName = match.Groups["name"].Value;
             Version = SemanticVersion.Parse(match.Groups["version"].Value);
             IsDelta = string.Equals(match.Groups["kind"].Value, "delta", StringComparison.OrdinalIgnoreCase);
         }
@@ -33,7 +32,6 @@ namespace Squirrel
         public string SHA1 { get; }
         public string Filename { get; }
         public long Filesize { get; }
-        public string PackageName { get; }
         public SemanticVersion Version { get; }
         public bool IsDelta { get; }
 

@@ -1,4 +1,4 @@
-// Stands in for Squirrel.Windows' SquirrelAwareApp: dispatches the --squirrel-* arguments that
+// Stands in for Squirrel.Windows' SquirrelAwareApp: dispatches the --squirrel-updated argument that
 // the update manager starts a Squirrel-aware exe with.
 using System;
 using System.Linq;
@@ -8,30 +8,17 @@ namespace Squirrel
     public static class SquirrelAwareApp
     {
         /// <summary>
-        /// "--squirrel-install|updated|uninstall &lt;version&gt;" runs that callback, then exits the
-        /// process; "--squirrel-firstrun" runs onFirstRun and returns; anything else returns.
+        /// "--squirrel-updated &lt;version&gt;", the only event the update manager starts an exe
+        /// with, runs onAppUpdate, then exits the process; anything else returns.
         /// </summary>
         public static void HandleEvents(Action<Version> onInitialInstall = null, Action<Version> onAppUpdate = null,
             Action<Version> onAppUninstall = null, Action onFirstRun = null)
         {
             var args = Environment.GetCommandLineArgs().Skip(1).ToArray();
-            if (args.Length == 0)
+            if (args.Length < 2 || args[0] != "--squirrel-updated" || onAppUpdate == null)
                 return;
 
-            if (args[0] == "--squirrel-firstrun")
-            {
-                onFirstRun?.Invoke();
-                return;
-            }
-
-            var handler = args[0] == "--squirrel-install" ? onInitialInstall
-                : args[0] == "--squirrel-updated" ? onAppUpdate
-                : args[0] == "--squirrel-uninstall" ? onAppUninstall
-                : null;
-            if (handler == null || args.Length < 2)
-                return;
-
-            handler(Version.Parse(args[1].Split('-')[0]));
+            onAppUpdate(Version.Parse(args[1].Split('-')[0]));
             Environment.Exit(0);
         }
     }

@@ -24,7 +24,7 @@ namespace Squirrel
         {
             updateUrlOrPath = urlOrPath.TrimEnd('/', '\\');
             this.applicationName = applicationName;
-            this.urlDownloader = urlDownloader ?? new FileDownloader(() => new System.Net.WebClient());
+            this.urlDownloader = urlDownloader;
             RootAppDirectory = Path.Combine(rootDirectory, applicationName);
         }
 

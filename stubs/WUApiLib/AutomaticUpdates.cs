@@ -15,7 +15,6 @@ namespace WUApiLib
     public interface IAutomaticUpdates2
     {
         IAutomaticUpdatesSettings Settings { get; }
-        bool ServiceEnabled { get; }
         void EnableService();
     }
 

@@ -9,14 +9,6 @@ namespace WUApiLib
 
     public enum AutomaticUpdatesScheduledInstallationDay
     {
-        ausidEveryDay = 0,
-        ausidEverySunday = 1,
-        ausidEveryMonday = 2,
-        ausidEveryTuesday = 3,
-        ausidEveryWednesday = 4,
-        ausidEveryThursday = 5,
-        ausidEveryFriday = 6,
-        ausidEverySaturday = 7
     }
 
     public enum InstallationRebootBehavior

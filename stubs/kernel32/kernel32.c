@@ -2,8 +2,8 @@
  * Stands in for the Windows kernel32.dll console and error-mode calls that the agent makes through
  * P/Invoke: NativeConsole (003, used by 006's console entry) and ErrorModeHandler (002, 007).
  * A Mono process already has its console: the terminal or pipe behind its standard handles. So
- * AllocConsole and FreeConsole succeed without doing anything, "CONOUT$"/"CONIN$" open as the
- * current standard output/input, SetStdHandle puts a handle on a standard handle (dup2), and
+ * AllocConsole and FreeConsole succeed without doing anything, "CONOUT$" opens as the current
+ * standard output, SetStdHandle puts a handle on standard output (dup2), and
  * SetErrorMode keeps the mode and returns the previous one (there are no error dialogs here).
  *
  * Built by kernel32.csproj with gcc as libkernel32.so; Mono finds it by library probing
@@ -13,9 +13,7 @@
 #include <stdint.h>
 #include <unistd.h>
 
-#define STD_INPUT_HANDLE -10
 #define STD_OUTPUT_HANDLE -11
-#define STD_ERROR_HANDLE -12
 #define INVALID_HANDLE_VALUE ((intptr_t)-1)
 
 typedef uint16_t wchar16;
@@ -32,22 +30,18 @@ static int same(const wchar16 *name, const char *ascii)
     return *name == 0 && *ascii == 0;
 }
 
-/* Only the console buffers exist here; any other name fails as a missing file would. */
+/* Only the console's screen buffer exists here; any other name fails as a missing file would. */
 intptr_t CreateFileW(const wchar16 *name, uint32_t access, uint32_t share, void *security,
                      uint32_t disposition, uint32_t flags, void *template_file)
 {
     if (name && same(name, "CONOUT$")) return dup(STDOUT_FILENO);
-    if (name && same(name, "CONIN$")) return dup(STDIN_FILENO);
     return INVALID_HANDLE_VALUE;
 }
 
 int32_t SetStdHandle(int32_t std_handle, intptr_t handle)
 {
-    int fd = std_handle == STD_INPUT_HANDLE ? STDIN_FILENO
-           : std_handle == STD_OUTPUT_HANDLE ? STDOUT_FILENO
-           : std_handle == STD_ERROR_HANDLE ? STDERR_FILENO : -1;
-    if (fd < 0 || handle == INVALID_HANDLE_VALUE) return 0;
-    return dup2((int)handle, fd) >= 0;
+    if (std_handle != STD_OUTPUT_HANDLE || handle == INVALID_HANDLE_VALUE) return 0;
+    return dup2((int)handle, STDOUT_FILENO) >= 0;
 }
 
 uint32_t SetErrorMode(uint32_t mode)
