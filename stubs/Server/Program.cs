@@ -50,9 +50,9 @@ namespace Server
             feed = Path.GetFullPath(feed ?? Path.Combine(data, "updates"));
 
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://*:{port}/");
             listener.Start();
-            Console.WriteLine($"Server stand-in listening on http://127.0.0.1:{port}/, data {Path.GetFullPath(data)}, feed {feed}");
+            Console.WriteLine($"Server stand-in listening on http://*:{port}/ (any host name), data {Path.GetFullPath(data)}, feed {feed}");
             if (realtimePort != null)
             {
                 var realtime = new Realtime(backend, int.Parse(realtimePort));

@@ -1,16 +1,19 @@
 /*
  * Stands in for the Windows kernel32.dll console and error-mode calls that the agent makes through
- * P/Invoke: NativeConsole (003, used by 006's console entry) and ErrorModeHandler (002, 007).
+ * P/Invoke: NativeConsole (003, used by 006's console entry), ErrorModeHandler (002, 007) and
+ * SystemInformationService's GetTickCount64 (006, the last boot time).
  * A Mono process already has its console: the terminal or pipe behind its standard handles. So
  * AllocConsole and FreeConsole succeed without doing anything, "CONOUT$" opens as the current
  * standard output, SetStdHandle puts a handle on standard output (dup2), and
  * SetErrorMode keeps the mode and returns the previous one (there are no error dialogs here).
+ * GetTickCount64 gives the milliseconds since boot (CLOCK_BOOTTIME, which counts suspended time too).
  *
  * Built by kernel32.csproj with gcc as libkernel32.so; Mono finds it by library probing
  * ("kernel32.dll" -> libkernel32.so) in the directory of the calling assembly.
  * File names are UTF-16, as the callers marshal them (CharSet.Unicode).
  */
 #include <stdint.h>
+#include <time.h>
 #include <unistd.h>
 
 #define STD_OUTPUT_HANDLE -11
@@ -49,4 +52,11 @@ uint32_t SetErrorMode(uint32_t mode)
     uint32_t previous = error_mode;
     error_mode = mode;
     return previous;
+}
+
+uint64_t GetTickCount64(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_BOOTTIME, &now);
+    return (uint64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000;
 }
