@@ -1,5 +1,5 @@
 /*
- * Stands in for the Windows kernel32.dll console and error-mode calls that the agent makes through
+ * Stands in for the Windows kernel32.dll console, error-mode and uptime calls that the agent makes through
  * P/Invoke: NativeConsole (003, used by 006's console entry), ErrorModeHandler (002, 007) and
  * SystemInformationService's GetTickCount64 (006, the last boot time).
  * A Mono process already has its console: the terminal or pipe behind its standard handles. So
