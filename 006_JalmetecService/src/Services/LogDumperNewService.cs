@@ -71,10 +71,9 @@ namespace Jalmetec.Service.Services
                         })
                         .OnSuccess(async log =>
                         {
-                            await DumpLog(logNameWithPath, log);
-                            return log;
-                        })
-                        .OnSuccess(log => SaveLastLogLine(logNameWithPath, log));
+                            return (await DumpLog(logNameWithPath, log))
+                                .OnSuccess(() => SaveLastLogLine(logNameWithPath, log));
+                        });
                 }
             }
         }
@@ -165,7 +164,7 @@ namespace Jalmetec.Service.Services
 
                     return Result.Ok(logDir);
                 })
-                .OnSuccess(logDir => _filesService.EnumerateFiles(logDir.Value))
+                .OnSuccess(logDir => logDir.OnSuccess(dir => _filesService.EnumerateFiles(dir)))
                 .OnSuccess(files =>
                 {
                     var logsByDate = files

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using CSharpFunctionalExtensions;
 using Fclp.Internals.Extensions;
 using Jalmetec.Contracts;
 using Jalmetec.Service.Services.Api;
@@ -62,7 +63,10 @@ namespace Jalmetec.Service.Services
                 {
                     foreach (var logName in logNamesToDump)
                     {
-                        await SendLogForPreviousDay(logName);
+                        if ((await SendLogForPreviousDay(logName)).IsFailure)
+                        {
+                            return;
+                        }
                         await Task.Delay(SendLogDelay);
                     }
                 }
@@ -83,11 +87,11 @@ namespace Jalmetec.Service.Services
             await _api.SendLogDump(DateTime.UtcNow, logName, logContent);
         }
 
-        private async Task SendLogForPreviousDay(string logName)
+        private async Task<Result> SendLogForPreviousDay(string logName)
         {
             var logContent = GetLogContent(GetPreviousLogFilePath(logName));
             var previousDate = DateTime.Now.Date.AddSeconds(-1).ToUniversalTime();
-            await _api.SendLogDump(previousDate, logName, logContent);
+            return await _api.SendLogDump(previousDate, logName, logContent);
         }
 
         #region MSI logs
@@ -146,7 +150,11 @@ namespace Jalmetec.Service.Services
 
             try
             {
-                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(installerKeyPath);
+                using (var installerKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(installerKeyPath, true))
+                {
+                    installerKey?.DeleteValue("Debug", false);
+                    installerKey?.DeleteValue("Logging", false);
+                }
             }
             catch (Exception exception)
             {

@@ -16,10 +16,13 @@ using ZenveVia.Common.Tools;
 
 namespace Jalmetec.Tests.Part006.Engine
 {
-    // Records the RMM alerts sent; the other server calls are not used by these tests.
+    // Records the RMM alerts and log dumps sent (answering a dump with LogDumpResult); the other
+    // server calls are not used by these tests.
     class RecordingServerApi : IServerApi
     {
         public readonly List<(string Trigger, string Description, RmmAlertProperties Properties)> Alerts = new List<(string, string, RmmAlertProperties)>();
+        public readonly List<string> LogDumps = new List<string>();
+        public Result LogDumpResult = Result.Ok();
 
         public int AlertCount { get { lock (Alerts) return Alerts.Count; } }
 
@@ -39,7 +42,12 @@ namespace Jalmetec.Tests.Part006.Engine
         public Task SendCurrentJalmetecVersionInfo(string version) => throw new NotSupportedException();
         public Task SetAssetField(string field, string value) => throw new NotSupportedException();
         public Task<string> DownloadFile(string brandingIconSource) => throw new NotSupportedException();
-        public Task<Result> SendLogDump(DateTime timestamp, string filename, string logs, DateTime? start = default, DateTime? end = default) => throw new NotSupportedException();
+        public Task<Result> SendLogDump(DateTime timestamp, string filename, string logs, DateTime? start = default, DateTime? end = default)
+        {
+            LogDumps.Add(logs);
+            return Task.FromResult(LogDumpResult);
+        }
+
         public Task<Result<ActionResponse>> ActionQueue() => throw new NotSupportedException();
         public Task<Result<ActionResponse>> ActionQueue(int completedActionId) => throw new NotSupportedException();
         public Task<Result<ActionResponse>> ActionQueue(int completedActionId, JObject requestResult) => throw new NotSupportedException();
