@@ -64,7 +64,7 @@ namespace Jalmetec.Service.Services.EventLog
                 }
 
                 // The returned time is the newest TimeCreated seen, or the last check time if no
-                // record was read.
+                // record was read or a log could not be read.
                 var (matchesByPolicy, lastAnalyzedEventLog) = GetMatches(eventLogPolicies);
 
                 // Sending also stores this run's matches and the new check time, so a failure
@@ -88,6 +88,7 @@ namespace Jalmetec.Service.Services.EventLog
             // Starts at the last check, so a run with no records writes back the same time and
             // keeps the window steady.
             var maxTimeCreated = lastEventLogCheck;
+            var readFailed = false;
 
             _eventLogWrapper.GetEventLogs().OnSuccess(eventLogs =>
             {
@@ -126,7 +127,7 @@ namespace Jalmetec.Service.Services.EventLog
                                 maxTimeCreated = (DateTime)eventRecord.TimeCreated;
                             }
                         }
-                    });
+                    }).OnFailure(() => readFailed = true);
                 }
             });
 
@@ -140,7 +141,7 @@ namespace Jalmetec.Service.Services.EventLog
                 analyzedEventsCount
             );
 
-            return (matches, maxTimeCreated);
+            return (matches, readFailed ? lastEventLogCheck : maxTimeCreated);
         }
         
         /// <summary>

@@ -9,19 +9,21 @@ using ZenveVia.Common.Tools;
 
 namespace Jalmetec.Tests.Part006.Engine
 {
-    // Returns the records set for the next run and records the times it was asked from.
+    // Returns the records set for the next run and records the times it was asked from; a
+    // FailingLog is listed after Application and can't be read.
     class RecordingEventLogWrapper : IEventLogWrapper
     {
         public List<EventLogRecordDto> Records = new List<EventLogRecordDto>();
         public readonly List<DateTime> Since = new List<DateTime>();
+        public string FailingLog;
 
         public Result<IEnumerable<EventLogDto>> GetEventLogs() =>
-            Result.Ok<IEnumerable<EventLogDto>>(new[] { new EventLogDto("Application") });
+            Result.Ok<IEnumerable<EventLogDto>>(new[] { "Application", FailingLog }.Where(l => l != null).Select(l => new EventLogDto(l)).ToList());
 
         public Result<IEnumerable<EventLogRecordDto>> GetEventLogRecords(EventLogDto eventLogDto, DateTime since)
         {
             Since.Add(since);
-            return Result.Ok<IEnumerable<EventLogRecordDto>>(Records);
+            return eventLogDto.Log == FailingLog ? Result.Fail<IEnumerable<EventLogRecordDto>>("access denied") : Result.Ok<IEnumerable<EventLogRecordDto>>(Records);
         }
     }
 
@@ -95,6 +97,22 @@ namespace Jalmetec.Tests.Part006.Engine
             wrapper.Records = new List<EventLogRecordDto> { Record(7, 2, "Disk read failed", "Disk", t1.AddMinutes(8)) };
             service.MatchEventTriggers(policies);
             Assert.Equal(2, api.Alerts.Count);
+        }
+
+        [Fact]
+        public void A_log_that_cannot_be_read_keeps_the_checkpoint()
+        {
+            var registry = new MemoryRegistry();
+            var wrapper = new RecordingEventLogWrapper { FailingLog = "System" };
+            var service = new EventLogService(registry, new RecordingServerApi(), wrapper);
+            var t1 = DateTime.Now.AddMinutes(-10);
+            registry.Write("last_event_log_check", t1.ToString("O"));
+            wrapper.Records = new List<EventLogRecordDto> { Record(7, 2, "Disk write failed", "Disk", t1.AddMinutes(5)) };
+
+            service.MatchEventTriggers(new List<EventLogPolicy> { new EventLogPolicy("Any", new[] { Trigger("1", 0, "", "") }) });
+
+            // The System records after t1 are read again next run.
+            Assert.Equal(t1, DateTime.Parse(registry.Read("last_event_log_check")));
         }
 
         [Fact]
