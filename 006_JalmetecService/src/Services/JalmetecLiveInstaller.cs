@@ -136,7 +136,11 @@ namespace Jalmetec.Service.Services
                 Log.Information(
                     $"Process start settings. WorkingDir: {process.StartInfo.WorkingDirectory}, FileName: {process.StartInfo.FileName}, Args: {process.StartInfo.Arguments}");
                 process.Start();
-                process.WaitForExit(10 * 60 * 1000);
+                if (!process.WaitForExit(10 * 60 * 1000))
+                {
+                    Log.Information("Jalmetec Recovery Service installation is still running after ten minutes.");
+                    return;
+                }
                 FileUtils.DeleteFileIfExist(setupPath);
                 Log.Information($"Jalmetec Recovery Service installation completed with code {process.ExitCode}");
             }

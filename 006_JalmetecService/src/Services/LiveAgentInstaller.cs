@@ -96,9 +96,14 @@ namespace Jalmetec.Service.Services
                 Log.Debug("Process start settings. WorkingDir: " + p.StartInfo.WorkingDirectory + ", FileName: " + p.StartInfo.FileName + ", Args: " + p.StartInfo.Arguments);
 
                 p.Start();
-                p.WaitForExit(600000);
-
-                Log.Information("Live Service installation completed with code {exitCode}", p.ExitCode);
+                if (!p.WaitForExit(600000))
+                {
+                    Log.Warning("Live Service installation is still running after ten minutes.");
+                }
+                else
+                {
+                    Log.Information("Live Service installation completed with code {exitCode}", p.ExitCode);
+                }
             }
             catch (Exception exception)
             {

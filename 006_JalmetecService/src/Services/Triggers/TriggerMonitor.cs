@@ -67,6 +67,8 @@ namespace Jalmetec.Service.Services.Triggers
                         return ("Fragmented Hard Drive");
                     case "low_hd_space_trigger":
                         return ("Low Disk Space");
+                    case "time_trigger":
+                        return ("Scheduled Reminder");
                     default: return ("");
                 }
             }
