@@ -207,7 +207,7 @@ namespace Jalmetec.Service.Services
 
                     // True only on the first large sync after start; every later call, including
                     // medium and small syncs, passes false.
-                    await triggers.CheckTriggers(!firstFullSync);
+                    await triggers.CheckTriggers(firstFullSync);
 
                     if (storage.Device.BrinefenOptionStorage.BitdefenderEnabled != null) {
                         await bitdefenderService.CheckAndInstall(storage.Device.BrinefenOptionStorage.BitdefenderInstallerUrl, storage.Device.BrinefenOptionStorage.BitdefenderEnabled.Value);
