@@ -117,9 +117,9 @@ namespace Jalmetec.Service.Services
         {
             return ResultExt.TryAsync(async () =>
             {
-                await InstallWinPCapIfNotInstalled().OnSuccess(() => DownloadFingFilesIfNeeded()).OnSuccess(() =>
+                return await InstallWinPCapIfNotInstalled().OnSuccess(() => DownloadFingFilesIfNeeded()).OnSuccess(() =>
                     StartFingKitHostAndRunScan());
-            }, false, "FingScan");
+            }, false, "FingScan").OnSuccess(scanResult => scanResult);
         }
 
         private async Task<Result> StartFingKitHostAndRunScan()

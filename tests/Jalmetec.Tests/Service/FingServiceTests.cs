@@ -41,8 +41,9 @@ namespace Jalmetec.Tests.Part006
             var runner = new HostRunner();
             var npcap = new FakeInstalledPrograms { Installed = Result.Ok(true) };
 
-            await new FingService(runner, new RecordingServerApi(), new FilesService(), npcap, null, new FingKitProxyFactory(), null, null).Scan();
+            var scan = await new FingService(runner, new RecordingServerApi(), new FilesService(), npcap, null, new FingKitProxyFactory(), null, null).Scan();
 
+            Assert.True(scan.IsFailure);
             Assert.NotEqual(0, runner.HostId);
             Assert.True(SpinWait.SpinUntil(() => !Directory.Exists("/proc/" + runner.HostId), 10000), "The Fing kit host still runs.");
         }
