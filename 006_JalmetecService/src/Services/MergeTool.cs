@@ -35,10 +35,10 @@ namespace Jalmetec.Service.Services
                 Messages = with.Messages ?? oldDevice.Messages,
                 Reboot = with.Reboot,
                 BrinefenOptionStorage = with.BrinefenOptionStorage,
-                JalmetecOptionsStorage = with.JalmetecOptionsStorage
+                JalmetecOptionsStorage = with.JalmetecOptionsStorage,
+                ComputerUuid = oldDevice.ComputerUuid
             };
-            // An empty ComputerUuid from the server leaves merged.ComputerUuid at its default, so
-            // the local value is dropped, not kept.
+            // An empty ComputerUuid from the server keeps the local value.
             if (!string.IsNullOrEmpty(with.ComputerUuid))
             {
                 merged.ComputerUuid = with.ComputerUuid;

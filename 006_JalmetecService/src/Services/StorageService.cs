@@ -295,6 +295,7 @@ namespace Jalmetec.Service.Services
                     CustomerName = RegistryHandler.read_key("OwnerName", ""),
                     CustomerEmail = RegistryHandler.read_key("OwnerContact", ""),
                     CustomerPhoneNumber = RegistryHandler.read_key("OwnerPhone", ""),
+                    TimeTriggerInterval = Convert.ToInt32(RegistryHandler.read_key("timer_val", "0")),
                 };
 
                 brinefenRegistryService.GetUuid().OnSuccess(uuid => newDevice.Uuid = uuid);

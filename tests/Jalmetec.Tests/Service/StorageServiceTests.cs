@@ -26,15 +26,17 @@ namespace Jalmetec.Tests.Part006
                 newShop: new Shop { Name = "Acme Repairs", SubDomain = "acme", UninstallCode = "shop-code" },
                 newDevice: new Device
                 {
-                    CustomerName = "Ann", CustomerEmail = "ann@old.example", Language = "de",
+                    CustomerName = "Ann", CustomerEmail = "ann@old.example", Language = "de", ComputerUuid = "pc-1",
                     BrinefenOptionStorage = new BrinefenOptions { SystemTrayText = "Help", UninstallCodeEnabled = true, UninstallCode = "4321" },
                 });
-            // The server leaves the name empty and sends a new email: the name is kept.
+            // The server leaves the name and computer id empty and sends a new email: name and id are kept.
             storage.Update(newDevice: new Device
             {
-                CustomerName = "", CustomerEmail = "ann@new.example",
+                CustomerName = "", CustomerEmail = "ann@new.example", ComputerUuid = "", TimeTriggerInterval = 30,
                 BrinefenOptionStorage = new BrinefenOptions { SystemTrayText = "Get help", UninstallCodeEnabled = false, UninstallCode = "" },
             });
+
+            Assert.Equal("pc-1", storage.Device.ComputerUuid);
 
             var restarted = new StorageService(new Settings(), Registry());
 
@@ -42,6 +44,7 @@ namespace Jalmetec.Tests.Part006
             Assert.Equal("Ann", restarted.Device.CustomerName);
             Assert.Equal("ann@new.example", restarted.Device.CustomerEmail);
             Assert.Equal("de", restarted.Device.Language);
+            Assert.Equal(30, restarted.Device.TimeTriggerInterval);
             Assert.Equal("Get help", restarted.Device.BrinefenOptionStorage.SystemTrayText);
             Assert.False(restarted.Device.BrinefenOptionStorage.UninstallCodeEnabled);
             Assert.Equal("Acme Repairs", restarted.Shop.Name);
