@@ -111,9 +111,8 @@ namespace Jalmetec.Service.Services.PingChecker
             var ping = new System.Net.NetworkInformation.Ping();
             try
             {
-                // The timeout argument is in milliseconds, so only very fast replies count as
-                // success.
-                var replay = await ping.SendPingAsync(pingCheck.RemoteHost, 10);
+                // The timeout argument is in milliseconds.
+                var replay = await ping.SendPingAsync(pingCheck.RemoteHost, 5000);
                 var success = replay.Status == IPStatus.Success;
                 logger.Write(string.Format("[{0}] ping to {1}: {2}", Name, pingCheck.RemoteHost, success), Splat.LogLevel.Info);
                 return success;
