@@ -60,7 +60,8 @@ namespace Jalmetec.Service.Services
                         case "deactivate":
                             break;
                         default:
-                            throw new NotSupportedException($"The {action} PubNub action is not supported.");
+                            Log.Error($"The {action} PubNub action is not supported.");
+                            break;
                     }
 
                     var actionResponce3 = await server.ActionQueue(action.Id);
