@@ -200,13 +200,20 @@ namespace Jalmetec.Service.Services
         }
 
         /// <summary>
-        /// async void: a failure of SendCurrentJalmetecVersionInfo cannot be awaited or caught by the
-        /// caller.
+        /// async void: a failure of SendCurrentJalmetecVersionInfo cannot be awaited by the caller,
+        /// so it is logged here.
         /// </summary>
         public async void SendCurrentKubutoVersion()
         {
-            string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            await api.SendCurrentJalmetecVersionInfo(version);
+            try
+            {
+                string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                await api.SendCurrentJalmetecVersionInfo(version);
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, "Error sending the current version.");
+            }
         }
     }
 }
