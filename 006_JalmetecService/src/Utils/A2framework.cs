@@ -195,7 +195,8 @@ namespace Jalmetec.Service.Utils
 
         public int GetLastFullSystemScanTime()
         {
-            return oiGetLastFullSystemScanTime();
+            var scanTime = new TTypeTime();
+            return oiGetLastFullSystemScanTime(ref scanTime);
         }
 
         public int DefinitionsSourceCheck(ref bool version)
