@@ -55,9 +55,16 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             foreach (int pId in processIds)
             {
-                // GetProcessById throws for an ID that has already exited. This call sits outside
-                // the try, so the exception leaves the whole loop and skips the remaining IDs.
-                var processName = System.Diagnostics.Process.GetProcessById(pId)?.ProcessName;
+                // GetProcessById throws for an ID that has already exited. The name then stays
+                // null, and the kill below fails inside the try, so that ID counts as a failure.
+                string processName = null;
+                try
+                {
+                    processName = System.Diagnostics.Process.GetProcessById(pId)?.ProcessName;
+                }
+                catch (Exception)
+                {
+                }
                 // Throttling counts are kept per method and per process name, so every PID sharing
                 // a name shares one counter.
                 string logKey = nameof(TryKillProcesses) + processName;

@@ -61,6 +61,8 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
         /// </summary>
         public async Task SyncProcessMonitors(IList<ProcessMonitor> processMonitors)
         {
+            await _processesUpdateLock.WaitAsync();
+
             try
             {
                 // Errors from the whole sync are logged and swallowed, so a bad feed never reaches
@@ -72,10 +74,6 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                         Log.Warning($"ResourceMonitoringService shouldn't be used in Jalmetec.");
                         return;
                     }
-
-                    // The lock is taken only after the product check. The finally block releases
-                    // it even on that early return, which raises the semaphore count above one.
-                    await _processesUpdateLock.WaitAsync();
 
                     if (processMonitors == null)
                     {
@@ -144,6 +142,8 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
         /// </summary>
         public async Task SyncServiceMonitors(IList<ServiceMonitor> serviceMonitors)
         {
+            await _servicesUpdateLock.WaitAsync();
+
             try
             {
                 using (LogScope.Push("Process/Service Monitoring"))
@@ -153,8 +153,6 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                         Log.Warning($"ResourceMonitoringService shouldn't be used in Jalmetec.");
                         return;
                     }
-
-                    await _servicesUpdateLock.WaitAsync();
 
                     if (serviceMonitors == null)
                     {

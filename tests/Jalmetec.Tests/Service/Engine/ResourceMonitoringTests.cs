@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Jalmetec.Contracts.Models.ResourceMonitoring;
@@ -132,6 +135,39 @@ namespace Jalmetec.Tests.Part006.Engine
             await watcher.ClearAlerts();
 
             Assert.Equal(resolve ? new[] { ("resource_monitor", 42, "device-1") } : new (string, int, string)[0], directApi.Cleared);
+        }
+
+        // The test host is Jalmetec, so both syncs return early; each lock must stay free for one
+        // sync at a time.
+        [Fact]
+        public async Task A_sync_that_returns_early_leaves_its_lock_as_it_was()
+        {
+            var service = new ResourceMonitoringService(directApi, serverApi, new FakeStorage(), null);
+
+            await service.SyncProcessMonitors(null);
+            await service.SyncServiceMonitors(null);
+
+            foreach (var name in new[] { "_processesUpdateLock", "_servicesUpdateLock" })
+            {
+                var semaphore = (SemaphoreSlim)typeof(ResourceMonitoringService).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+                Assert.Equal(1, semaphore.CurrentCount);
+            }
+        }
+
+        // A process that has exited counts as a failed kill; the processes after it are still killed.
+        [Fact]
+        public void Killing_goes_on_past_an_exited_process()
+        {
+            var exited = Process.Start("true");
+            exited.WaitForExit();
+            var sleeper = Process.Start("sleep", "30");
+
+            using (var manager = new ResourceLifetimeManager(directApi, new FakeStorage(), null, TimeSpan.FromMinutes(1)))
+            {
+                Assert.False(manager.TryKillProcesses(new[] { exited.Id, sleeper.Id }));
+            }
+
+            Assert.True(sleeper.WaitForExit(5000));
         }
     }
 }
