@@ -632,7 +632,7 @@ namespace Jalmetec.Service.Services
 
 		private InstalledApplication[] GetInstalledApplicationsInRegistry(RegistryKey parentKey, string keySource)
 		{
-			var key = parentKey.OpenSubKey(keySource);
+			using var key = parentKey.OpenSubKey(keySource);
 			if (key == null)
 			{
 				Log.Warning("Can't find registry for key " + keySource);
@@ -644,7 +644,7 @@ namespace Jalmetec.Service.Services
 			{
 				try
 				{
-					var subKey = key.OpenSubKey(subKeyName);
+					using var subKey = key.OpenSubKey(subKeyName);
 					if (subKey == null)
 					{
 						Log.Warning("Subkey for " + subKeyName + " is null.");
@@ -715,9 +715,10 @@ namespace Jalmetec.Service.Services
 				{
 					Authentication = AuthenticationLevel.PacketPrivacy
 				};
-				var searcher = new ManagementObjectSearcher(
+				using var searcher = new ManagementObjectSearcher(
 					new ManagementScope(new ManagementPath(), opt), new SelectQuery(query));
-				foreach (var item in searcher.Get())
+				using var results = searcher.Get();
+				foreach (var item in results)
 				{
 					var property = new Dictionary<string, string>();
 					var obj = item as ManagementObject;

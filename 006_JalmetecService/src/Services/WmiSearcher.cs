@@ -42,7 +42,8 @@ namespace Jalmetec.Service.Services
 
         public IEnumerable<IWmiObjectWrapper> Query()
         {
-            foreach (var mgmntObj in _managementObjectSearcher.Get())
+            using var results = _managementObjectSearcher.Get();
+            foreach (var mgmntObj in results)
             {
                 if (mgmntObj is ManagementObject managementObject)
                 {

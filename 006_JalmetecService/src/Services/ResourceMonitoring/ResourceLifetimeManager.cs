@@ -254,10 +254,14 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             // Backslashes are escaped before quotes, so the backslash added in front of a quote is
             // not escaped a second time inside the WQL string literal.
             var escapedServiceName = serviceName?.Replace("\\", "\\\\").Replace("'", "\\'");
-            ManagementObjectSearcher sc = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedServiceName + "'");
-            foreach (ManagementObject service in sc.Get().Cast<ManagementObject>())
+            using ManagementObjectSearcher sc = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + escapedServiceName + "'");
+            using var services = sc.Get();
+            foreach (ManagementObject service in services.Cast<ManagementObject>())
             {
-                service.InvokeMethod("ChangeStartMode", new[] { startMode });
+                using (service)
+                {
+                    service.InvokeMethod("ChangeStartMode", new[] { startMode });
+                }
             }
         }
 

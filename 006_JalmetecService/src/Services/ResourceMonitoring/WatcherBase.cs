@@ -135,9 +135,10 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
 
             // The name is lowercased, and the query selects processes whose names contain it.
             var query = $"SELECT * FROM CIM_Process WHERE Name like '%{EscapeWql(lowerCaseProcessName)}%'";
-            var searcher = new ManagementObjectSearcher(query);
+            using var searcher = new ManagementObjectSearcher(query);
+            using var results = searcher.Get();
 
-            var processIds = searcher.Get().Cast<ManagementObject>().Select(x => x["ProcessId"].ToString());
+            var processIds = results.Cast<ManagementObject>().Select(x => x["ProcessId"].ToString());
             foreach (var id in processIds)
                 if (int.TryParse(id, out var convertedId))
                     yield return convertedId;
@@ -155,8 +156,9 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
             foreach (var serviceName in serviceNames)
             {
                 var query = $"SELECT ProcessId FROM Win32_Service WHERE Name = '{EscapeWql(serviceName)}'";
-                var searcher = new ManagementObjectSearcher(query);
-                var result = searcher.Get().Cast<ManagementObject>().ToList();
+                using var searcher = new ManagementObjectSearcher(query);
+                using var results = searcher.Get();
+                var result = results.Cast<ManagementObject>().ToList();
                 if (result.Any())
                     foreach (var service in result)
                         if (int.TryParse(service["ProcessId"].ToString(), out var convertedId) && convertedId > 0)
@@ -254,11 +256,13 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                     // This usually means the process behind the counter has exited. Dropping the
                     // counter makes the count differ from the process IDs on the next check, and
                     // that mismatch triggers a rebuild.
+                    state.CpuCounters[i].Dispose();
                     state.CpuCounters.RemoveAt(i);
                 }
                 catch (Exception e)
                 {
                     Log.Error(e, "{methodName}: Error getting performance counter value.", nameof(CheckCpuCounters));
+                    state.CpuCounters[i].Dispose();
                     state.CpuCounters.RemoveAt(i);
                 }
 
@@ -308,11 +312,13 @@ namespace Jalmetec.Service.Services.ResourceMonitoring
                 }
                 catch (InvalidOperationException)
                 {
+                    state.MemoryCounters[i].Dispose();
                     state.MemoryCounters.RemoveAt(i);
                 }
                 catch (Exception e)
                 {
                     Log.Error(e, "{methodName}: Error getting performance counter value.", nameof(CheckMemoryCounters));
+                    state.MemoryCounters[i].Dispose();
                     state.MemoryCounters.RemoveAt(i);
                 }
 

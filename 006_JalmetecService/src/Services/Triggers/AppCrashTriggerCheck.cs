@@ -76,9 +76,9 @@ namespace Jalmetec.Service.Services.Triggers
                             {
                                 alertMessage = alertMessage.Substring(0, 2000);
                             }
-
-                            queryObj.Dispose();
                         }
+
+                        queryObj.Dispose();
                     }
                 }
 

@@ -49,11 +49,12 @@ namespace Jalmetec.Service.Services.Triggers
                 }
 
                 var query = "SELECT * FROM Win32_NTLogEvent WHERE Logfile = 'System' AND Type = 'Error' AND EventCode = '1001' AND TimeWritten > '" + ManagementDateTimeConverter.ToDmtfDateTime(checkFrom) + "'";
-                var search = new ManagementObjectSearcher("root\\cimv2", query);
+                using var search = new ManagementObjectSearcher("root\\cimv2", query);
+                using var results = search.Get();
 
                 var alertMessage = "BSOD crash found: \n\n";
                 var found = false;
-                foreach (ManagementObject queryObj in search.Get())
+                foreach (ManagementObject queryObj in results)
                 {
                     var category = Convert.ToString(queryObj["Category"] ?? "");
                     var computerName = Convert.ToString(queryObj["ComputerName"] ?? "");
@@ -85,6 +86,8 @@ namespace Jalmetec.Service.Services.Triggers
                         // event enumerated.
                         RegistryHandler.write_key("last_bsod_val", timeWritten.ToString("yyyyMMdd"), RegistryValueKind.String);
                     }
+
+                    queryObj.Dispose();
                 }
                 // Written in round-trip format so the next run's DateTime.TryParse recovers the
                 // exact time.

@@ -33,12 +33,14 @@ namespace Jalmetec.Service.Services.Triggers
                 int num = 0;
                 string alertMsg = "Devices with problems: \n\n";
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\cimv2", query);
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\cimv2", query);
 
                 // Count runs the query once and the loop below runs it again, so a device can
                 // change between the two runs.
-                num = searcher.Get().Count;
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (var all = searcher.Get())
+                    num = all.Count;
+                using var results = searcher.Get();
+                foreach (ManagementObject queryObj in results)
                 {
                     string deviceName = Convert.ToString(queryObj["Name"]);
                     string description = Convert.ToString(queryObj["Description"]);

@@ -19,9 +19,10 @@ namespace Jalmetec.Service.Services.Triggers
 
             try
             {
-                var wmi_searcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSStorageDriver_FailurePredictStatus");
+                using var wmi_searcher = new ManagementObjectSearcher("root\\WMI", "SELECT * FROM MSStorageDriver_FailurePredictStatus");
+                using var wmi_results = wmi_searcher.Get();
 
-                foreach (var wmi_result in wmi_searcher.Get().OfType<ManagementObject>())
+                foreach (var wmi_result in wmi_results.OfType<ManagementObject>())
                 {
                     DebugHandler.write_debug("Instance name: " + Convert.ToString(wmi_result["InstanceName"] ?? ""));
                     DebugHandler.write_debug("Predict Failure: " + Convert.ToString(wmi_result["PredictFailure"] ?? ""));
