@@ -53,7 +53,7 @@ namespace Microsoft.Win32
             {
                 try
                 {
-                    var value = key.GetValue(name);
+                    var value = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     var valueKind = key.GetValueKind(name);
                     storedKey.SetValue(name, value, valueKind);
                 }

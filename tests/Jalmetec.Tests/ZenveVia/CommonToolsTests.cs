@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using ZenveVia.Common.Tools;
+using Xunit;
+
+namespace Jalmetec.Tests.Part007
+{
+    // The common tools: registry copies, query strings, captured process output and the
+    // sleep-aware timer.
+    public class CommonToolsTests : IClassFixture<ServerFixture>
+    {
+        readonly ServerFixture server;
+
+        public CommonToolsTests(ServerFixture server)
+        {
+            this.server = server;
+        }
+
+        [Fact]
+        public void Copied_expandable_strings_keep_their_placeholders()
+        {
+            var keyName = @"SOFTWARE\JalmetecTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(keyName + @"\From"))
+                using (var copy = Registry.CurrentUser.CreateSubKey(keyName + @"\To"))
+                {
+                    key.SetValue("Path", @"%HOME%\updates", RegistryValueKind.ExpandString);
+                    key.CopyValuesTo(copy);
+
+                    Assert.Equal(RegistryValueKind.ExpandString, copy.GetValueKind("Path"));
+                    Assert.Equal(@"%HOME%\updates", copy.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
+            }
+        }
+    }
+}
