@@ -369,7 +369,10 @@ namespace ZenveVia.Common.Tools
 			using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				var bytes = new byte[fs.Length];
-				fs.Read(bytes, 0, bytes.Length);
+				var offset = 0;
+				int count;
+				while (offset < bytes.Length && (count = fs.Read(bytes, offset, bytes.Length - offset)) > 0)
+					offset += count;
 				return bytes;
 			}
 		}
