@@ -42,5 +42,16 @@ namespace Jalmetec.Tests.Part007
                 Registry.CurrentUser.DeleteSubKeyTree(keyName, false);
             }
         }
+
+        [Fact]
+        public async Task Query_values_reach_the_server_as_sent()
+        {
+            using (var client = new HttpClient())
+            {
+                var reply = await client.GetJsonAsync<JObject>(new Uri(server.Url + "/device_api/device_options"), new { device_uuid = "a b&c=d#e" });
+
+                Assert.Equal("no device 'a b&c=d#e'", (string)reply.Item1["error"]);
+            }
+        }
     }
 }

@@ -154,7 +154,7 @@ namespace ZenveVia.Common.Tools
             }
 
             var parameter = string.Join(
-                "&", properties.Select(x => $"{x.Name}={x.GetValue(param)}"));
+                "&", properties.Select(x => $"{x.Name}={Uri.EscapeDataString($"{x.GetValue(param)}")}"));
 
             return url.Combine($"?{parameter}");
         }
