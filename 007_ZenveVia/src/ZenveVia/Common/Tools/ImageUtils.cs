@@ -9,7 +9,10 @@ namespace ZenveVia.Common.Tools
         {
             using (var fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                return Image.FromStream(fileStream);
+                // The image reads its stream for as long as it lives, so it gets its own copy.
+                var memoryStream = new MemoryStream();
+                fileStream.CopyTo(memoryStream);
+                return Image.FromStream(memoryStream);
             }
         }
     }
