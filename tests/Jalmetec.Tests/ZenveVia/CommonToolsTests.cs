@@ -53,5 +53,15 @@ namespace Jalmetec.Tests.Part007
                 Assert.Equal("no device 'a b&c=d#e'", (string)reply.Item1["error"]);
             }
         }
+
+        [Fact]
+        public void Output_and_errors_written_at_once_are_all_kept()
+        {
+            var result = ProcessUtils.ExecuteHiddenApp(TimeSpan.FromSeconds(60), "/bin/sh", "-c \"seq 200000 & seq 200000 >&2; wait\"", true);
+
+            Assert.True(result.IsCompletedCorrectly);
+            Assert.Equal(200000, result.Lines.Count(line => line.Kind == ProcessUtils.OutputEntry.KindEntry.Output));
+            Assert.Equal(200000, result.Lines.Count(line => line.Kind == ProcessUtils.OutputEntry.KindEntry.Error));
+        }
     }
 }

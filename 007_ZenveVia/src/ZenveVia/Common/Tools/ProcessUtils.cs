@@ -241,13 +241,15 @@ namespace ZenveVia.Common.Tools
 			var res = ExecuteHiddenApp(timeout, filePath, arguments, workingDirectory,
 			(s) =>
 			{
-				output.Add(new OutputEntry { Kind = OutputEntry.KindEntry.Output, Text = s });
+				lock (output)
+					output.Add(new OutputEntry { Kind = OutputEntry.KindEntry.Output, Text = s });
 			},
 			(s) =>
 			{
 				// With includeErrorToOutput false, stderr is still read and drained but discarded.
 				if (includeErrorToOutput)
-					output.Add(new OutputEntry { Kind = OutputEntry.KindEntry.Error, Text = s });
+					lock (output)
+						output.Add(new OutputEntry { Kind = OutputEntry.KindEntry.Error, Text = s });
 			}, envVariables);
 
 			// Captured process lines come first, then any lines from the inner result, such as the
@@ -435,8 +437,8 @@ namespace ZenveVia.Common.Tools
 			{
 				// WMI lookup by ParentProcessID; if this query fails, the process itself is still
 				// killed below.
-				var searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
-				var objects = searcher.Get();
+				using var searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID=" + pid);
+				using var objects = searcher.Get();
 				foreach (var mo in objects)
 				{
 					KillProcessTreeInternal(Convert.ToInt32(((ManagementObject)mo)["ProcessID"]), null);
