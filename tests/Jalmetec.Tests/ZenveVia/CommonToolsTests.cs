@@ -63,5 +63,21 @@ namespace Jalmetec.Tests.Part007
             Assert.Equal(200000, result.Lines.Count(line => line.Kind == ProcessUtils.OutputEntry.KindEntry.Output));
             Assert.Equal(200000, result.Lines.Count(line => line.Kind == ProcessUtils.OutputEntry.KindEntry.Error));
         }
+
+        [Fact]
+        public void A_callback_added_to_the_builder_after_Create_stays_out_of_the_timer()
+        {
+            var ran = 0;
+            var lateRan = 0;
+            var builder = SleepAwareTimer.Add(1, TimeSpan.FromMilliseconds(20), _ => Interlocked.Increment(ref ran));
+            using (builder.Create(TimeSpan.FromMilliseconds(10)))
+            {
+                builder.Add(1, TimeSpan.FromMilliseconds(20), _ => Interlocked.Increment(ref lateRan));
+                Thread.Sleep(300);
+            }
+
+            Assert.True(ran > 0);
+            Assert.Equal(0, lateRan);
+        }
     }
 }

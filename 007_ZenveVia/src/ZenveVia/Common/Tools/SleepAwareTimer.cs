@@ -81,8 +81,6 @@ namespace ZenveVia.Common.Tools
             var toInvoke = new List<Callback>();
             var highestPriority = int.MinValue;
 
-            // The list passed in by the builder is kept by reference, so adding through the same
-            // builder after Create changes this list while polls read it.
             foreach (var callback in callbacks.Where(c => now >= c.NextTick))
             {
                 // Rescheduled from the poll time, not the previous due time, so after a sleep or
@@ -121,7 +119,8 @@ namespace ZenveVia.Common.Tools
     }
 
     /// <summary>
-    /// Collects callbacks in order for a single timer; Create hands over the same list, not a copy.
+    /// Collects callbacks in order for a single timer; Create hands over a copy of the list, so
+    /// callbacks added after Create don't reach that timer.
     /// </summary>
     public class SleepAwareTimerBuilder
     {
@@ -146,7 +145,7 @@ namespace ZenveVia.Common.Tools
 
         public SleepAwareTimer Create(TimeSpan pollingPeriod)
         {
-            return new SleepAwareTimer(callbacks, pollingPeriod);
+            return new SleepAwareTimer(callbacks.ToList(), pollingPeriod);
         }
     }
 }
