@@ -125,9 +125,11 @@ namespace ZenveVia.Common.Tools
 
 			using (var policy = GetFirewallPolicy())
 			{
-				var rules = GetAddedAplicationsByPath(policy.Instance, executablePath);
+				var rules = GetAddedAplicationsByPath(policy.Instance, executablePath).ToList();
 				foreach (var rule in rules)
 				{
+					// Rules are removed by name only, so the rule first gets a name no other rule has.
+					rule.Name = Guid.NewGuid().ToString();
 					policy.Instance.Rules.Remove(rule.Name);
 				}
 			}
