@@ -30,10 +30,15 @@ namespace Jalmetec.Tools
 		public static bool ExecuteHiddenApp(TimeSpan timeout, string filePath, string arguments = null,
 			string workingDirectory = null)
 		{
-			var process = StartHiddenApp(filePath, arguments, workingDirectory);
-			// A timeout of more than about 24.8 days overflows the int cast. On timeout the
-			// process is left running.
-			return process.WaitForExit((int) timeout.TotalMilliseconds);
+			using (var process = StartHiddenApp(filePath, arguments, workingDirectory))
+			{
+				// A timeout of more than about 24.8 days overflows the int cast. On timeout the
+				// process is killed.
+				if (process.WaitForExit((int) timeout.TotalMilliseconds))
+					return true;
+				process.Kill();
+				return false;
+			}
 		}
 
 		/// <summary>Start specified file without visual windows and wait for it to exit, capturing its output.</summary>

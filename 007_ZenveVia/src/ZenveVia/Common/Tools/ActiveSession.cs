@@ -74,11 +74,11 @@ namespace ZenveVia.Common.Tools
         public static string GetUsernameFromSessionId(uint sessionId)
         {
             var username = GetSystemAccountName();
-            // When size is 1 or less, the string is empty and the SYSTEM name is kept. The buffer
-            // is freed only inside this branch.
-            if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WTS_INFO_CLASS.WTSUserName, out var buffer, out var size) && size > 1)
+            // When size is 1 or less, the string is empty and the SYSTEM name is kept.
+            if (WTSQuerySessionInformation(IntPtr.Zero, sessionId, WTS_INFO_CLASS.WTSUserName, out var buffer, out var size))
             {
-                username = Marshal.PtrToStringAnsi(buffer);
+                if (size > 1)
+                    username = Marshal.PtrToStringAnsi(buffer);
                 WTSFreeMemory(buffer);
             }
 

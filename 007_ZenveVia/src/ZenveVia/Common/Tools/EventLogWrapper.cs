@@ -20,17 +20,15 @@ namespace ZenveVia.Common.Tools
                 return Try(() =>
                 {
                     var systemEventLogs = EventLog.GetEventLogs();
-                    // Select is lazy, so these run after the Try block returns. Any exception then
-                    // escapes the Result, and each EventLog is disposed only when it is
-                    // enumerated.
+                    // The list is built here, so each EventLog is disposed before returning.
                     var systemEventLogDtos = systemEventLogs.Select(eventLog =>
                     {
                         using (eventLog)
                         {
                             return new EventLogDto(eventLog.Log);
                         }
-                    });
-                    return systemEventLogDtos;
+                    }).ToList();
+                    return systemEventLogDtos.AsEnumerable();
                 }, ResultExt.LogWarning(nameof(GetEventLogs)));
             }
         }

@@ -32,16 +32,16 @@ namespace ZenveVia.Common.Tools
                 {
                     var services = ServiceController.GetServices();
 
-                    // Each enumerated controller is disposed as it is checked, but Any stops at
-                    // the first match, so later controllers are left undisposed.
-                    return services.Any(serviceController =>
+                    // Each controller is disposed as it is checked; Count checks them all, so
+                    // none is left undisposed.
+                    return services.Count(serviceController =>
                     {
                         var isEq = string.Equals(serviceController.ServiceName,
                             serviceName,
                             StringComparison.CurrentCultureIgnoreCase);
                         serviceController.Dispose();
                         return isEq;
-                    });
+                    }) > 0;
                 }, ResultExt.LogWarning("WinServiceService.IsInstalled"));
         }
 
