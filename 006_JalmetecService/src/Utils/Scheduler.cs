@@ -403,8 +403,8 @@ namespace Jalmetec.Service.Utils
                     if (byMonthDay != 0)
                     {
                         // Keeps byMonthDay within the target month. For example, 31 after January
-                        // gives February 28 or 29. The start and end share that date even when the
-                        // window crossed midnight, which shortens the window.
+                        // gives February 28 or 29. A window that crosses midnight ends on the next
+                        // day.
                         var monthDate = nextStartTick.AddMonths(1);
 
                         var year = monthDate.Year;
@@ -418,15 +418,20 @@ namespace Jalmetec.Service.Utils
                         nextEndTick = new DateTime(
                             year, month, day,
                             nextEndTick.Hour, nextEndTick.Minute, nextEndTick.Second);
+                        if (nextEndTick < nextStartTick)
+                            nextEndTick = nextEndTick.AddDays(1);
                     }
                     else if (byDayOfWeek.HasValue && byDayNumber != 0)
                     {
                         // The search starts the day after the current start, so the same date
-                        // cannot be found again. Seconds are dropped from both ticks.
+                        // cannot be found again. Seconds are dropped from both ticks, and a window
+                        // that crosses midnight ends on the next day.
                         var tomorrow = nextStartTick.AddDays(1);
                         var nextEventAtDate = DateTimeUtils.FindNextDayOfWeekFromDate(tomorrow, byDayOfWeek.Value, byDayNumber);
                         nextStartTick = nextEventAtDate.Add(new TimeSpan(nextStartTick.Hour, nextStartTick.Minute, 0));
                         nextEndTick = nextEventAtDate.Add(new TimeSpan(nextEndTick.Hour, nextEndTick.Minute, 0));
+                        if (nextEndTick < nextStartTick)
+                            nextEndTick = nextEndTick.AddDays(1);
                     }
                     else
                     {

@@ -1,6 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
+using CSharpFunctionalExtensions;
+using Jalmetec.Contracts.Models;
+using Jalmetec.Service.Services;
+using Jalmetec.Service.Services.ApplicationManagement;
+using Jalmetec.Service.Services.WindowsUpdates;
 using Jalmetec.Service.Utils;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Jalmetec.Tests.Part006
@@ -76,6 +83,25 @@ namespace Jalmetec.Tests.Part006
         }
 
         [Fact]
+        public void Monthly_windows_over_midnight_end_on_the_next_day_every_month()
+        {
+            var time = new FakeTime(Monday);
+            var weekdayRuns = new List<(DateTime start, DateTime end)>();
+            using (Scheduler.CreateMonthly(15, TimeSpan.FromHours(22), TimeSpan.FromHours(2), 0, 0, time,
+                       (s, e) => runs.Add((s, e)), (s, e) => missed.Add((s, e))))
+            using (Scheduler.CreateMonthly("2TU", TimeSpan.FromHours(22), TimeSpan.FromHours(2), 0, 0, time,
+                       (s, e) => weekdayRuns.Add((s, e)), (s, e) => missed.Add((s, e))))
+            {
+                time.Advance(Poll, 12 * 24 * 60); // to March 1
+                Assert.Equal(new[] { (new DateTime(2024, 2, 15, 22, 0, 0), new DateTime(2024, 2, 16, 2, 0, 0)),
+                    (new DateTime(2024, 3, 15, 22, 0, 0), new DateTime(2024, 3, 16, 2, 0, 0)) }, runs);
+                Assert.Equal(new[] { (new DateTime(2024, 2, 13, 22, 0, 0), new DateTime(2024, 2, 14, 2, 0, 0)),
+                    (new DateTime(2024, 3, 12, 22, 0, 0), new DateTime(2024, 3, 13, 2, 0, 0)) }, weekdayRuns);
+                Assert.Empty(missed);
+            }
+        }
+
+        [Fact]
         public void Window_already_over_counts_as_missed_after_boot_delay_polls()
         {
             var time = new FakeTime(Monday.AddHours(3));
@@ -88,6 +114,75 @@ namespace Jalmetec.Tests.Part006
                 Assert.Equal(new[] { (Monday.AddDays(7).AddHours(1), Monday.AddDays(7).AddHours(2)) }, missed);
                 Assert.Empty(runs);
             }
+        }
+    }
+
+    // The policy schedulers over Scheduler: the policy and ticks are kept in the registry.
+    public class PolicySchedulerTests : IDisposable
+    {
+        static readonly DateTime Monday = new DateTime(2024, 1, 1);
+
+        readonly string vendorKey = @"SOFTWARE\JalmetecTests\" + Guid.NewGuid().ToString("N");
+        readonly BrinefenRegistryService registry;
+
+        public PolicySchedulerTests()
+        {
+            registry = new BrinefenRegistryService("Brinefen", vendorKey, Registry.CurrentUser);
+        }
+
+        static ScheduleSettings Daily(int startHour, int endHour) => new ScheduleSettings
+        {
+            Freq = Freq.Daily,
+            Window = new ScheduleSettings.WindowSettings { Start = TimeSpan.FromHours(startHour), End = TimeSpan.FromHours(endHour) }
+        };
+
+        [Fact]
+        public void A_failing_application_step_in_the_window_is_logged_and_keeps_the_old_ticks()
+        {
+            var installer = new FailingApplicationInstaller();
+            var scheduler = new ApplicationManagementScheduler(null, registry, null, installer, new FakeTime(Monday.AddHours(3)));
+            scheduler.ApplyPolicy(new ApplicationManagementPolicy { Schedule = Daily(2, 4) });
+            scheduler.Dispose();
+
+            Assert.Equal(1, installer.Installs);
+            Assert.True(registry.GetApplicationManagementPolicyStartTick().IsFailure);
+        }
+
+        [Fact]
+        public void A_patch_policy_without_a_window_is_not_stored_as_applied()
+        {
+            var policy = new WindowsPatchPolicy { Id = "p1", Schedule = Daily(2, 4) };
+            var scheduler = new WindowsUpdaterScheduler(policy, registry, null, new FakeTime(Monday));
+            scheduler.ApplyPolicy(policy);
+            scheduler.ApplyPolicy(new WindowsPatchPolicy { Id = "p1", Schedule = new ScheduleSettings { Freq = Freq.Daily } });
+            scheduler.Dispose();
+
+            Assert.Equal(TimeSpan.FromHours(2), registry.GetWindowsPatchPolicy(policy).Value.Schedule.Window?.Start);
+        }
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(vendorKey, false);
+        }
+
+        // Every install step fails, as a package manager error would.
+        class FailingApplicationInstaller : IApplicationManagementInstaller
+        {
+            public int Installs;
+
+            public void ClearPreviousResults() { }
+            public Task InstallApplications(IList<string> install)
+            {
+                Installs++;
+                throw new InvalidOperationException("install failed");
+            }
+            public Task<bool> InstallPackageManager() => throw new NotSupportedException();
+            public bool IsManagerInstalled() => throw new NotSupportedException();
+            public Task RefreshInstalledApplications() => throw new NotSupportedException();
+            public Task UninstallApplications(IList<string> unInstall) => throw new NotSupportedException();
+            public Task UpdatePackageManager() => throw new NotSupportedException();
+            public Task UpdateStatus() => throw new NotSupportedException();
+            public Task UpgradeApplications(IList<string> upgradeAppIds) => throw new NotSupportedException();
         }
     }
 }

@@ -128,11 +128,10 @@ namespace Jalmetec.Service.Services.ApplicationManagement
         private void ReCreateUpdateScheduler()
         {
             // Without a window no schedule can be built; the old scheduler is left running in this
-            // case.
+            // case, and the throw keeps ApplyPolicy from storing the policy.
             if (_policy.Schedule.Window is null)
             {
-                Log.Error($"Policy.Schedule.Window is null.  Abort {nameof(ReCreateUpdateScheduler)}.");
-                return;
+                throw new InvalidOperationException($"Policy.Schedule.Window is null.  Abort {nameof(ReCreateUpdateScheduler)}.");
             }
 
             // Stops the current scheduler before a new one is created, so two never run at once.
@@ -217,46 +216,60 @@ namespace Jalmetec.Service.Services.ApplicationManagement
         }
 
         /// <summary>
-        /// async void: exceptions are not seen by the scheduler and may end the process. Steps run
-        /// in order: install, upgrade, uninstall, then status.
+        /// async void, so a failing step is caught and logged here, where the scheduler cannot see
+        /// it. Steps run in order: install, upgrade, uninstall, then status.
         /// </summary>
         private async void MainSchedulerCallback(DateTime nextStartTick, DateTime nextEndTick)
         {
-            Log.Information("{methodName}: Scheduler starting for policy: {@policy}", nameof(MainSchedulerCallback), _policy);
-
-            _packageManagementInstaller.ClearPreviousResults();
-            await _packageManagementInstaller.InstallApplications(_storageService?.PatchManagementSettings?.Install);
-            await _packageManagementInstaller.UpgradeApplications(_storageService?.PatchManagementSettings?.Upgrade);
-            await _packageManagementInstaller.UninstallApplications(_storageService?.PatchManagementSettings?.Uninstall);
-            await _packageManagementInstaller.UpdateStatus();
-
-            // Next ticks are stored only after all steps finish, so a failing step leaves the old
-            // ticks in the registry.
-            _brinefenRegistryService.SetApplicationManagementPolicyStartTick(nextStartTick);
-            _brinefenRegistryService.SetApplicationManagementPolicyEndTick(nextEndTick);
-        }
-
-        private async void MissedSchedulerCallback(DateTime nextStartTick, DateTime nextEndTick)
-        {
-            Log.Information("{methodName}: Missed scheduler starting for policy: {@policy}", nameof(MissedSchedulerCallback), _policy);
-
-            // A missed window runs the work only if a boot delay is set; in both cases the ticks
-            // move to the next window.
-            if (_policy.BootDelayInMins.HasValue)
+            try
             {
+                Log.Information("{methodName}: Scheduler starting for policy: {@policy}", nameof(MainSchedulerCallback), _policy);
+
                 _packageManagementInstaller.ClearPreviousResults();
                 await _packageManagementInstaller.InstallApplications(_storageService?.PatchManagementSettings?.Install);
                 await _packageManagementInstaller.UpgradeApplications(_storageService?.PatchManagementSettings?.Upgrade);
                 await _packageManagementInstaller.UninstallApplications(_storageService?.PatchManagementSettings?.Uninstall);
                 await _packageManagementInstaller.UpdateStatus();
-            }
-            else
-            {
-                Log.Information("\"If offline, run at next boot\" isn't set.  Waiting until next window.");
-            }
 
-            _brinefenRegistryService.SetApplicationManagementPolicyStartTick(nextStartTick);
-            _brinefenRegistryService.SetApplicationManagementPolicyEndTick(nextEndTick);
+                // Next ticks are stored only after all steps finish, so a failing step leaves the
+                // old ticks in the registry.
+                _brinefenRegistryService.SetApplicationManagementPolicyStartTick(nextStartTick);
+                _brinefenRegistryService.SetApplicationManagementPolicyEndTick(nextEndTick);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "{methodName}: Error running application management.", nameof(MainSchedulerCallback));
+            }
+        }
+
+        private async void MissedSchedulerCallback(DateTime nextStartTick, DateTime nextEndTick)
+        {
+            try
+            {
+                Log.Information("{methodName}: Missed scheduler starting for policy: {@policy}", nameof(MissedSchedulerCallback), _policy);
+
+                // A missed window runs the work only if a boot delay is set; in both cases the
+                // ticks move to the next window.
+                if (_policy.BootDelayInMins.HasValue)
+                {
+                    _packageManagementInstaller.ClearPreviousResults();
+                    await _packageManagementInstaller.InstallApplications(_storageService?.PatchManagementSettings?.Install);
+                    await _packageManagementInstaller.UpgradeApplications(_storageService?.PatchManagementSettings?.Upgrade);
+                    await _packageManagementInstaller.UninstallApplications(_storageService?.PatchManagementSettings?.Uninstall);
+                    await _packageManagementInstaller.UpdateStatus();
+                }
+                else
+                {
+                    Log.Information("\"If offline, run at next boot\" isn't set.  Waiting until next window.");
+                }
+
+                _brinefenRegistryService.SetApplicationManagementPolicyStartTick(nextStartTick);
+                _brinefenRegistryService.SetApplicationManagementPolicyEndTick(nextEndTick);
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "{methodName}: Error running application management.", nameof(MissedSchedulerCallback));
+            }
         }
     }
 }

@@ -124,18 +124,17 @@ namespace Jalmetec.Service.Services.WindowsUpdates
 
         private void ReCreateUpdateScheduler()
         {
-            // A missing window leaves any existing scheduler running and stores nothing new. The
-            // next ApplyPolicy call therefore still sees a difference and tries again.
+            // A missing window leaves any existing scheduler running and, by throwing, stores
+            // nothing new. The next ApplyPolicy call therefore still sees a difference and tries
+            // again.
             if (_policy.Schedule.Window == null)
             {
-                Log.Error("policy.Schedule.Window is null, abort ReCreateUpdateScheduler");
-                return;
+                throw new InvalidOperationException("policy.Schedule.Window is null, abort ReCreateUpdateScheduler");
             }
 
-            // The previous timer has to be released before it is replaced, so two schedules never
-            // fire for the same policy. Dispose takes the same lock the caller already holds, and
-            // Monitor lets the same thread enter again.
-            Dispose();
+            // The previous timer is released once its replacement is built, so a policy that
+            // throws below leaves it running.
+            var previousScheduler = _updateScheduler;
             switch (_policy.Schedule.Freq)
             {
                 case Freq.Daily:
@@ -197,9 +196,9 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                     }
                     else
                     {
-                        // No scheduler is created here, and the old one has already been disposed,
-                        // so this policy stays unscheduled until it changes.
-                        Log.Error("Not found params for montly Update Scheduler (ByMonthDay: " + _policy.Schedule.ByMonthDay + ", ByDay: " + _policy.Schedule.ByDay + ")");
+                        // No scheduler can be created; like an unknown frequency this throws, so
+                        // the old one keeps running and the policy is not saved.
+                        throw new ArgumentException("Not found params for montly Update Scheduler (ByMonthDay: " + _policy.Schedule.ByMonthDay + ", ByDay: " + _policy.Schedule.ByDay + ")");
                     }
                     break;
                 default:
@@ -207,6 +206,7 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                     // the policy is not saved.
                     throw new ArgumentOutOfRangeException();
             }
+            previousScheduler?.Dispose();
         }
 
 
