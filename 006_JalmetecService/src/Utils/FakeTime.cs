@@ -66,8 +66,7 @@ namespace Jalmetec.Service.Utils
                 // Called before subscribing, so a zero due time fires immediately inside the
                 // constructor.
                 Change(dueTime, period);
-                // Never unsubscribed; Dispose only disables, so the owner keeps a reference to
-                // every timer created.
+                // Dispose unsubscribes it again, so the owner keeps no disposed timer.
                 _owner.TimeChanged += CheckTimeHasCome;
             }
 
@@ -119,6 +118,7 @@ namespace Jalmetec.Service.Utils
             public void Dispose()
             {
                 _disabled = true;
+                _owner.TimeChanged -= CheckTimeHasCome;
             }
         }
 
