@@ -228,6 +228,12 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                     }, TaskCreationOptions.LongRunning);
                     task.Start();
                 }
+
+                if (installationResult.ResultCode != OperationResultCode.orcSucceeded &&
+                    installationResult.ResultCode != OperationResultCode.orcSucceededWithErrors)
+                {
+                    throw new Exception($"Installation of Windows updates failed, result: {installationResult.ResultCode}, {installationResult.HResult:X8}");
+                }
             }
             else if (errorIfNoUpdatesFound)
             {

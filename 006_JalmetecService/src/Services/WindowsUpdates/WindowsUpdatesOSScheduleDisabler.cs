@@ -90,10 +90,11 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                 }
                 else
                 {
-                    // On other systems the policy key is emptied first so leftover policy values
-                    // do not override the agent setting below.
+                    // On other systems the policy key is backed up and emptied first so leftover
+                    // policy values do not override the agent setting below.
                     using (var key = Registry.LocalMachine.CreateSubKey(this.autoUpdateKey))
                     {
+                        this.SaveWindowsAutoUpdateSettings(key);
                         key.DeleteAllValues();
                     }
 
