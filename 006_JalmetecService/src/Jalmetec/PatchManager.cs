@@ -48,10 +48,9 @@ namespace Jalmetec
 				SyncProgressService.Current.SetStatus("3rd Party Patch Management", true);
 				settings = StorageService.Current.PatchManagementSettings;
 
-				// The Install list is not part of this check, so when Upgrade and Uninstall are
-				// both empty the run stops here even if Install has entries. A null Install list
-				// is handled later by install_apps.
-				if (settings == null || settings.Upgrade == null || settings.Uninstall == null || (settings.Upgrade.Length == 0 && settings.Uninstall.Length == 0))
+				// The run stops here only when Install, Upgrade and Uninstall are all null or
+				// empty; a null list is handled later by its own method.
+				if (settings == null || ((settings.Install?.Length ?? 0) == 0 && (settings.Upgrade?.Length ?? 0) == 0 && (settings.Uninstall?.Length ?? 0) == 0))
 				{
 					SyncProgressService.Current.SetStatus("No applications to update, moving on", false);
 					return;
@@ -674,9 +673,9 @@ namespace Jalmetec
 				foreach (FileInfo file in files)
 				{
 					string temppath = Path.Combine(destDirName, file.Name);
-					// CopyTo does not overwrite, so a file already at the target throws. The catch
-					// then ends this level of the copy.
-					file.CopyTo(temppath, false);
+					// CopyTo overwrites, so a file already at the target is replaced rather than
+					// ending this level of the copy.
+					file.CopyTo(temppath, true);
 				}
 
 				if (copySubDirs)
