@@ -22,7 +22,8 @@ namespace Jalmetec.Tests.Part004
             public string[] Read() => new[]
             {
                 FileConfiguration.ApiUrl, FileConfiguration.UpdateUrl, FileConfiguration.Pubnub,
-                FileConfiguration.OvermindUpdateUrl, FileConfiguration.LogDumperUrl, FileConfiguration.Environment.ToString()
+                FileConfiguration.OvermindUpdateUrl, FileConfiguration.LogDumperUrl, FileConfiguration.Environment.ToString(),
+                FileConfiguration.JalmetecLiveInstallerUrl
             };
         }
 
@@ -64,15 +65,17 @@ namespace Jalmetec.Tests.Part004
         }
 
         [Fact]
-        public void Without_a_readable_file_only_four_values_get_defaults()
+        public void Without_a_readable_file_the_values_take_their_production_fallbacks()
         {
             var values = ReadWith(null);
 
             Assert.Equal("https://app.product.example", values[0]);
             Assert.Equal("https://updates.product.example", values[1]);
             Assert.Equal("YOUR_PUBNUB_SUBSCRIBE_KEY", values[2]);
-            Assert.Null(values[4]);
+            Assert.Equal("https://ld.logs.example", values[4]);
             Assert.Equal("Develop", values[5]);
+            // The installer is fetched over TLS.
+            Assert.StartsWith("https://", values[6]);
         }
     }
 }

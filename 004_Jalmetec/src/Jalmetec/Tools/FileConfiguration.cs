@@ -26,7 +26,7 @@ namespace Jalmetec.Tools
 
         public static string JalmetecLiveInstallerUrl { get; private set; }
 
-        private const string JalmetecLiveInstallerUrlProduction = "http://staging-live.product.example/installers/JalmetecLive.Installer-latest.exe/";
+        private const string JalmetecLiveInstallerUrlProduction = "https://staging-live.product.example/installers/JalmetecLive.Installer-latest.exe/";
 
         public static string CloudLogsUrl { get; set; } = "";
 
@@ -45,9 +45,9 @@ namespace Jalmetec.Tools
 
 
         /// <summary>
-        /// Runs once, on first use of the type. If the file is missing or the JSON is bad, only
-        /// four values get defaults. LogDumperUrl and WebSocketUrl then stay null, and
-        /// OvermindUpdateUrl and CloudLogsUrl stay empty.
+        /// Runs once, on first use of the type. If the file is missing or the JSON is bad, the
+        /// values with a *Production constant get it, and OvermindUpdateUrl and CloudLogsUrl stay
+        /// empty.
         /// </summary>
         static FileConfiguration()
         {
@@ -76,6 +76,8 @@ namespace Jalmetec.Tools
                 Pubnub = PubnubProduction;
                 UpdateUrl = UpdateUrlProduction;
                 JalmetecLiveInstallerUrl = JalmetecLiveInstallerUrlProduction;
+                LogDumperUrl = LogDumperUrlProduction;
+                WebSocketUrl = WebSocketUrlProduction;
             }
         }
 
