@@ -13,7 +13,10 @@ namespace PeltaVio
             {
                 DebugHandler.write_debug("Service Requested", DebugType.Info);
                 string json = JsonConvert.SerializeObject(request);
-                WebSync.http_post(url + "/device_api/request_help", json);
+                if (!WebSync.http_post(url + "/device_api/request_help", json))
+                {
+                    return false;
+                }
                 // An absent id makes readToken return an empty string, which Convert.ToInt32
                 // rejects, so the method then returns false.
                 int id = Convert.ToInt32(WebSync.readToken("id", ""));

@@ -24,8 +24,8 @@ namespace Jalmetec.Tests.Part004
 
         public void Dispose() => listener.Close();
 
-        // Answers /ok/* with a JSON body naming the verb, content type and request body; anything
-        // else with 404.
+        // Answers /ok/* with a JSON body holding an id and naming the verb, content type and
+        // request body; anything else with 404.
         async Task Serve()
         {
             while (listener.IsListening)
@@ -41,7 +41,7 @@ namespace Jalmetec.Tests.Part004
                 var ok = ctx.Request.Url.AbsolutePath.StartsWith("/ok/");
                 ctx.Response.StatusCode = ok ? 200 : 404;
                 var answer = Encoding.UTF8.GetBytes(ok
-                    ? $"{{\"verb\":\"{ctx.Request.HttpMethod}\",\"type\":\"{ctx.Request.ContentType}\",\"device\":{{\"body\":{body}}}}}"
+                    ? $"{{\"id\":7,\"verb\":\"{ctx.Request.HttpMethod}\",\"type\":\"{ctx.Request.ContentType}\",\"device\":{{\"body\":{body}}}}}"
                     : "not found");
                 ctx.Response.OutputStream.Write(answer, 0, answer.Length);
                 ctx.Response.Close();
@@ -62,6 +62,18 @@ namespace Jalmetec.Tests.Part004
             Assert.False(WebSync.http_post(baseUrl + "missing", "{}"));
 
             Assert.Equal("POST", WebSync.readToken("verb"));
+        }
+
+        [Fact]
+        public void A_help_request_takes_the_id_of_its_reply_and_a_failed_one_reports_failure()
+        {
+            var sent = new Request();
+            Assert.True(RequestHandler.send_request(baseUrl + "ok", sent));
+            Assert.Equal(7, sent.id);
+
+            var failed = new Request();
+            Assert.False(RequestHandler.send_request(baseUrl + "missing", failed));
+            Assert.Equal(0, failed.id);
         }
     }
 }
