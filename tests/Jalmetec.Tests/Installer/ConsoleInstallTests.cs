@@ -33,12 +33,15 @@ namespace Jalmetec.Tests.Installer
 
         string RegistryPath => Path.Combine(root, "reg");
 
+        string Desktop => Path.Combine(root, "desktop");
+
         (int exitCode, string output) Install(string arguments)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanlaLia.exe");
             var psi = new ProcessStartInfo("mono", $"\"{exe}\" --console {arguments}") { WorkingDirectory = root };
             psi.EnvironmentVariables["ProgramFiles"] = ProgramFiles;
             psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
+            psi.EnvironmentVariables["XDG_DESKTOP_DIR"] = Desktop;
             // No X display, as from a plain console: a message box fails at once instead of waiting.
             psi.EnvironmentVariables.Remove("DISPLAY");
             return ChildProcess.Run(psi);
@@ -48,6 +51,9 @@ namespace Jalmetec.Tests.Installer
         public void Install_creates_the_device_on_the_server_registers_the_service_and_keeps_its_values()
         {
             var before = server.Devices().Properties().Select(p => p.Name).ToList();
+            // A shortcut from an earlier install; the seed shop has no icon to make a new one with.
+            var shortcut = Path.Combine(Directory.CreateDirectory(Desktop).FullName, "Demo Shop.lnk");
+            File.WriteAllText(shortcut, "[Shortcut]");
 
             var (exitCode, output) = Install($"-k {ServerFixture.ShopApiKey} -u {server.Url} -n \"Test PC\" -p 555 -c Acme -t bsod defrag --monitoring");
 
@@ -73,6 +79,7 @@ namespace Jalmetec.Tests.Installer
             Assert.Contains((string)device["uuid"], values);
             Assert.Contains((string)device["computer_uuid"], values);
             Assert.Contains("Test PC", values);
+            Assert.True(File.Exists(shortcut));
         }
 
         [Fact]

@@ -34,11 +34,6 @@ namespace Jalmetec.Tools.Services
 
                 Log.Debug($"Update shortcut by '{pathToShortcut}' path.");
 
-                if (!FileUtils.DeleteFileSafe(pathToShortcut, out var message))
-                {
-                    Log.Warning("Can't delete shortcut: " + message);
-                }
-
                 var targetPath = Path.Combine(appPath, ProductNameProvider.Instanse.Name + ".App.Runner.exe");
                 var iconPath = Path.Combine(PathUtils.ToProgramDataPath("Images"), "logo.ico");
 
@@ -46,6 +41,11 @@ namespace Jalmetec.Tools.Services
                 {
                     Log.Error("Icon path not found for shortcut, moving on");
                     return;
+                }
+
+                if (!FileUtils.DeleteFileSafe(pathToShortcut, out var message))
+                {
+                    Log.Warning("Can't delete shortcut: " + message);
                 }
 
                 // Created directly rather than from its CLSID: activating a COM object from a CLSID
@@ -86,7 +86,7 @@ namespace Jalmetec.Tools.Services
                     System.IO.Directory.CreateDirectory(imagesDirectory);
                 }
 
-                DownloadFile(brandingIconUrl)
+                var iconResult = DownloadFile(brandingIconUrl)
                     .OnSuccessTry(tempIcon =>
                     {
                         var iconPath = Path.Combine(imagesDirectory, "logo.ico");
@@ -98,7 +98,7 @@ namespace Jalmetec.Tools.Services
                         GrantPermissionToFile(iconPath);
                     });
 
-                DownloadFile(brandingLogoUrl)
+                var logoResult = DownloadFile(brandingLogoUrl)
                     .OnSuccessTry(tempLogo =>
                     {
                         var logoPath = Path.Combine(imagesDirectory, "logo.png");
@@ -109,6 +109,13 @@ namespace Jalmetec.Tools.Services
                         FileUtils.MoveFile(tempLogo, logoPath);
                         GrantPermissionToFile(logoPath);
                     });
+
+                var result = CSharpFunctionalExtensions.Result.Combine(iconResult, logoResult);
+                if (result.IsFailure)
+                {
+                    Log.Error("Error during update logo and/or icon: " + result.Error);
+                    return;
+                }
 
                 Log.Information("Icon and logo successfully downloaded.");
             }
