@@ -204,7 +204,7 @@ namespace PeltaVio
                 // exists; missing values default to 8 and 20.
                 if (OperatingSystem.check() is OperatingSystem.Windows.Ten or OperatingSystem.Windows.Win11x64)
                 {
-                    var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\WindowsUpdate\UX\Settings");
+                    using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\WindowsUpdate\UX\Settings");
                     if (key != null)
                     {
                         DebugHandler.write_debug("Active hours schedule");
@@ -411,7 +411,7 @@ namespace PeltaVio
             try
             {
                 // Opens the key, creating it if absent.
-                var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\WindowsUpdate\UX\Settings");
+                using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\WindowsUpdate\UX\Settings");
                 if (key != null)
                 {
                     DebugHandler.write_debug("Old Schedule...");

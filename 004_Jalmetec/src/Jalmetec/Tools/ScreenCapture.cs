@@ -29,7 +29,7 @@ namespace Jalmetec.Tools
                 var image = FileUtils.ReadAllBytes(capturepath);
                 var dynPars = new Dictionary<string, object>
                 {
-                    { "screenshot", new FormUpload.FileParameter(image, "screenshot" + DateTime.Now.ToString("yyyyMMddhhmmss") + ".png", "application/octet-stream") }
+                    { "screenshot", new FormUpload.FileParameter(image, "screenshot" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".png", "application/octet-stream") }
                 };
 
                 using (var response = FormUpload.MultipartFormDataPost(url, "Jalmetec", dynPars, "PUT"))
