@@ -29,7 +29,7 @@ namespace Jalmetec
         /// </summary>
         public static void ExtractToFile(string resourceName, string filePath)
         {
-            Stream stream = typeof(ResourceManager).Assembly.GetManifestResourceStream(resourceName);
+            using Stream stream = typeof(ResourceManager).Assembly.GetManifestResourceStream(resourceName);
             if (stream == null)
             {
                 throw new Exception("Resource " + resourceName + " is not found in " + typeof(ResourceManager).Assembly.FullName + ".");

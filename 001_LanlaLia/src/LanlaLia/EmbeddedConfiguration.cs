@@ -28,7 +28,7 @@ namespace LanlaLia
 
                 var memberName = "LanlaLia.config.json";
 
-                var stream = typeof(EmbeddedConfiguration).Assembly.GetManifestResourceStream(memberName);
+                using var stream = typeof(EmbeddedConfiguration).Assembly.GetManifestResourceStream(memberName);
 
                 if (stream == null)
                 {

@@ -141,7 +141,7 @@ namespace LanlaLia
                 install_progress("Gathering system information", installationConfig);
 
                 // Stored as month/day/year, taken from the local clock.
-                RegistryHandler.write_key("install_date", DateTime.Now.ToString("MM/dd/yyyy"));
+                RegistryHandler.write_key("install_date", DateTime.Now.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture));
 
                 WindowsUpdateHandler.post_wpm_status(WindowsUpdateHandler.gather_data(createDeviceResponse.Uuid, false), installationConfig.Url.ToString());
 
