@@ -25,16 +25,9 @@ namespace Jalmetec.Contracts.JsonConverters
                     throw new JsonSerializationException($"Can't parse {reader.TokenType}");
                 }
 
-                // The loop is capped at one pass per property of the schedule type, so an object
-                // with extra keys stops early and its remaining tokens are left unread.
-                var propCount = typeof(EmsisoftScanSchedule).GetProperties().Length;
-                var iterations = 0;
-
                 var res = new EmsisoftScanSchedule();
 
-                // The counter is raised before the comparison, so with seven properties exactly
-                // seven key/value pairs are consumed.
-                while (reader.Read() && iterations++ < propCount)
+                while (reader.Read())
                 {
                     if (reader.TokenType != JsonToken.PropertyName)
                     {
@@ -50,8 +43,7 @@ namespace Jalmetec.Contracts.JsonConverters
 
                     switch (propName as string)
                     {
-                        // Unknown keys fall through and are skipped. Nested values under them are
-                        // not skipped, so the next key read may be wrong.
+                        // Unknown keys are skipped with their values, nested ones included.
                         case "id":
                             res.Id = reader.Value.ToString();
                             break;
@@ -81,6 +73,9 @@ namespace Jalmetec.Contracts.JsonConverters
                             break;
                         case "silent":
                             res.Silent = Convert.ToBoolean(int.Parse(reader.Value.ToString()));
+                            break;
+                        default:
+                            reader.Skip();
                             break;
                     }
                 }

@@ -55,9 +55,7 @@ namespace Jalmetec.Contracts.JsonConverters
                 TimeSpan? start = null;
                 TimeSpan? end = null;
 
-                var iterations = 0;
-                // At most two key/value pairs are read. Any further keys are left in the reader.
-                while (reader.Read() && iterations++ < 2)
+                while (reader.Read())
                 {
                     if (reader.TokenType != JsonToken.PropertyName)
                     {
@@ -70,8 +68,8 @@ namespace Jalmetec.Contracts.JsonConverters
                         throw new JsonSerializationException($"Can't read a value for {propName}");
                     }
 
-                    // Every value is parsed as a time before its key is checked, so an unknown key
-                    // still has to hold a time string.
+                    // Every value is parsed as a time before its key is checked; the value of an
+                    // unknown key is then skipped.
                     var value = militaryTimeConverter.ReadJson(reader, typeof(TimeSpan?), null, serializer);
                     switch (propName as string)
                     {
@@ -80,6 +78,9 @@ namespace Jalmetec.Contracts.JsonConverters
                             break;
                         case "end":
                             end = (TimeSpan?) value;
+                            break;
+                        default:
+                            reader.Skip();
                             break;
                     }
                 }

@@ -136,6 +136,24 @@ namespace Jalmetec.Tests.Contracts
         }
 
         [Fact]
+        public void KeysBeyondTheKnownOnesAreSkippedAndTheRestStillReads()
+        {
+            var options = JsonConvert.DeserializeObject<BrinefenOptions>(@"{
+                ""emsisoft_scan_schedules"": [
+                    { ""name"": ""Nightly"", ""id"": ""s1"", ""freq"": ""daily"", ""scan_type"": ""full"", ""week_day"": ""0"", ""day_hour"": ""2"", ""quarantine"": ""0"", ""silent"": ""1"" }
+                ],
+                ""windows_patch_policies"": [
+                    { ""id"": ""p1"", ""schedule"": { ""window"": { ""start"": ""22:00"", ""end"": ""23:00"", ""tz"": ""UTC"" }, ""interval"": ""2"" } },
+                    { ""id"": ""p2"", ""schedule"": { ""window"": { ""start"": ""1:00"", ""days"": [ ""mon"", ""1:00"" ], ""end"": ""3:00"" }, ""interval"": ""3"" } }
+                ]
+            }");
+
+            Assert.True(options.EmsisoftScanSchedules.Single().Silent);
+            Assert.Equal(new[] { "2", "3" }, options.WindowsPatchPolicies.Select(p => p.Schedule.Interval));
+            Assert.Equal(new TimeSpan(3, 0, 0), options.WindowsPatchPolicies[1].Schedule.Window.End);
+        }
+
+        [Fact]
         public void AnySeverityIsStoredAsPercent()
         {
             var trigger = new EventLogTrigger { EventId = "%", Severity = EventLogSeverity.Undefined, Source = "", Message = "fail%" };
