@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Jalmetec.Contracts.Models;
+using Jalmetec.Service.Services.Api.WebModels.WindowsPatchModels;
 using Jalmetec.Service.Services.WindowsUpdates;
 using Jalmetec.Tests.Part006.Engine;
 using Microsoft.Win32;
@@ -37,6 +39,21 @@ namespace Jalmetec.Tests.Part006
             using (var key = Registry.LocalMachine.OpenSubKey(AutoUpdateKey))
                 Assert.Equal(4, key.GetValue("AUOptions"));
             Assert.Equal(AutomaticUpdatesNotificationLevel.aunlScheduledInstallation, new AutomaticUpdatesClass().Settings.NotificationLevel);
+        }
+
+        class Category : ICategory
+        {
+            public string CategoryID { get; set; }
+            public string Name => "";
+            public string Description => "";
+        }
+
+        [Fact]
+        public void Update_classifications_map_to_their_own_categories()
+        {
+            Assert.Equal(WindowsPatchCategory.CriticalUpdate, new Category { CategoryID = "E6CF1350-C01B-414D-A61F-263D14D133B4" }.ToEnum());
+            Assert.Equal(WindowsPatchCategory.SecurityUpdate, new Category { CategoryID = "0fa1201d-4330-4fa8-8ae9-b877473b6441" }.ToEnum());
+            Assert.Equal(WindowsPatchCategory.DefinitionUpdate, new Category { CategoryID = "e0789628-ce08-4437-be74-2495b842f43b" }.ToEnum());
         }
 
         public void Dispose()
