@@ -124,7 +124,7 @@ namespace Jalmetec.Tests.Part006
                 if (device["system_information"] != null && device["version"] != null && RegistryValue("ping_checks") != null
                     && server.Get("/admin/alerts?device_uuid=" + uuid).Any() && device["windows_update"] != null
                     && server.Get("/admin/logs?device_uuid=" + uuid).Any()) break;
-                if (process.HasExited) Assert.True(false, Text(output));
+                if (process.HasExited) Assert.Fail(Text(output));
                 Thread.Sleep(100);
             }
 
