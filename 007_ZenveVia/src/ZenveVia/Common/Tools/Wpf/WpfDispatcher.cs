@@ -89,7 +89,7 @@ namespace ZenveVia.Common.Tools.Wpf
                         {
                             // Type initialization failures, for instance when WPF cannot
                             // initialize on this machine, are logged as warnings, not errors.
-                            Log.Warning((Exception) e, "Failed to initialize WpfDispatcher.");
+                            Log.Warning(e, "Failed to initialize WpfDispatcher.");
                         }
                         catch (Exception e)
                         {
