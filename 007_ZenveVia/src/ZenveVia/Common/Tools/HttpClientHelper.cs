@@ -26,12 +26,10 @@ namespace ZenveVia.Common.Tools
                 AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
             };
 
-            var httpClient = new HttpClient(httpClientHandler)
+            return new HttpClient(httpClientHandler)
             {
                 Timeout = TimeSpan.FromMinutes(10) // we do allow downloading for a long time
             };
-
-            return httpClient;
         }
 
 

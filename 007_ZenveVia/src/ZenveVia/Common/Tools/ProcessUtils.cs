@@ -163,13 +163,11 @@ namespace ZenveVia.Common.Tools
 			/// </summary>
 			public static ProcessResult CreateFailed(string errorMessage)
 			{
-				var result = new ProcessResult
+				return new ProcessResult
 				{
 					IsCompletedCorrectly = false,
 					Lines = new() { new OutputEntry { Kind = OutputEntry.KindEntry.Exception, Text = errorMessage } },
 				};
-
-				return result;
 			}
 		}
 
