@@ -58,8 +58,8 @@ namespace ZenveVia.Common.Tools
 			if (!IsServiceStarted())
 				return;
 
-			var incomingAdded = true;
-			var outgoingAdded = true;
+			var addIncoming = true;
+			var addOutgoing = true;
 
 			using (var policy = GetFirewallPolicy())
 			{
@@ -80,25 +80,24 @@ namespace ZenveVia.Common.Tools
 					if (rule.Action != NET_FW_ACTION_.NET_FW_ACTION_ALLOW)
 						rule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
 
-					// The flags mean "still needs adding". An existing rule in a direction clears
-					// that direction's flag.
+					// An existing rule in a direction clears that direction's flag.
 					switch (rule.Direction)
 					{
 						case NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN:
-							incomingAdded = false;
+							addIncoming = false;
 							break;
 						case NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT:
-							outgoingAdded = false;
+							addOutgoing = false;
 							break;
 					}
 				}
 
 				// At most one new rule per direction is created, so repeated calls don't
 				// accumulate rules.
-				if (incomingAdded)
+				if (addIncoming)
 					AddApplication(policy.Instance, name, executablePath, NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN);
 
-				if (outgoingAdded)
+				if (addOutgoing)
 					AddApplication(policy.Instance, name, executablePath, NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT);
 			}
 		}
