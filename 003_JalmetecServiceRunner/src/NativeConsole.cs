@@ -52,8 +52,8 @@ namespace Jalmetec.Service.Runner
             // each line appears at once.
             if (Console.IsOutputRedirected)
             {
-                var intPtr = CreateFile("CONOUT$", GENERIC_READ | GENERIC_WRITE, FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
-                SetStdHandle(STD_OUTPUT_HANDLE, intPtr);
+                var conoutHandle = CreateFile("CONOUT$", GENERIC_READ | GENERIC_WRITE, FILE_SHARE_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
+                SetStdHandle(STD_OUTPUT_HANDLE, conoutHandle);
                 Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
             }
         }
