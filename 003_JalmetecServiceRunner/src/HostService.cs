@@ -88,8 +88,7 @@ namespace Jalmetec.Service.Runner
 
         private void InitializeComponent()
         {
-            var serviceName = Path.GetFileName(Assembly.GetEntryAssembly().Location).Split('.').FirstOrDefault();
-            ServiceName = serviceName;
+            ServiceName = Path.GetFileName(Assembly.GetEntryAssembly().Location).Split('.').FirstOrDefault();
         }
     }
 }
