@@ -28,7 +28,7 @@ namespace Jalmetec.Contracts.JsonConverters
         {
             try
             {
-                var enumValue = (Enum) base.ReadJson(reader, objectType, existingValue, serializer);
+                var enumValue = base.ReadJson(reader, objectType, existingValue, serializer);
 
                 return enumValue;
             }
@@ -37,7 +37,7 @@ namespace Jalmetec.Contracts.JsonConverters
                 Log.Warning(ex, "Exception while trying to deserialize enum");
                 // A bad enum string reads back as the integer 0, which is the first member of
                 // enums that leave values implicit.
-                return (int)0;
+                return 0;
             }
         }
     }
