@@ -199,7 +199,7 @@ namespace PeltaVio
                 DebugHandler.write_debug("schedule time: " + apiAU.Settings.ScheduledInstallationTime.ToString());
                 DebugHandler.write_debug("");
                 day = (int)apiAU.Settings.ScheduledInstallationDay;
-                hour = (int)apiAU.Settings.ScheduledInstallationTime;
+                hour = apiAU.Settings.ScheduledInstallationTime;
                 // Active hours are read only on Windows 10 and 11 and only when the UX settings key
                 // exists; missing values default to 8 and 20.
                 if (OperatingSystem.check() is OperatingSystem.Windows.Ten or OperatingSystem.Windows.Win11x64)
