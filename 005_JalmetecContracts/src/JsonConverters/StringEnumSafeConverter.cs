@@ -28,9 +28,7 @@ namespace Jalmetec.Contracts.JsonConverters
         {
             try
             {
-                var enumValue = base.ReadJson(reader, objectType, existingValue, serializer);
-
-                return enumValue;
+                return base.ReadJson(reader, objectType, existingValue, serializer);
             }
             catch (Exception ex)
             {

@@ -98,13 +98,11 @@ namespace Jalmetec.Contracts.JsonConverters
                     end = start + defaultInterval;
                 }
 
-                var windowSettings = new WindowSettings
+                return new WindowSettings
                 {
                     Start = start.Value,
                     End = end.Value
                 };
-
-                return windowSettings;
             }
             catch (Exception ex)
             {
