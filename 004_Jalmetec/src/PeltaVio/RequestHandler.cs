@@ -19,8 +19,7 @@ namespace PeltaVio
                 }
                 // An absent id makes readToken return an empty string, which Convert.ToInt32
                 // rejects, so the method then returns false.
-                int id = Convert.ToInt32(WebSync.readToken("id", ""));
-                request.id = id;
+                request.id = Convert.ToInt32(WebSync.readToken("id", ""));
                 return true;
             }
             catch (Exception er)
