@@ -28,16 +28,14 @@ namespace Jalmetec.Contracts.JsonConverters
         {
             try
             {
-                var enumValue = (Enum) base.ReadJson(reader, objectType, existingValue, serializer);
-
-                return enumValue;
+                return base.ReadJson(reader, objectType, existingValue, serializer);
             }
             catch (Exception ex)
             {
                 Log.Warning(ex, "Exception while trying to deserialize enum");
                 // A bad enum string reads back as the integer 0, which is the first member of
                 // enums that leave values implicit.
-                return (int)0;
+                return 0;
             }
         }
     }
