@@ -96,7 +96,7 @@ namespace LanlaLia
                 // output.
                 var squirrel = new NewGenerationInstaller(
                     resourceNamespace: "LanlaLia.Resources",
-                    logCb: (isError, _, __) => DebugHandler.write_debug($"{_}\r\n{__}"));
+                    logCb: (isError, message, details) => DebugHandler.write_debug($"{message}\r\n{details}"));
                 squirrel.Unpack(downloadDirectory: baseInstallDir, installationConfig: installationConfig);
                 // update ui with setup progress
                 install_progress("Creating Device", installationConfig);
