@@ -283,9 +283,7 @@ namespace LanlaLia
                 {
                     string jsonStr = WebSync.readToken("shop", "");
 
-                    var shop = JsonConvert.DeserializeObject<Shop>(jsonStr);
-
-                    return shop;
+                    return JsonConvert.DeserializeObject<Shop>(jsonStr);
                 }
 
                 DebugHandler.write_debug("Error getting shop info, moving on", DebugType.Info);
