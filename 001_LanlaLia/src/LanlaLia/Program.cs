@@ -91,7 +91,7 @@ namespace LanlaLia
 
                 CheckDotNet(installationConfig);
 
-                InstallMissingCertificates();
+                CheckMissingCertificates();
 
                 var authResult = AuthHandler.TryCheckAuth(installationConfig, semanticVersion);
 
@@ -333,7 +333,7 @@ namespace LanlaLia
             }
         }
 
-        private static void InstallMissingCertificates()
+        private static void CheckMissingCertificates()
         {
             try
             {
