@@ -275,7 +275,7 @@ namespace Jalmetec.Service.Services
             => logDumperNewService ??
                (logDumperNewService = new LogDumperNewService(BrinefenRegistryServiceLazy.Value, FilesServiceLazy.Value, GetServerApi()));
 
-        public virtual IPingCheсkerService GetPingChecker()
+        public virtual IPingCheckerService GetPingChecker()
         {
             return pingChecker ?? (pingChecker = new PingCheckerService(GetServerApi()));
         }

@@ -41,7 +41,7 @@ namespace Jalmetec.Service.Services
         private readonly IScriptService scriptService;
         private readonly IBitdefenderService bitdefenderService;
         private readonly IByoSoftwareService byoSoftwareService;
-        private readonly IPingCheсkerService pingChecker;
+        private readonly IPingCheckerService pingChecker;
         private readonly IWebRootService webRootService;
         private readonly IClientNotifier notifier;
         private readonly IPowershellDetectorService _powershellDetectorService;

@@ -36,11 +36,7 @@ namespace Jalmetec.Service.Services
         ILogDumperService GetLogDumperService();
         ILogDumperNewService GetLogDumperNewService();
         ILiveAgentAccessService GetLiveAgentAccessService();
-        /// <summary>
-        /// IPingCheсkerService has a Cyrillic "с" in its name. Retyping it with a Latin c gives a
-        /// different identifier that will not resolve.
-        /// </summary>
-        IPingCheсkerService GetPingChecker();
+        IPingCheckerService GetPingChecker();
         IMigrationService GetMigrationService();
         IBitdefenderService GetBitdefenderService();
         ISyncProgressService GetSyncProgressService();

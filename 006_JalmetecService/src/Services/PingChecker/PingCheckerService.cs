@@ -9,7 +9,7 @@ namespace Jalmetec.Service.Services.PingChecker
     /// <summary>
     /// Holds the set of running checkers and replaces the whole set each time new checks arrive.
     /// </summary>
-    public class PingCheckerService : IPingCheсkerService
+    public class PingCheckerService : IPingCheckerService
     {
         private readonly IServerApi _api;
         private readonly List<PingChecker> _runningPingChecks = new List<PingChecker>();

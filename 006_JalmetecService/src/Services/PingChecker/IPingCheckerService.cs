@@ -2,7 +2,7 @@ using Jalmetec.Contracts.Models;
 
 namespace Jalmetec.Service.Services.PingChecker
 {
-    public interface IPingCheсkerService
+    public interface IPingCheckerService
     {
         /// <summary>
         /// The supplied checks replace the previous set.
