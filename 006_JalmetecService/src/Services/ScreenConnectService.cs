@@ -65,9 +65,8 @@ namespace Jalmetec.Service.Services
 				return base.GetServices().Where(s =>
 				{
 					var currentInstanceId = GetCurrentInstanceId(s.ServiceName);
-					var equals = requiredInstanceId.Equals(currentInstanceId,
+					return requiredInstanceId.Equals(currentInstanceId,
 						StringComparison.OrdinalIgnoreCase);
-					return equals;
 				});
 
 			return base.GetServices();

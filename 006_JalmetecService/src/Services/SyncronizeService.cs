@@ -185,8 +185,7 @@ namespace Jalmetec.Service.Services
                                                             },
                                                         });
 
-                        var value = runResult.Value;
-                        return value;
+                        return runResult.Value;
                     }
                     catch (Exception exception)
                     {

@@ -221,8 +221,7 @@ namespace Jalmetec.Service.Services
 				{
 					return Result.Fail<DateTime>("WMI result for LastBootUpTime is null");
 				}
-				var lastBob = DateTimeUtils.AsLocal(ManagementDateTimeConverter.ToDateTime(osInfo["LastBootUpTime"]));
-				return lastBob.ToResult();
+				return DateTimeUtils.AsLocal(ManagementDateTimeConverter.ToDateTime(osInfo["LastBootUpTime"])).ToResult();
 			}
 			catch (Exception e)
 			{

@@ -18,9 +18,7 @@ namespace Jalmetec.Service.Services
 
 		protected override bool IsInstalled()
 		{
-			var responce = registry.IsInstalledProgram(ServiceName);
-
-			return responce;
+			return registry.IsInstalledProgram(ServiceName);
 		}
 
 		/// <summary>

@@ -23,9 +23,7 @@ namespace Jalmetec.Service.Utils
             if (parts.Length < 2)
                 throw new Exception("Error converting " + value + " to TimeSpan (parts < 2)");
 
-            var value2 = new TimeSpan(int.Parse(parts[0]), int.Parse(parts[1]), 0);
-
-            return value2;
+            return new TimeSpan(int.Parse(parts[0]), int.Parse(parts[1]), 0);
         }
 
         /// <summary>

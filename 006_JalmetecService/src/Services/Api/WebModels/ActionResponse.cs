@@ -35,8 +35,7 @@ namespace Jalmetec.Service.Services.Api.WebModels
                 var po = Parameters.ToString();
                 Log.Debug($"Action payload: {po}");
 
-                var poo = JsonConvert.DeserializeObject<T>(po);
-                return poo;
+                return JsonConvert.DeserializeObject<T>(po);
             }
             catch (Exception ex)
             {
