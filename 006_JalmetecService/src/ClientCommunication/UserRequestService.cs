@@ -65,9 +65,9 @@ namespace Jalmetec.Service.ClientCommunication
 
             backgroundWorker.DoWork += (sender, args) =>
             {
-                var macAddress = storageService.Device.Uuid;
+                var deviceUuid = storageService.Device.Uuid;
                 // The values are concatenated without URL encoding.
-                var path = storageService.Settings.Url + "/device_api/request_screenshot?uuid=" + macAddress + "&id=" + requestId;
+                var path = storageService.Settings.Url + "/device_api/request_screenshot?uuid=" + deviceUuid + "&id=" + requestId;
                 ScreenCapture.PostSnapshot(screenshotPath, path);
             };
 

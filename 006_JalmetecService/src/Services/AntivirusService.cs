@@ -93,9 +93,9 @@ namespace Jalmetec.Service.Services
                     ScanSchedulers[commonId].ApplySchedule(schedulerSettings);
                 }
 
-                foreach (var newId in toRemove)
+                foreach (var removedId in toRemove)
                 {
-                    if (ScanSchedulers.TryRemove(newId, out var removedItem))
+                    if (ScanSchedulers.TryRemove(removedId, out var removedItem))
                     {
                         removedItem.Dispose();
                     }

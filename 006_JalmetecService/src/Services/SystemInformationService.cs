@@ -852,12 +852,12 @@ namespace Jalmetec.Service.Services
 					return true;
 				}
 
-				using var key1 = registry.Open("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName\\", false);
-				using var key2 = registry.Open("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName\\", false);
+				using var activeComputerNameKey = registry.Open("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName\\", false);
+				using var computerNameKey = registry.Open("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ComputerName\\", false);
 				// A difference between the active and the configured computer name means a rename
 				// is waiting for a restart. If both keys are missing both sides are null and no
 				// reboot is reported.
-				if (key1?.GetValue("ComputerName")?.ToString() != key2?.GetValue("ComputerName")?.ToString())
+				if (activeComputerNameKey?.GetValue("ComputerName")?.ToString() != computerNameKey?.GetValue("ComputerName")?.ToString())
 				{
 					Log.Debug("Reboot pending due to computer name change.");
 					return true;

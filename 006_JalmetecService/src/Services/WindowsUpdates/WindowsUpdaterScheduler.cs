@@ -81,10 +81,10 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                     // The stored policy matches, so the scheduler resumes from the persisted start
                     // and end ticks, which can lie in the past and so set off the missed-window
                     // callback.
-                    DayOfWeek? byDayWin = null;
-                    int byDayLin = 0;
+                    DayOfWeek? dayOfWeek = null;
+                    int dateOrder = 0;
                     if (!System.StringHelper.IsNullOrWhiteSpace(newPolicy.Schedule.ByDay))
-                        byDayWin = Scheduler.ConvertToDayOfWeek(newPolicy.Schedule.ByDay, out byDayLin);
+                        dayOfWeek = Scheduler.ConvertToDayOfWeek(newPolicy.Schedule.ByDay, out dateOrder);
 
                     _updateScheduler = new Scheduler(
                         newPolicy.Schedule.Freq,
@@ -93,8 +93,8 @@ namespace Jalmetec.Service.Services.WindowsUpdates
                         newPolicy.Schedule.Interval.ToIntOrDefault(),
                         newPolicy.BootDelayInMins ?? 0,
                         newPolicy.Schedule.ByMonthDay.ToIntOrDefault(),
-                        byDayWin,
-                        byDayLin,
+                        dayOfWeek,
+                        dateOrder,
                         _timeServices,
                         MainSchedulerCallback,
                         MissedSchedulerCallback);
