@@ -24,7 +24,7 @@ namespace Jalmetec.Service.ClientCommunication
         /// </summary>
         ProcessUtils.ProcessResult ExecuteHiddenApp(
             TimeSpan fromHours, 
-            string s, 
+            string path, 
             string args, 
             Dictionary<string, string> envVariables = null);
         bool ShowPrompt(string message, string yesText = null, string noText = null);

@@ -46,7 +46,7 @@ namespace Jalmetec.Service.ClientCommunication
         /// <summary>
         /// Reports failure instead of throwing, so callers take their normal error path.
         /// </summary>
-        public ProcessUtils.ProcessResult ExecuteHiddenApp(TimeSpan fromHours, string s, string args, Dictionary<string, string> envVariables = null)
+        public ProcessUtils.ProcessResult ExecuteHiddenApp(TimeSpan fromHours, string path, string args, Dictionary<string, string> envVariables = null)
         {
            return ProcessUtils.ProcessResult.CreateFailed("Not Implemented");
         }

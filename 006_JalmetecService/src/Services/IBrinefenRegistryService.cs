@@ -71,7 +71,7 @@ namespace Jalmetec.Service.Services
         Result SetLastLogLineByDay(LogNameWithPath logNameWithPath, string logLine);
 
         Result<RemoteApplication[]> GetRemoteApps();
-        Result SetRemoteApps(RemoteApplication[] brinefenOptions);
+        Result SetRemoteApps(RemoteApplication[] remoteApps);
 
         Result<DateTime> GetEmsisoftLastScanDate();
         Result SetEmsisoftLastScanDate(DateTime date);

@@ -35,14 +35,14 @@ namespace Jalmetec.Service.Services.WindowsUpdates
             }
         }
 
-        public Task<Result> Install(object a)
+        public Task<Result> Install(object installOptions)
         {
             var result = this.DisabledOSWindowsUpdates();
 
             return Task.FromResult(result);
         }
 
-        public Task<Result> Uninstall(object a)
+        public Task<Result> Uninstall(object uninstallOptions)
         {
             var result = this.RestoreOSWindowsUpdates();
 
