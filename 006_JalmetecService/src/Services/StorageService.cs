@@ -280,7 +280,7 @@ namespace Jalmetec.Service.Services
         /// <summary>
         /// Any failed registry service read leaves that property unset rather than failing the
         /// load. The uninstall code is written into BrinefenOptionStorage, so that storage must
-        /// already have loaded, or line 316 throws.
+        /// already have loaded, or setting the uninstall code throws.
         /// </summary>
         private static Device LoadDevice(IBrinefenRegistryService brinefenRegistryService)
         {
