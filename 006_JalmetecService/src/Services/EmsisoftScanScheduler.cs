@@ -81,24 +81,24 @@ namespace Jalmetec.Service.Services
                     }
                     else if (ScanScheduler == null)
                     {
-                        var startHourUnixTime = oldSettings.StartTick;
-                        var endHourUnixTime = oldSettings.EndTick;
+                        var startTick = oldSettings.StartTick;
+                        var endTick = oldSettings.EndTick;
 
-                        if ((startHourUnixTime < DateTime.Now || endHourUnixTime < startHourUnixTime))
+                        if ((startTick < DateTime.Now || endTick < startTick))
                         {
                             ReCreateScheduler();
                         }
                         else
                         {
                             Log.Information(
-                                $"Create Scan Scheduler ({newSchedule.Frequency}, {startHourUnixTime}, {endHourUnixTime})");
+                                $"Create Scan Scheduler ({newSchedule.Frequency}, {startTick}, {endTick})");
                             var weekday = (DayOfWeek?) null;
                             if (newSettings.Schedule.Frequency == EmsisoftScanSchedule.ScanFrequency.Weekly)
                             {
                                 weekday = Scheduler.ConvertToDayOfWeek(newSchedule.WeekDay);
                             }
                             ScanScheduler =
-                                new Scheduler(_frequency, startHourUnixTime, endHourUnixTime, 0, 0, 0, weekday, 0,
+                                new Scheduler(_frequency, startTick, endTick, 0, 0, 0, weekday, 0,
                                     _timeServices, MainSchedulerCallback, MissedSchedulerCallback);
                         }
                     }
